@@ -200,7 +200,7 @@ public sealed class RhythmJudgementEngine
             PurePerfectCount++;
         RecordTiming(matchOffset, songTime);
         AdvanceLaneCursor(lane);
-        var result = new JudgementResult(match.Source.Id, grade, matchOffset, HoldCompleted: false);
+        var result = new JudgementResult(match.Source.Id, grade, matchOffset);
         SetLastResult(result, songTime);
         return result;
     }
@@ -223,7 +223,7 @@ public sealed class RhythmJudgementEngine
             // A broken hold stays in _activeLongNotes as BrokenHolding. ProcessLongNoteTail then
             // marks it Failed once its end time is reached.
             FinalizeUnawardedHoldTicks(active);
-            var broken = new JudgementResult(active.Source.Id, JudgementGrade.Miss, songTime - active.Source.EndTime, HoldBroken: true);
+            var broken = new JudgementResult(active.Source.Id, JudgementGrade.Miss, songTime - active.Source.EndTime, longNoteBreak: true);
             SetLastResult(broken, songTime);
             return broken;
         }
@@ -314,7 +314,7 @@ public sealed class RhythmJudgementEngine
                 note.Source.Id,
                 resultGrade,
                 0d,
-                HoldTick: true);
+                isHoldTick: true);
             SetLastResult(result, tickTime);
         }
     }

@@ -67,6 +67,27 @@ public readonly struct RatingChartEntry
 /// </summary>
 public readonly struct RatingSummary
 {
+    public RatingSummary(
+        string providerId,
+        string providerDisplayName,
+        int keyCount,
+        bool hasScratch,
+        double value,
+        int filledSlots,
+        IReadOnlyList<RatingChartEntry> bestPlays,
+        int activityPlayCount)
+    {
+        ProviderId = providerId;
+        ProviderDisplayName = providerDisplayName;
+        KeyCount = keyCount;
+        HasScratch = hasScratch;
+        Value = value;
+        FilledSlots = filledSlots;
+        // Null when the summary carries no rows, as the best-30 calculation passes.
+        BestPlays = bestPlays;
+        ActivityPlayCount = activityPlayCount;
+    }
+
     public string ProviderId { get; }
 
     public string ProviderDisplayName { get; }

@@ -142,11 +142,11 @@ public static class AudioSyncCalibrationEstimator
         }
         else if (medianAbsoluteDeviation <= 12.0)
         {
-            stability = AudioSyncStability.Excellent;
+            stability = AudioSyncStability.Good;
         }
         else if (medianAbsoluteDeviation <= 22.0)
         {
-            stability = AudioSyncStability.Usable;
+            stability = AudioSyncStability.Fair;
         }
         else
         {
