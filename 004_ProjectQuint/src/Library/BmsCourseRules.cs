@@ -101,11 +101,11 @@ namespace ProjectQuint.Library
             return GaugeRule switch
             {
                 BmsCourseGaugeRule.Lr2 => CourseGaugeProfile.Lr2,
-                BmsCourseGaugeRule.FiveKeys => CourseGaugeProfile.FiveKeys,
-                BmsCourseGaugeRule.SevenKeys => CourseGaugeProfile.SevenKeys,
+                BmsCourseGaugeRule.FiveKeys => CourseGaugeProfile.FiveKey,
+                BmsCourseGaugeRule.SevenKeys => CourseGaugeProfile.SevenKey,
                 _ => keyCount == 5
-                    ? CourseGaugeProfile.FiveKeys
-                    : CourseGaugeProfile.SevenKeys,
+                    ? CourseGaugeProfile.FiveKey
+                    : CourseGaugeProfile.SevenKey,
             };
         }
 

@@ -467,7 +467,7 @@ namespace ProjectQuint.Library
             // An undefined sort mode falls back to Difficulty, the same rule Load applies.
             var normalizedSortMode = Enum.IsDefined(typeof(SongSortMode), sortMode)
                 ? sortMode
-                : SongSortMode.Difficulty;
+                : SongSortMode.DifficultyAscending;
             // Chart hashes are stored lowercase and trimmed, so comparisons and saved values stay
             // stable.
             var normalizedMd5 = (selectedChartMd5 ?? string.Empty).Trim().ToLowerInvariant();
@@ -587,7 +587,7 @@ namespace ProjectQuint.Library
                         .Trim().ToLowerInvariant();
                     if (!Enum.IsDefined(typeof(SongSortMode), pack.LibrarySortMode))
                     {
-                        pack.LibrarySortMode = (int)SongSortMode.Difficulty;
+                        pack.LibrarySortMode = (int)SongSortMode.DifficultyAscending;
                     }
                     _packs.Add(pack);
                 }

@@ -443,7 +443,7 @@ namespace ProjectQuint.Library
                 }
             }
 
-            foreach (var bga in chart.BgaEvents.Where(item => item.Layer == BmsBgaLayer.Overlay).OrderBy(item => item.Time))
+            foreach (var bga in chart.BgaEvents.Where(item => item.Layer == BmsBgaLayer.Layer).OrderBy(item => item.Time))
             {
                 if (chart.BmpDefinitions.TryGetValue(bga.ResourceId ?? string.Empty, out string declared)
                     && IsSafeFallbackImage(chartPath, declared))

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ProjectQuint.Core.Gameplay;
 using ProjectQuint.Persistence;
 using ProjectQuint.Core.Progression;
 using UnityEngine;

@@ -153,7 +153,7 @@ namespace ProjectQuint.Settings
             Array.Empty<AudioOutputCalibrationProfile>();
         public GameplayGearPosition GearPosition { get; set; } = GameplayGearPosition.Center;
         public bool ReactiveKeySoundsEnabled { get; set; }
-        public LaneModifier LaneModifier { get; set; } = LaneModifier.None;
+        public LaneModifier LaneModifier { get; set; } = LaneModifier.Off;
         public GaugeMode GaugeType { get; set; } = GaugeMode.Normal;
         public bool GaugeFallbackEnabled { get; set; } = GameSettingsDefaults.GaugeFallbackEnabled;
         public GameplaySkin GameplaySkin { get; set; } = GameplaySkin.IceBlue;
@@ -254,7 +254,7 @@ namespace ProjectQuint.Settings
             LastUpdateCheckUtcTicks = Math.Max(0L, LastUpdateCheckUtcTicks);
             BmsLibraryRoot ??= string.Empty;
             GearPosition = DefinedOrDefault(GearPosition, GameplayGearPosition.Center);
-            LaneModifier = DefinedOrDefault(LaneModifier, LaneModifier.None);
+            LaneModifier = DefinedOrDefault(LaneModifier, LaneModifier.Off);
             GaugeType = DefinedOrDefault(GaugeType, GaugeMode.Normal);
             GameplaySkin = DefinedOrDefault(GameplaySkin, GameplaySkin.IceBlue);
             NoteSkin = DefinedOrDefault(NoteSkin, GameplayNoteSkin.Bar);

@@ -44,7 +44,7 @@ namespace ProjectQuint.Settings
         public string centerAuxKey = GameSettingsDefaults.CenterAuxKey.ToString();
         public string scratchKey = GameSettingsDefaults.ScratchKey.ToString();
         public bool reactiveKeySoundsEnabled;
-        public int laneModifier = (int)LaneModifier.None;
+        public int laneModifier = (int)LaneModifier.Off;
         public int gaugeType = (int)GaugeMode.Normal;
         public bool gaugeFallbackEnabled = GameSettingsDefaults.GaugeFallbackEnabled;
         public int gameplaySkin = (int)GameplaySkin.IceBlue;

@@ -207,7 +207,7 @@ namespace ProjectQuint.Settings
                     ReactiveKeySoundsEnabled = PlayerPrefs.GetInt(ReactiveKeySoundsKey, 0) == 1,
                     LaneModifier = (LaneModifier)PlayerPrefs.GetInt(
                         LaneModifierKey,
-                        (int)LaneModifier.None),
+                        (int)LaneModifier.Off),
                     GaugeType = (GaugeMode)PlayerPrefs.GetInt(
                         GaugeTypeKey,
                         (int)GaugeMode.Normal),
@@ -243,8 +243,8 @@ namespace ProjectQuint.Settings
                     MusicSelectCompanion = PlayerPrefs.GetString(
                         MusicSelectCompanionPrefs.Key,
                         MusicSelectCompanion.Lumen.ToString())
-                    is nameof(MusicSelectCompanion.Mai32)
-                    ? MusicSelectCompanion.Mai32
+                    is nameof(MusicSelectCompanion.Mira)
+                    ? MusicSelectCompanion.Mira
                     : MusicSelectCompanion.Lumen,
                     LastUpdateCheckUtcTicks = long.TryParse(
                         PlayerPrefs.GetString(
