@@ -5,5 +5,5 @@ namespace ProjectQuint.Core.Gauge
     /// <summary>
     /// Gauge rule set used for play.
     /// </summary>
-    public enum GaugeMode { Normal, Hard, Class, ExHard }
+    public enum GaugeMode { Normal, Hard, Class, ExHard, Assist, Easy }
 }

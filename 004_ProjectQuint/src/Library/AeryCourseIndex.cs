@@ -118,6 +118,26 @@ namespace ProjectQuint.Library
                 });
         }
 
+        /// <summary>
+        /// Online counterpart of LoadTableLocal: the table's header is fetched again and its courses
+        /// read; without a usable download the header cache is read instead.
+        /// </summary>
+        internal static IEnumerator LoadTableOnline(string providerId, string providerDisplayName, string headerUrl, string headerCachePath, Action<ExternalDataResult<AeryCourseIndex>> completed)
+        {
+            yield return ExternalJsonDataSource.LoadOnline(
+                providerDisplayName + " courses",
+                headerUrl,
+                headerCachePath,
+                string.Empty,
+                json => ParseValidated(providerId, providerDisplayName, json),
+                result =>
+                {
+                    result.Data = result.Data ?? Empty(providerId, providerDisplayName);
+                    result.Data.Origin = result.Origin;
+                    completed?.Invoke(result);
+                });
+        }
+
         internal static AeryCourseIndex Parse(string json)
         {
             return Parse("aery", "AERY", json);

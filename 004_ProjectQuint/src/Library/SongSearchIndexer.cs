@@ -21,13 +21,13 @@ namespace ProjectQuint.Library
         /// Rebuilds the documents of the given songs, for example after a table annotation changed
         /// their display titles.
         /// </summary>
-        public static void Rebuild(IReadOnlyList<SongLibraryEntry> songs)
+        public static void Rebuild(IReadOnlyList<SongLibraryEntry> songs, SearchAliasIndex aliases = null)
         {
             foreach (SongLibraryEntry song in songs ?? Array.Empty<SongLibraryEntry>())
             {
                 if (song != null)
                 {
-                    Documents.AddOrUpdate(song, BuildDocument(song));
+                    Documents.AddOrUpdate(song, BuildDocument(song, aliases));
                 }
             }
         }
@@ -100,10 +100,10 @@ namespace ProjectQuint.Library
 
         private static SongSearchDocument DocumentFor(SongLibraryEntry song)
         {
-            return Documents.GetValue(song, BuildDocument);
+            return Documents.GetValue(song, item => BuildDocument(item, null));
         }
 
-        private static SongSearchDocument BuildDocument(SongLibraryEntry song)
+        private static SongSearchDocument BuildDocument(SongLibraryEntry song, SearchAliasIndex aliases)
         {
             string chartPath = song.ChartPath ?? string.Empty;
             string folder = Path.GetFileName(Path.GetDirectoryName(chartPath) ?? string.Empty);
@@ -111,7 +111,7 @@ namespace ProjectQuint.Library
                 Tokenize(song.DisplayTitle),
                 Tokenize(song.DisplayArtist + " " + song.Metadata?.SubArtist),
                 Tokenize(Path.GetFileNameWithoutExtension(chartPath) + " " + folder),
-                Array.Empty<string>());
+                Tokenize(string.Join(" ", aliases?.AliasesFor(song) ?? Array.Empty<string>())));
         }
 
         private static string[] Tokenize(string text)

@@ -6,6 +6,7 @@ namespace ProjectQuint.Settings
         /// Full is member zero, so a default display mode is Full.
         /// </summary>
         Full,
-        Cinema
+        Cinema,
+        Off
     }
 }
