@@ -112,7 +112,7 @@ namespace ProjectQuint.Audio
             // An undefined profile value falls back to Compatible instead of throwing.
             RequestedProfile = Enum.IsDefined(typeof(AudioDspBufferProfile), requestedProfile)
                 ? requestedProfile
-                : AudioDspBufferProfile.Compatible;
+                : AudioDspBufferProfile.Safe;
             _backend = backend ?? new UnityAudioConfigurationBackend();
             _backend.ConfigurationChanged += OnConfigurationChanged;
             Snapshot = CaptureSnapshot();
@@ -131,7 +131,7 @@ namespace ProjectQuint.Audio
             ThrowIfDisposed();
             profile = Enum.IsDefined(typeof(AudioDspBufferProfile), profile)
                 ? profile
-                : AudioDspBufferProfile.Compatible;
+                : AudioDspBufferProfile.Safe;
             // Reads the current state first so that a size that already matches skips the reset,
             // which would interrupt all playing audio.
             int requested = GameSettings.RequestedDspBufferSamples(profile);

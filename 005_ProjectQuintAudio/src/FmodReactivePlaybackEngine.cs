@@ -56,7 +56,7 @@ namespace ProjectQuint.Audio
             _bank = bank;
             _backgroundEvents.AddRange(AudioPlaybackTimeline.Build(
                 chart,
-                includeLaneSounds: true));
+                reactiveKeySoundsEnabled: true));
             _prepared = true;
         }
         public void Begin(double leadSeconds)

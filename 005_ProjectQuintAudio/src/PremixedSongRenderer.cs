@@ -273,7 +273,7 @@ namespace ProjectQuint.Audio
                     }
                     // A missing or undecodable keysound is recorded and skipped, so one bad sound
                     // does not stop the whole mix.
-                    if (loadResult.Status != AudioResourceLoadStatus.Ready || loadResult.Clip == null)
+                    if (loadResult.Status != AudioResourceLoadStatus.Loaded || loadResult.Clip == null)
                     {
                         assets.RecordTransientOutcome(soundId,
                             loadResult.Status, loadResult.Detail);

@@ -339,7 +339,7 @@ namespace ProjectQuint.Video
         public BmsBgaSystem(GameObject owner)
         {
             _baseTrack = new BgaTrack(owner, PlayableVisualLayer.Base, _resources);
-            _layerTrack = new BgaTrack(owner, PlayableVisualLayer.Layer, _resources);
+            _layerTrack = new BgaTrack(owner, PlayableVisualLayer.Overlay, _resources);
             _poorTrack = new BgaTrack(owner, PlayableVisualLayer.Poor, _resources);
         }
         public Texture? CurrentTexture => CurrentBaseTexture;
@@ -374,7 +374,7 @@ namespace ProjectQuint.Video
                 yield break;
 
             _baseTrack.SetEvents(chart.VisualEvents.Where(item => item.Layer == PlayableVisualLayer.Base));
-            _layerTrack.SetEvents(chart.VisualEvents.Where(item => item.Layer == PlayableVisualLayer.Layer));
+            _layerTrack.SetEvents(chart.VisualEvents.Where(item => item.Layer == PlayableVisualLayer.Overlay));
             _poorTrack.SetEvents(chart.VisualEvents.Where(item => item.Layer == PlayableVisualLayer.Poor));
             if (BaseEventCount + LayerEventCount + PoorEventCount == 0)
                 yield break;

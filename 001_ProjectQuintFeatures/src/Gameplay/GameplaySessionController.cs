@@ -38,7 +38,7 @@ namespace ProjectQuint.Features.Gameplay
             double? restoredGaugeValue = null,
             int restoredCombo = 0,
             int restoredMaxCombo = 0,
-            CourseGaugeProfile courseGaugeProfile = CourseGaugeProfile.None,
+            CourseGaugeProfile courseGaugeProfile = CourseGaugeProfile.Lr2,
             bool autoPlay = false,
             bool gaugeFallbackEnabled = false,
             bool autoScratch = false)
@@ -137,10 +137,10 @@ namespace ProjectQuint.Features.Gameplay
             ResetRuntimeState();
             Judgement = new RhythmJudgementEngine(
                 Chart.Notes,
-                judgementProfile: null,
-                totalLaneCount: Chart.Metadata?.TotalLaneCount ?? 5,
+                profile: null,
+                laneCount: Chart.Metadata?.TotalLaneCount ?? 5,
                 tempoMap: Chart.TempoMap,
-                isAutomaticScratchNote: note => IsAutoScratch && (note?.IsScratch ?? false));
+                suppressMissPenalty: note => IsAutoScratch && (note?.IsScratch ?? false));
             Judgement.RestoreCourseCombo(request.RestoredCombo, request.RestoredMaxCombo);
             _gaugeChain = new GaugeFallbackChain(
                 request.GaugeType,
@@ -170,7 +170,7 @@ namespace ProjectQuint.Features.Gameplay
             FrameSongTime = SampleSongTime(clock);
             // Signals only on the frame where fallback turns on, not on every frame it stays on.
             var signal = !_previousClockFallbackState && _songClock.IsFallbackActive
-                ? GameplaySessionSignal.ClockFallbackEntered
+                ? GameplaySessionSignal.ClockFallbackActivated
                 : GameplaySessionSignal.None;
             _previousClockFallbackState = _songClock.IsFallbackActive;
             return signal;

@@ -66,7 +66,7 @@ namespace ProjectQuint.Features.Library
             CompanionPanelOpen = false;
             CompanionCursorIndex = 0;
             SelectedCompanionIndex = 0;
-            SortMode = SongSortMode.Default;
+            SortMode = SongSortMode.DifficultyAscending;
             SearchQuery = string.Empty;
             SearchFocused = false;
             FavoritesOnly = false;
@@ -89,7 +89,7 @@ namespace ProjectQuint.Features.Library
             CompanionPanelOpen = false;
             // The companion choice survives a song reload; only the cursor is brought back to it.
             CompanionCursorIndex = SelectedCompanionIndex;
-            SortMode = SongSortMode.Default;
+            SortMode = SongSortMode.DifficultyAscending;
             SearchQuery = string.Empty;
             FavoritesOnly = false;
             SelectedIndex = 0;
@@ -117,7 +117,7 @@ namespace ProjectQuint.Features.Library
 
             // A saved value that is not a defined member falls back to Default, so SortCursorIndex
             // below stays within the panel's range.
-            SortMode = Enum.IsDefined(typeof(SongSortMode), sortMode) ? sortMode : SongSortMode.Default;
+            SortMode = Enum.IsDefined(typeof(SongSortMode), sortMode) ? sortMode : SongSortMode.DifficultyAscending;
             FavoritesOnly = favoritesOnly;
             SearchQuery = string.Empty;
             SearchFocused = false;

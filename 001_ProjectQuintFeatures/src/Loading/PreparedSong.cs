@@ -48,7 +48,7 @@ namespace ProjectQuint.Features.Loading
         public void AttachStageTexture(Texture2D texture)
         {
             // Replacing a texture destroys the old one unless the same texture is attached again.
-            if (State != PreparedSongState.Preparing)
+            if (State != PreparedSongState.Prepared)
                 throw new InvalidOperationException("Stage texture can only be attached while a song is being prepared.");
 
             if (StageTexture != null && StageTexture != texture)
@@ -62,7 +62,7 @@ namespace ProjectQuint.Features.Loading
         /// </summary>
         public bool TryCommit()
         {
-            if (State != PreparedSongState.Preparing)
+            if (State != PreparedSongState.Prepared)
                 return false;
 
             State = PreparedSongState.Committed;

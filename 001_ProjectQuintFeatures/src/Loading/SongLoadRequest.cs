@@ -13,10 +13,10 @@ namespace ProjectQuint.Features.Loading
         public bool ReactiveKeySoundsEnabled { get; set; }
         public BgaPlaybackMode BgaPlaybackMode { get; set; }
         /// <summary>
-        /// Full plays video; every mode except AudioOnly still shows the stage image.
+        /// Full plays video; every mode except Black still shows the stage image.
         /// </summary>
         public bool BgaEnabled => BgaPlaybackMode == BgaPlaybackMode.Full;
-        public bool StageImageEnabled => BgaPlaybackMode != BgaPlaybackMode.AudioOnly;
+        public bool StageImageEnabled => BgaPlaybackMode != BgaPlaybackMode.Black;
         /// <summary>
         /// Polled by the loader; it may be null.
         /// </summary>

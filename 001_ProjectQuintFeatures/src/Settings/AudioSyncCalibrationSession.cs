@@ -66,9 +66,9 @@ namespace ProjectQuint.Features.Settings
                 // Click times come from the metronome schedule, with the first click 1.00 s in and
                 // 0.75 s between clicks, so the last click is at 1.00 + 27 × 0.75 = 21.25 s.
                 _clickTimes = _metronome.ScheduleClicks(
-                    totalClicks: 28,
+                    count: 28,
                     intervalSeconds: ClickIntervalSeconds,
-                    firstClickOffsetSeconds: InitialLeadSeconds);
+                    leadSeconds: InitialLeadSeconds);
                 Phase = AudioSyncCalibrationPhase.Running;
             }
             catch (Exception exception)

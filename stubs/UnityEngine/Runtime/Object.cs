@@ -58,11 +58,6 @@ namespace UnityEngine
         // Destroys the object at the end of the current frame (OnDestroy is called then).
         public static void Destroy(Object obj)
         {
-            Destroy(obj, 0f);
-        }
-
-        public static void Destroy(Object obj, float t)
-        {
             if (ReferenceEquals(obj, null) || obj.destroyed || obj.destroyQueued)
             {
                 return;
@@ -72,11 +67,6 @@ namespace UnityEngine
         }
 
         public static void DestroyImmediate(Object obj)
-        {
-            DestroyImmediate(obj, false);
-        }
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
         {
             if (ReferenceEquals(obj, null) || obj.destroyed)
             {
