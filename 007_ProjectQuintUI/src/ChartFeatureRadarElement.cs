@@ -20,12 +20,12 @@ namespace ProjectQuint.UI
         /// </summary>
         private static readonly ChartFeatureAxis[] Axes =
         {
-            ChartFeatureAxis.Overall,
-            ChartFeatureAxis.Density,
-            ChartFeatureAxis.Intensity,
-            ChartFeatureAxis.Movement,
-            ChartFeatureAxis.Coordination,
-            ChartFeatureAxis.BpmChange,
+            ChartFeatureAxis.Notes,
+            ChartFeatureAxis.Peak,
+            ChartFeatureAxis.Chord,
+            ChartFeatureAxis.Long,
+            ChartFeatureAxis.SofLan,
+            ChartFeatureAxis.Tech,
         };
         private static readonly Color LowFeatureColor = new Color(.10f, .74f, .92f, 1f);
         private static readonly Color ReferenceFeatureColor = new Color(.42f, .30f, .94f, 1f);

@@ -103,7 +103,7 @@ namespace ProjectQuint.UI
             // The delta is hidden for Unavailable or blank text, but its classes are still
             // updated. The value label is always shown.
             Delta.style.display =
-                tone == DaylightMetricDeltaTone.Unavailable ||
+                tone == DaylightMetricDeltaTone.Hidden ||
                     string.IsNullOrWhiteSpace(delta)
                     ? DisplayStyle.None
                     : DisplayStyle.Flex;

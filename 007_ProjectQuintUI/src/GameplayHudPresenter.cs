@@ -310,7 +310,7 @@ namespace ProjectQuint.UI
 
             RefreshLayout(gearPosition);
             Color accent = ProjectQuintPresentation.SkinAccentColor(skin);
-            Color muted = skin == GameplaySkin.Ash ? new Color(0.68f, 0.49f, 0.55f, 1f) : new Color(0.48f, 0.57f, 0.68f, 1f);
+            Color muted = skin == GameplaySkin.Rose ? new Color(0.68f, 0.49f, 0.55f, 1f) : new Color(0.48f, 0.57f, 0.68f, 1f);
             // _cachedSkin is also reset by RefreshLayout (called just above), so a layout change
             // also counts as a skin change and re-applies skin colours.
             bool skinChanged = !Equals(_cachedSkin, skin);
@@ -402,9 +402,9 @@ namespace ProjectQuint.UI
             switch (grade)
             {
                 case JudgementGrade.Kool:
-                    return skin == GameplaySkin.Ash ? new Color(1f, 0.62f, 0.76f, 1f) : new Color(0.52f, 0.84f, 1f, 1f);
+                    return skin == GameplaySkin.Rose ? new Color(1f, 0.62f, 0.76f, 1f) : new Color(0.52f, 0.84f, 1f, 1f);
                 case JudgementGrade.Cool:
-                    return skin == GameplaySkin.Ash ? new Color(1f, 0.30f, 0.52f, 1f) : new Color(0.18f, 0.62f, 1f, 1f);
+                    return skin == GameplaySkin.Rose ? new Color(1f, 0.30f, 0.52f, 1f) : new Color(0.18f, 0.62f, 1f, 1f);
                 case JudgementGrade.Good:
                     return new Color(1f, 0.82f, 0.24f, 1f);
                 case JudgementGrade.Miss:

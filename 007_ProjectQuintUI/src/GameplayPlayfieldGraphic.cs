@@ -179,10 +179,10 @@ namespace ProjectQuint.UI
                 }
 
                 Color accent = ProjectQuintPresentation.SkinAccentColor(_skin);
-                Color structureLight = _skin == GameplaySkin.PinkParty
+                Color structureLight = _skin == GameplaySkin.Rose
                     ? new Color(0.46f, 0.06f, 0.16f, 1f)
                     : new Color(0.06f, 0.22f, 0.42f, 1f);
-                Color structureMid = _skin == GameplaySkin.PinkParty
+                Color structureMid = _skin == GameplaySkin.Rose
                     ? new Color(0.68f, 0.49f, 0.55f, 1f)
                     : new Color(0.48f, 0.57f, 0.68f, 1f);
 
@@ -337,18 +337,18 @@ namespace ProjectQuint.UI
                 {
                     float bodyTop = Mathf.Min(headY, tailY);
                     float bodyBottom = Mathf.Max(headY, tailY);
-                    bool circleStyle = _longNoteStyle == LongNoteVisualStyle.MaskedCircle;
+                    bool circleStyle = _longNoteStyle == LongNoteVisualStyle.Full;
                     // Masked-circle bodies span the lane's inner width (or the circle diameter for
                     // the circle skin) and are centred; bar bodies use fixed fractions and offsets
                     // of the lane width.
                     float longNoteWidthFraction = circleStyle
-                        ? _noteSkin == GameplayNoteSkin.CirclePandaPop
+                        ? _noteSkin == GameplayNoteSkin.Circle
                             ? ProjectQuintPresentation.CalculateCircleNoteDiameter(laneWidth) / laneWidth
                             : (laneWidth - 6f) / laneWidth
-                        : _noteSkin == GameplayNoteSkin.CirclePandaPop ? 0.34f : 0.54f;
+                        : _noteSkin == GameplayNoteSkin.Circle ? 0.34f : 0.54f;
                     float longNoteHorizontalOffset = circleStyle
                         ? ((laneWidth - 6f) / laneWidth - longNoteWidthFraction) * 0.5f
-                        : _noteSkin == GameplayNoteSkin.CirclePandaPop ? 0.30f : 0.20f;
+                        : _noteSkin == GameplayNoteSkin.Circle ? 0.30f : 0.20f;
                     AddNoteRect(
                         vertexHelper,
                         bounds,
@@ -446,7 +446,7 @@ namespace ProjectQuint.UI
 
         private void DrawNoteHead(VertexHelper vertexHelper, Rect bounds, float laneX, float centerY, float laneWidth, float judgementLineY, Color color, bool isTail)
         {
-            if (_noteSkin == GameplayNoteSkin.BarSharp)
+            if (_noteSkin == GameplayNoteSkin.Bar)
             {
                 float height = isTail ? LongNoteTailHeight : NoteHeadHeight;
                 AddNoteRect(vertexHelper, bounds, new Rect(laneX, centerY - height * 0.5f, laneWidth - 6f, height), judgementLineY, color);

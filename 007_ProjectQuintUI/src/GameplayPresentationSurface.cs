@@ -1,3 +1,4 @@
+using ProjectQuint.Settings;
 using UnityEngine;
 
 namespace ProjectQuint.UI

@@ -40,12 +40,12 @@ namespace ProjectQuint.UI
         private const long LibraryTransitionTickMilliseconds = 16L;
         private static readonly ChartFeatureAxis[] RadarAxes = new[]
         {
-            ChartFeatureAxis.NoteVolume,
-            ChartFeatureAxis.PeakDensity,
-            ChartFeatureAxis.ChordRatio,
-            ChartFeatureAxis.LongNoteRatio,
-            ChartFeatureAxis.ScratchLoad,
-            ChartFeatureAxis.KeyVariety
+            ChartFeatureAxis.Notes,
+            ChartFeatureAxis.Peak,
+            ChartFeatureAxis.Chord,
+            ChartFeatureAxis.Long,
+            ChartFeatureAxis.SofLan,
+            ChartFeatureAxis.Tech
         };
         private static readonly string[] RadarLabels = new[] { "NOTES", "PEAK", "CHORD", "LONG", "SOF-LAN", "TECH" };
         internal const int LevelFilterColumns = 5;
@@ -846,7 +846,7 @@ namespace ProjectQuint.UI
             }
             _packRemoveModal.style.display = removeConfirmationPending ? DisplayStyle.Flex : DisplayStyle.None;
             SetText(_packRemoveName, string.IsNullOrWhiteSpace(removePackName) ? "SELECTED PACK" : removePackName);
-            var importedPack = pack?.SourceKind == BmsPackSourceKind.ImportedZip;
+            var importedPack = pack?.SourceKind == BmsPackSourceKind.ExtractedZip;
             SetText(_packInspectorStorageNote, importedPack ? "This imported song folder is managed by ProjectQuint." : "External files remain at the source path.");
             SetText(_packRemoveCopy, importedPack
                 ? "The imported song folder and derived index will be permanently deleted."
@@ -993,7 +993,7 @@ namespace ProjectQuint.UI
             SetText(_librarySettingSpeed, $"SPEED {noteSpeed:0.0}");
             SetText(_librarySettingGauge, GaugeModeText.Format(gaugeType));
             SetText(_librarySettingSkin, gameplaySkin.ToString().ToUpperInvariant());
-            SetText(_librarySettingBga, bgaPlaybackMode == BgaPlaybackMode.Full ? "BGA FULL" : bgaPlaybackMode == BgaPlaybackMode.StaticImage ? "BGA STATIC" : bgaPlaybackMode == BgaPlaybackMode.Off ? "BGA BLACK" : "BGA FULL");
+            SetText(_librarySettingBga, bgaPlaybackMode == BgaPlaybackMode.Full ? "BGA FULL" : bgaPlaybackMode == BgaPlaybackMode.Static ? "BGA STATIC" : bgaPlaybackMode == BgaPlaybackMode.Black ? "BGA BLACK" : "BGA FULL");
             _libraryScanning.style.display = scanning ? DisplayStyle.Flex : DisplayStyle.None;
             _libraryList.style.display = !scanning && songs.Count > 0 ? DisplayStyle.Flex : DisplayStyle.None;
             _libraryEmpty.style.display = !scanning && songs.Count == 0 ? DisplayStyle.Flex : DisplayStyle.None;
@@ -1379,7 +1379,7 @@ namespace ProjectQuint.UI
         {
             // Anything other than an external folder, a null pack included, is labelled as an
             // imported zip.
-            return pack == null || pack.SourceKind != BmsPackSourceKind.ExternalFolder ? "IMPORTED ZIP" : "FOLDER";
+            return pack == null || pack.SourceKind != BmsPackSourceKind.Folder ? "IMPORTED ZIP" : "FOLDER";
         }
 
         /// <summary>
@@ -1455,7 +1455,7 @@ namespace ProjectQuint.UI
                 SetText(_packDetailCharts, selectedChartCount >= 0 ? selectedChartCount.ToString("N0") : "—");
                 SetText(_packDetailCourses, selectedCourseCount >= 0 ? selectedCourseCount.ToString("N0") : "—");
                 SetText(_packDetailKeyMode, keyModeSummary);
-                SetText(_packDetailSource, pack.SourceKind == BmsPackSourceKind.ExternalFolder ? "EXTERNAL FOLDER" : "IMPORTED ZIP");
+                SetText(_packDetailSource, pack.SourceKind == BmsPackSourceKind.Folder ? "EXTERNAL FOLDER" : "IMPORTED ZIP");
                 _packDetailAvailability.EnableInClassList("pq-missing", !pack.IsAvailable);
                 return;
             }
@@ -2515,12 +2515,12 @@ namespace ProjectQuint.UI
         {
             switch (lamp)
             {
-                case SongClearLamp.Normal: return "NORMAL";
-                case SongClearLamp.Hard: return "HARD";
-                case SongClearLamp.ExHard: return "EX HARD";
-                case SongClearLamp.AutoScratch: return "AUTO SCRATCH";
-                case SongClearLamp.FailedAssist:
-                case SongClearLamp.FailedNormal: return "FAILED";
+                case SongClearLamp.NormalClear: return "NORMAL";
+                case SongClearLamp.HardClear: return "HARD";
+                case SongClearLamp.ExHardClear: return "EX HARD";
+                case SongClearLamp.AutoScratchClear: return "AUTO SCRATCH";
+                case SongClearLamp.Failed:
+                case SongClearLamp.NormalFailed: return "FAILED";
                 default: return "NO PLAY";
             }
         }
@@ -2529,12 +2529,12 @@ namespace ProjectQuint.UI
         {
             switch (lamp)
             {
-                case SongClearLamp.Normal: return "pq-lamp-normal";
-                case SongClearLamp.Hard: return "pq-lamp-hard";
-                case SongClearLamp.ExHard: return "pq-lamp-ex-hard";
-                case SongClearLamp.AutoScratch: return "pq-lamp-auto-scratch";
-                case SongClearLamp.FailedAssist: return "pq-lamp-failed";
-                case SongClearLamp.FailedNormal: return "pq-lamp-normal-failed";
+                case SongClearLamp.NormalClear: return "pq-lamp-normal";
+                case SongClearLamp.HardClear: return "pq-lamp-hard";
+                case SongClearLamp.ExHardClear: return "pq-lamp-ex-hard";
+                case SongClearLamp.AutoScratchClear: return "pq-lamp-auto-scratch";
+                case SongClearLamp.Failed: return "pq-lamp-failed";
+                case SongClearLamp.NormalFailed: return "pq-lamp-normal-failed";
                 default: return "pq-lamp-none";
             }
         }

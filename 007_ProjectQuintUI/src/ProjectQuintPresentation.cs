@@ -32,7 +32,7 @@ namespace ProjectQuint.UI
         public static readonly Color AutoScratchNoteColor = new Color(0.48f, 0.84f, 0.5f, 1f);
 
         public static Color SkinAccentColor(GameplaySkin skin) =>
-            skin == GameplaySkin.Fourth
+            skin == GameplaySkin.Rose
                 ? new Color(1f, 0.30f, 0.52f, 1f)
                 : new Color(0.28f, 0.68f, 1f, 1f);
 
@@ -96,25 +96,25 @@ namespace ProjectQuint.UI
 
         public static string FrameLimitLabel(FrameLimitMode mode) => mode switch
         {
-            FrameLimitMode.SixtyHertz => "60 FPS",
-            FrameLimitMode.OneHundredFortyFourHertz => "144 FPS",
-            FrameLimitMode.TwoHundredFortyHertz => "240 FPS",
+            FrameLimitMode.Fps60 => "60 FPS",
+            FrameLimitMode.Fps144 => "144 FPS",
+            FrameLimitMode.Fps240 => "240 FPS",
             FrameLimitMode.Unlimited => "UNLIMITED",
             _ => "144 FPS"
         };
 
         public static string BgaPlaybackLabel(BgaPlaybackMode mode) => mode switch
         {
-            BgaPlaybackMode.StaticImages => "STATIC",
-            BgaPlaybackMode.Off => "BLACK",
+            BgaPlaybackMode.Static => "STATIC",
+            BgaPlaybackMode.Black => "BLACK",
             _ => "FULL BGA"
         };
 
         public static string ResolutionLabel(DisplayResolutionMode mode) => mode switch
         {
-            DisplayResolutionMode.Hd720 => "1280 x 720",
-            DisplayResolutionMode.FullHd1080 => "1920 x 1080",
-            DisplayResolutionMode.WideQuadHd1440 => "2560 x 1440",
+            DisplayResolutionMode.Hd => "1280 x 720",
+            DisplayResolutionMode.FullHd => "1920 x 1080",
+            DisplayResolutionMode.QuadHd => "2560 x 1440",
             DisplayResolutionMode.UltraHd4K => "3840 x 2160",
             _ => "1920 x 1080"
         };
@@ -369,12 +369,12 @@ namespace ProjectQuint.UI
         {
             return lamp switch
             {
-                SongClearLamp.Easy => new Color32(38, 190, 233, 255),
-                SongClearLamp.EasyFullCombo => new Color32(233, 162, 59, 255),
-                SongClearLamp.HardFullCombo => new Color32(118, 87, 232, 255),
-                SongClearLamp.Perfect => new Color32(122, 214, 128, 255),
-                SongClearLamp.FailedHard => new Color32(230, 83, 101, 255),
-                SongClearLamp.FailedEasy => new Color32(230, 83, 101, 255),
+                SongClearLamp.NormalClear => new Color32(38, 190, 233, 255),
+                SongClearLamp.HardClear => new Color32(233, 162, 59, 255),
+                SongClearLamp.ExHardClear => new Color32(118, 87, 232, 255),
+                SongClearLamp.AutoScratchClear => new Color32(122, 214, 128, 255),
+                SongClearLamp.Failed => new Color32(230, 83, 101, 255),
+                SongClearLamp.NormalFailed => new Color32(230, 83, 101, 255),
                 _ => new Color32(168, 177, 194, 255)
             };
         }
@@ -405,7 +405,7 @@ namespace ProjectQuint.UI
         }
 
         public static float CalculateJudgementEffectScale(double ageSeconds)
-            => CalculateJudgementEffectScale(ageSeconds, JudgementGrade.Perfect);
+            => CalculateJudgementEffectScale(ageSeconds, JudgementGrade.Kool);
 
         public static float CalculateJudgementEffectScale(
             double ageSeconds,

@@ -615,7 +615,7 @@ namespace ProjectQuint.UI
             if (!_visible) return;
             CourseResultsSessionScreenModel model = CourseResultsSessionScreenModel.Create(course, progress, gaugeValue, passed, trophy, certificationBadgeEarned, selectedIndex);
             _courseProfileCapsule.Update(profile);
-            CourseClearLampView.SetState(_courseLamp, passed ? CourseClearLampState.Clear : CourseClearLampState.Failed);
+            CourseClearLampView.SetState(_courseLamp, passed ? CourseClearLampState.Cleared : CourseClearLampState.Failed);
             SetText(_courseProvider, model.Provider + " COURSE RESULT");
             SetText(_courseState, model.State);
             SetText(_courseName, model.Course);
@@ -725,9 +725,9 @@ namespace ProjectQuint.UI
                 ? result.AccuracyPercent.ToString("0.00") + "%  /  " + (result.Cleared ? "CLEAR" : "FAILED")
                 : "NOT PLAYED");
             CourseClearLampView.SetState(row.Q<VisualElement>("course-lamp"), !hasResult
-                ? CourseClearLampState.Pending
+                ? CourseClearLampState.NotPlayed
                 : result.Cleared
-                    ? CourseClearLampState.Clear
+                    ? CourseClearLampState.Cleared
                     : CourseClearLampState.Failed);
             binding.SetPlaceholder(ThumbnailMark(stage?.DisplayTitle));
             if (stage == null)

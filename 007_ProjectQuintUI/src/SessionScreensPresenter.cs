@@ -149,11 +149,11 @@ namespace ProjectQuint.UI
                 noteSpeed.ToString("0.0"),
                 GaugeModeText.Format(gaugeType),
                 gaugeFallbackEnabled ? "ON" : "OFF",
-                laneModifier == LaneModifier.None ? "OFF" : laneModifier.ToString().ToUpperInvariant(),
-                gameplaySkin == GameplaySkin.Classic ? "ICE BLUE" : "ROSE",
+                laneModifier == LaneModifier.Off ? "OFF" : laneModifier.ToString().ToUpperInvariant(),
+                gameplaySkin == GameplaySkin.IceBlue ? "ICE BLUE" : "ROSE",
                 noteSkin == GameplayNoteSkin.Circle ? "CIRCLE" : "BAR",
-                longNoteStyle == LongNoteVisualStyle.Symmetric ? "FULL" : "THIN",
-                bgaDisplayMode == BgaDisplayMode.CinemaWithJacket ? "CINEMA" : "FULL",
+                longNoteStyle == LongNoteVisualStyle.Full ? "FULL" : "THIN",
+                bgaDisplayMode == BgaDisplayMode.Cinema ? "CINEMA" : "FULL",
                 laneSeparatorsEnabled ? "ON" : "OFF",
                 timingMeterEnabled ? "ON" : "OFF",
                 SessionScreensPresenter.NormalizeSelection(selectedRow, 13));
@@ -578,7 +578,7 @@ namespace ProjectQuint.UI
             bool improved = higherIsBetter ? delta > 0 : delta < 0;
             DaylightMetricDeltaTone tone = delta == 0
                 ? DaylightMetricDeltaTone.Neutral
-                : improved ? DaylightMetricDeltaTone.Positive : DaylightMetricDeltaTone.Negative;
+                : improved ? DaylightMetricDeltaTone.Improvement : DaylightMetricDeltaTone.Regression;
             // Signed with grouping, e.g. delta 1234 becomes "+1,234".
             string deltaText = delta == 0 ? string.Empty : delta.ToString("+#,0;-#,0;0");
             if (appendNewBest && improved)
@@ -609,8 +609,8 @@ namespace ProjectQuint.UI
             DaylightMetricDeltaTone tone = stable
                 ? DaylightMetricDeltaTone.Neutral
                 : improved
-                    ? DaylightMetricDeltaTone.Positive
-                    : DaylightMetricDeltaTone.Negative;
+                    ? DaylightMetricDeltaTone.Improvement
+                    : DaylightMetricDeltaTone.Regression;
             string deltaText = stable
                 ? string.Empty
                 : delta.ToString("+" + format + ";-" + format + ";0") + suffix;

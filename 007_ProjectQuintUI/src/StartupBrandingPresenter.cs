@@ -151,7 +151,7 @@ namespace ProjectQuint.UI
         {
             // Every other mode hides the whole overlay, and a hidden overlay leaves both groups'
             // styles as they were.
-            var visible = mode == AppMode.StartupAttribution || mode == AppMode.TeamBranding;
+            var visible = mode == AppMode.StartupAttribution || mode == AppMode.TorraVanBranding;
             if (_visible != visible)
             {
                 _visible = visible;
