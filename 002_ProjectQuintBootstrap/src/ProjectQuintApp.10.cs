@@ -4,7 +4,6 @@ using System.Linq;
 using ProjectQuint.Core;
 using ProjectQuint.Features.Flow;
 using ProjectQuint.Library;
-using ProjectQuint.Presentation;
 using UnityEngine;
 
 namespace ProjectQuint.Bootstrap;
@@ -55,7 +54,7 @@ public sealed partial class ProjectQuintApp : MonoBehaviour
             // Apply has just written onto the songs.
             SongSearchIndexer.Rebuild(_libraryController.State.AllSongs, _searchAliases);
             _libraryController.RefreshCatalogMetadata();
-            if (_mode == AppMode.SongSelect || _mode == AppMode.CourseSelect)
+            if (_mode == AppMode.Library || _mode == AppMode.CourseSelect)
             {
                 RefreshLibraryThumbnail();
             }

@@ -9,48 +9,20 @@ using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Networking;
-using UnityEngine.Rendering;
 using ProjectQuint.Audio;
-using ProjectQuint.BgaPacks;
-using ProjectQuint.Core.Courses;
-using ProjectQuint.Core.Difficulty;
 using ProjectQuint.Core.Gauge;
-using ProjectQuint.Core.Input;
 using ProjectQuint.Core.Judgement;
-using ProjectQuint.Core.Modifiers;
 using ProjectQuint.Core.Progression;
-using ProjectQuint.Core.Adapters;
 using ProjectQuint.Core.Charts;
-using ProjectQuint.AeryIntegration;
-using ProjectQuint.DifficultyTables;
-using ProjectQuint.DifficultyTables.Bmstable;
-using ProjectQuint.Features.Calibration;
-using ProjectQuint.Features.Courses;
 using ProjectQuint.Features.Gameplay;
 using ProjectQuint.Features.Flow;
 using ProjectQuint.Features.Library;
-using ProjectQuint.Features.Pause;
-using ProjectQuint.Features.Profile;
 using ProjectQuint.Features.Results;
 using ProjectQuint.Features.Settings;
-using ProjectQuint.Features.Bga;
-using ProjectQuint.Features.Audio;
-using ProjectQuint.Features.Difficulty;
-using ProjectQuint.Features.Session;
-using ProjectQuint.Features.Input;
-using ProjectQuint.Gameplay;
 using ProjectQuint.Infrastructure;
 using ProjectQuint.Library;
-using ProjectQuint.Media.Audio;
-using ProjectQuint.Media.Images;
-using ProjectQuint.Media.Video;
-using ProjectQuint.Screens;
 using ProjectQuint.Settings;
 using ProjectQuint.UI;
-using ProjectQuint.Application.AeryIntegration;
-using ProjectQuint.Application.Settings.CenterLane;
-using ProjectQuint.Application.Audio.Mixing;
-using ProjectQuint.Application.Settings.Audio;
 
 namespace ProjectQuint.Bootstrap
 {
@@ -71,8 +43,8 @@ namespace ProjectQuint.Bootstrap
             // switching to Library while either is still running would race with their own mode
             // changes.
             while (
-                _mode == AppMode.Attribution ||
-                _mode == AppMode.CheckingLibrary
+                _mode == AppMode.StartupAttribution ||
+                _mode == AppMode.Scanning
             )
                 yield return null;
 
@@ -182,7 +154,7 @@ namespace ProjectQuint.Bootstrap
 
             // The settings are restored before quitting so that persisted display state matches
             // what the user had chosen.
-            if (_mode != AppMode.Play)
+            if (_mode != AppMode.Gameplay)
             {
                 _gaugeType = originalGaugeType;
                 _vSyncEnabled = originalVSyncEnabled;
@@ -202,7 +174,7 @@ namespace ProjectQuint.Bootstrap
             // game over or the results screen.
             double startedAt = Time.realtimeSinceStartupAsDouble;
             while (
-                _mode == AppMode.Play &&
+                _mode == AppMode.Gameplay &&
                 Time.realtimeSinceStartupAsDouble - startedAt <
                     options.DurationSeconds)
             {
@@ -268,7 +240,7 @@ namespace ProjectQuint.Bootstrap
                     UpdateHomeInput();
                     break;
 
-                case AppMode.SelectPack:
+                case AppMode.PackSelect:
                     UpdatePackSelectInput();
                     break;
 
@@ -303,11 +275,11 @@ namespace ProjectQuint.Bootstrap
                     UpdateLoadingInput();
                     break;
 
-                case AppMode.Play:
+                case AppMode.Gameplay:
                     UpdateGameplay();
                     break;
 
-                case AppMode.Pause:
+                case AppMode.Paused:
                     UpdatePauseInput();
                     break;
 
@@ -315,11 +287,11 @@ namespace ProjectQuint.Bootstrap
                     UpdateGameOverInput();
                     break;
 
-                case AppMode.Result:
+                case AppMode.Results:
                     UpdateResultsInput();
                     break;
 
-                case AppMode.CourseResult:
+                case AppMode.CourseResults:
                     UpdateCourseResultsInput();
                     break;
 
@@ -340,7 +312,7 @@ namespace ProjectQuint.Bootstrap
             // During Attribution the elapsed time is measured from entering attribution. In every
             // other mode it is measured from the branding start time.
             double startupElapsedSeconds =
-                _mode == AppMode.Attribution
+                _mode == AppMode.StartupAttribution
                     ? Time.realtimeSinceStartupAsDouble -
                         _startupAttributionEnteredRealtime
                     : Time.realtimeSinceStartupAsDouble -
@@ -371,10 +343,10 @@ namespace ProjectQuint.Bootstrap
                 _mode == AppMode.PackImport ||
                 _mode == AppMode.Loading ||
                 _mode == AppMode.QuickOptions ||
-                _mode == AppMode.Pause ||
+                _mode == AppMode.Paused ||
                 _mode == AppMode.GameOver ||
-                _mode == AppMode.Result ||
-                _mode == AppMode.CourseResult ||
+                _mode == AppMode.Results ||
+                _mode == AppMode.CourseResults ||
                 _mode == AppMode.Error;
             _sessionScreensPresenter?.SetVisible(sessionVisible);
             if (sessionVisible)
@@ -414,7 +386,7 @@ namespace ProjectQuint.Bootstrap
                             _quickOptionsSelectedRow);
                         break;
 
-                    case AppMode.Pause:
+                    case AppMode.Paused:
                         _sessionScreensPresenter.UpdatePause(
                             _pauseSelection,
                             _playingEntry,
@@ -431,7 +403,7 @@ namespace ProjectQuint.Bootstrap
                             _gaugeType);
                         break;
 
-                    case AppMode.Result:
+                    case AppMode.Results:
                         _sessionScreensPresenter.UpdateResults(
                             _chart,
                             _judgement,
@@ -453,7 +425,7 @@ namespace ProjectQuint.Bootstrap
                             _gameplaySession?.IsAutoScratch == true);
                         break;
 
-                    case AppMode.CourseResult:
+                    case AppMode.CourseResults:
                         _sessionScreensPresenter.UpdateCourseResults(
                             _activeCourse,
                             _courseProgress,
@@ -475,14 +447,14 @@ namespace ProjectQuint.Bootstrap
 
             // Pause and GameOver keep the playfield visible behind their overlays.
             bool gameplayVisible =
-                _mode == AppMode.Play ||
-                _mode == AppMode.Pause ||
+                _mode == AppMode.Gameplay ||
+                _mode == AppMode.Paused ||
                 _mode == AppMode.GameOver;
             _gameplayPlayfieldPresenter?.SetVisible(gameplayVisible);
             _gameplayHudPresenter?.SetVisible(gameplayVisible);
             if (gameplayVisible)
                 UpdateGameplayPresentation(
-                    _mode == AppMode.Play &&
+                    _mode == AppMode.Gameplay &&
                     !_resultSession.GameplayOutroActive);
             // The FPS counter is never shown on Home, whatever the setting.
             _fpsCounterPresenter?.Update(
@@ -500,10 +472,10 @@ namespace ProjectQuint.Bootstrap
             // view.
             PackMusicScreen screen = _mode switch
             {
-                AppMode.SelectPack => PackMusicScreen.PackSelect,
+                AppMode.PackSelect => PackMusicScreen.PackSelect,
                 AppMode.DifficultyTableSetup =>
                     PackMusicScreen.DifficultyTableSetup,
-                AppMode.LibraryScan => PackMusicScreen.PackImport,
+                AppMode.Scanning => PackMusicScreen.Scanning,
                 AppMode.Library => PackMusicScreen.Library,
                 AppMode.QuickOptions => PackMusicScreen.Library,
                 _ => PackMusicScreen.None
@@ -592,7 +564,7 @@ namespace ProjectQuint.Bootstrap
                     break;
 
                 case PackMusicScreen.Library:
-                case PackMusicScreen.PackImport:
+                case PackMusicScreen.Scanning:
                     LibraryState state = _libraryController?.State;
                     if (state != null)
                     {
@@ -622,7 +594,7 @@ namespace ProjectQuint.Bootstrap
                             _scanner?.Total ?? 0,
                             _scanner?.Failed ?? 0,
                             state.AllSongs.Count,
-                            _mode == AppMode.LibraryScan,
+                            _mode == AppMode.Scanning,
                             CurrentArtworkTexture,
                             state.SearchQuery,
                             focusSearch,
@@ -785,7 +757,7 @@ namespace ProjectQuint.Bootstrap
             if (keyboard.enterKey.wasPressedThisFrame ||
                 keyboard.numpadEnterKey.wasPressedThisFrame)
             {
-                ActivateHomeAction(HomeMenuAction.PrimaryAction);
+                ActivateHomeAction(HomeMenuAction.Play);
             }
         }
     }

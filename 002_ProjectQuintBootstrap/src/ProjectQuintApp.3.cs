@@ -34,9 +34,9 @@ namespace ProjectQuint.Bootstrap
                     // Enter has no idle state here. Prepare starts a run, Complete with an
                     // applicable result applies it, and every other case (running, error, or a
                     // result that cannot be applied) restarts the calibration as a retry.
-                    if (_audioSyncCalibration?.Phase == AudioSyncCalibrationPhase.Prepare)
+                    if (_audioSyncCalibration?.Phase == AudioSyncCalibrationPhase.Intro)
                         StartAudioSyncCalibration();
-                    else if (_audioSyncCalibration?.Phase == AudioSyncCalibrationPhase.Complete &&
+                    else if (_audioSyncCalibration?.Phase == AudioSyncCalibrationPhase.Result &&
                              _audioSyncCalibration.Result.CanApply)
                         ApplyAudioSyncCalibration();
                     else
@@ -124,7 +124,7 @@ namespace ProjectQuint.Bootstrap
             // On the Keys page, pressing a currently bound lane key plays it on the preview course
             // and consumes the frame. This runs before the digit shortcuts, so a lane bound to a
             // digit key previews instead of switching category.
-            if (_optionsCategory == OptionsCategory.Keys && HandleOptionsPreviewLaneInput(keyboard)) return;
+            if (_optionsCategory == OptionsCategory.Input && HandleOptionsPreviewLaneInput(keyboard)) return;
 
             int shortcut = PressedOptionsCategoryShortcut(keyboard);
             if (shortcut >= 0)
@@ -211,12 +211,12 @@ namespace ProjectQuint.Bootstrap
         /// </summary>
         private static int PressedOptionsCategoryShortcut(Keyboard keyboard)
         {
-            if (keyboard.digit1Key.wasPressedThisFrame || keyboard.numpad1Key.wasPressedThisFrame) return (int)OptionsCategory.System;
+            if (keyboard.digit1Key.wasPressedThisFrame || keyboard.numpad1Key.wasPressedThisFrame) return (int)OptionsCategory.Latency;
             if (keyboard.digit2Key.wasPressedThisFrame || keyboard.numpad2Key.wasPressedThisFrame) return (int)OptionsCategory.Audio;
-            if (keyboard.digit3Key.wasPressedThisFrame || keyboard.numpad3Key.wasPressedThisFrame) return (int)OptionsCategory.Video;
+            if (keyboard.digit3Key.wasPressedThisFrame || keyboard.numpad3Key.wasPressedThisFrame) return (int)OptionsCategory.Display;
             if (keyboard.digit4Key.wasPressedThisFrame || keyboard.numpad4Key.wasPressedThisFrame) return (int)OptionsCategory.Gameplay;
-            if (keyboard.digit5Key.wasPressedThisFrame || keyboard.numpad5Key.wasPressedThisFrame) return (int)OptionsCategory.Keys;
-            if (keyboard.digit6Key.wasPressedThisFrame || keyboard.numpad6Key.wasPressedThisFrame) return (int)OptionsCategory.Profile;
+            if (keyboard.digit5Key.wasPressedThisFrame || keyboard.numpad5Key.wasPressedThisFrame) return (int)OptionsCategory.Input;
+            if (keyboard.digit6Key.wasPressedThisFrame || keyboard.numpad6Key.wasPressedThisFrame) return (int)OptionsCategory.Data;
             return -1;
         }
 
@@ -252,7 +252,7 @@ namespace ProjectQuint.Bootstrap
         private void OpenOptions(AppMode returnMode)
         {
             // Only song select is kept as a return target. Every other caller returns to Home.
-            _optionsReturnMode = returnMode == AppMode.SongSelect ? AppMode.SongSelect : AppMode.Home;
+            _optionsReturnMode = returnMode == AppMode.Library ? AppMode.Library : AppMode.Home;
             RefreshAudioOutputDevices();
             RefreshPremixCacheStatus(null);
             _flow.BeginOptions();
@@ -332,7 +332,7 @@ namespace ProjectQuint.Bootstrap
         {
             switch (action)
             {
-                case HomeMenuAction.SongSelect:
+                case HomeMenuAction.Play:
                     // The pack list has two extra rows after the registered packs, so the clamp
                     // upper bound is the pack count plus one. For example, 3 packs gives rows 0 to
                     // 4.
@@ -355,7 +355,7 @@ namespace ProjectQuint.Bootstrap
 
         private void HandleHomePresenterAction(HomeMenuAction action)
         {
-            if (action == HomeMenuAction.SongSelect) _homeSelection = 0;
+            if (action == HomeMenuAction.Play) _homeSelection = 0;
             ActivateHomeAction(action);
         }
 

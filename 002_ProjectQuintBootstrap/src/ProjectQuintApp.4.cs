@@ -1,15 +1,6 @@
-using ProjectQuint.Application;
 using ProjectQuint.Core;
 using ProjectQuint.Features.Flow;
-using ProjectQuint.Features.Practice;
-using ProjectQuint.Features.Score;
-using ProjectQuint.Features.SongSelect;
-using ProjectQuint.Infrastructure.Gameplay;
 using ProjectQuint.Library;
-using ProjectQuint.Media.Audio;
-using ProjectQuint.Media.Images;
-using ProjectQuint.Media.Video;
-using ProjectQuint.Presentation;
 using ProjectQuint.UI;
 using System;
 using System.Collections;
@@ -31,7 +22,7 @@ namespace ProjectQuint.Bootstrap
             string removedPackName = pack.DisplayName;
             // Only managed extractions have their files deleted. For any other source kind only
             // the registration and derived index go, which picks the final status text.
-            bool removedManagedContent = pack.SourceKind == BmsPackSourceKind.ManagedExtraction;
+            bool removedManagedContent = pack.SourceKind == BmsPackSourceKind.ExtractedZip;
             // The cursor position is kept so it can be clamped into the shorter list afterwards.
             // For example, removing the last of 3 packs at selection 2 leaves 2 packs, and the
             // cursor clamps to 1.
@@ -46,7 +37,7 @@ namespace ProjectQuint.Bootstrap
                 "REMOVING BMS PACK",
                 removedPackName,
                 Time.realtimeSinceStartupAsDouble);
-            _mode = AppMode.ImportingSong;
+            _mode = AppMode.PackImport;
 
             Task<bool> removalTask = null;
             Exception removalError = null;
@@ -123,7 +114,7 @@ namespace ProjectQuint.Bootstrap
                 _packRemovalConfirmationPending = false;
                 _pendingPackRemovalId = string.Empty;
                 _pendingPackRemovalName = string.Empty;
-                _mode = AppMode.Title;
+                _mode = AppMode.PackSelect;
                 // A storage warning outranks both success messages, so a partial delete is never
                 // reported as a clean removal.
                 _status = !string.IsNullOrWhiteSpace(_packRegistry.LastRemovalWarning)
@@ -138,7 +129,7 @@ namespace ProjectQuint.Bootstrap
                 _pendingPackRemovalId = string.Empty;
                 _pendingPackRemovalName = string.Empty;
                 _status = "PACK REMOVAL FAILED  //  " + exception.Message;
-                _mode = AppMode.Title;
+                _mode = AppMode.PackSelect;
                 Debug.LogException(exception);
             }
             _packRemovalInProgress = false;
@@ -337,7 +328,7 @@ namespace ProjectQuint.Bootstrap
                     // Title focus is navigation, not authorization to spend seconds
                     // rebuilding a validated library. Title only colours and foregrounds
                     // the already-built catalog.
-                    _mode = AppMode.PackMusic;
+                    _mode = AppMode.Library;
                     RefreshLibraryThumbnail();
                     return;
                 }
@@ -353,7 +344,7 @@ namespace ProjectQuint.Bootstrap
         {
             _flow.BeginLoading(
                 "ADD BMS PACK", "WAITING FOR FOLDER SELECTION", Time.realtimeSinceStartupAsDouble);
-            _mode = AppMode.ImportingSong;
+            _mode = AppMode.PackImport;
             StartCoroutine(PickPackFolder());
         }
 
@@ -371,7 +362,7 @@ namespace ProjectQuint.Bootstrap
                     yield break;
                 }
                 _status = "FOLDER SELECTION CANCELLED";
-                _mode = AppMode.Title;
+                _mode = AppMode.PackSelect;
                 yield break;
             }
 
@@ -392,7 +383,7 @@ namespace ProjectQuint.Bootstrap
                     Path.DirectorySeparatorChar,
                     Path.AltDirectorySeparatorChar)),
                 Time.realtimeSinceStartupAsDouble);
-            _mode = AppMode.ImportingSong;
+            _mode = AppMode.PackImport;
 
             Task<bool> validationTask = Task.Run(
                 () => BmsLibraryLocator.ContainsChart(selectedPath, token),
@@ -407,7 +398,7 @@ namespace ProjectQuint.Bootstrap
             if (validationTask.IsCanceled || token.IsCancellationRequested)
             {
                 _status = "PACK REGISTRATION CANCELLED";
-                _mode = AppMode.Title;
+                _mode = AppMode.PackSelect;
                 yield break;
             }
             if (validationTask.IsFaulted)
@@ -433,7 +424,7 @@ namespace ProjectQuint.Bootstrap
             {
                 BmsPackDefinition pack = _packRegistry.RegisterFolder(
                     selectedPath,
-                    cursorValue: 0);
+                    forcedKeyCount: 0);
                 _activePack = pack;
                 _packSelection = ResolveActivePackSelection();
                 // Register does not validate or scan by itself. Immediately start the
@@ -445,7 +436,7 @@ namespace ProjectQuint.Bootstrap
             catch (Exception exception)
             {
                 _status = "PACK REGISTRATION FAILED  //  " + exception.Message;
-                _mode = AppMode.Title;
+                _mode = AppMode.PackSelect;
                 Debug.LogException(exception);
             }
         }
@@ -456,7 +447,7 @@ namespace ProjectQuint.Bootstrap
                 "IMPORT BMS PACK ZIP",
                 "WAITING FOR ZIP SELECTION",
                 Time.realtimeSinceStartupAsDouble);
-            _mode = AppMode.ImportingSong;
+            _mode = AppMode.PackImport;
             StartCoroutine(PickPackZip());
         }
 
@@ -474,7 +465,7 @@ namespace ProjectQuint.Bootstrap
                     yield break;
                 }
                 _status = "ZIP SELECTION CANCELLED";
-                _mode = AppMode.Title;
+                _mode = AppMode.PackSelect;
                 yield break;
             }
             // The picker's result is not trusted to be a ZIP. Only the .zip extension, compared
@@ -482,7 +473,7 @@ namespace ProjectQuint.Bootstrap
             if (!string.Equals(Path.GetExtension(zipPath), ".zip", StringComparison.OrdinalIgnoreCase))
             {
                 _status = "SELECT A .ZIP FILE";
-                _mode = AppMode.Title;
+                _mode = AppMode.PackSelect;
                 yield break;
             }
 
@@ -495,7 +486,7 @@ namespace ProjectQuint.Bootstrap
                 "INSPECTING BMS PACK ZIP",
                 Path.GetFileName(zipPath),
                 Time.realtimeSinceStartupAsDouble);
-            _mode = AppMode.ImportingSong;
+            _mode = AppMode.PackImport;
 
             // Inspection reads the archive's central directory and checks free space, so it runs
             // off the main thread.
@@ -551,7 +542,7 @@ namespace ProjectQuint.Bootstrap
                     yield break;
                 }
                 _status = "ZIP IMPORT CANCELLED";
-                _mode = AppMode.Title;
+                _mode = AppMode.PackSelect;
                 yield break;
             }
 
@@ -569,7 +560,7 @@ namespace ProjectQuint.Bootstrap
                 "IMPORTING BMS PACK",
                 Path.GetFileName(zipPath),
                 Time.realtimeSinceStartupAsDouble);
-            _mode = AppMode.ImportingSong;
+            _mode = AppMode.PackImport;
 
             Task<string> importTask = Task.Run(
                 () => BmsPackImportService.ExtractZipBesideArchive(zipPath, progress, token),
@@ -592,7 +583,7 @@ namespace ProjectQuint.Bootstrap
             if (importTask.IsCanceled || token.IsCancellationRequested)
             {
                 _status = "ZIP IMPORT CANCELLED";
-                _mode = AppMode.Title;
+                _mode = AppMode.PackSelect;
                 yield break;
             }
             if (importTask.IsFaulted)
@@ -675,7 +666,7 @@ namespace ProjectQuint.Bootstrap
             _tableUrlFocusRequested = false;
             _tableUrlReleaseRequested = false;
             _tableUrlFocused = false;
-            _mode = AppMode.DifficultyTables;
+            _mode = AppMode.DifficultyTableSetup;
         }
 
         private BmsPackDefinition ResolveDifficultyTableSetupPack()
@@ -724,7 +715,7 @@ namespace ProjectQuint.Bootstrap
             OnPackDifficultyTableChanged(
                 selected,
                 selected.DisplayName + "  //  " + table.DisplayName + " ASSIGNED",
-                openMusicScreen: true);
+                returnToPackSelect: true);
         }
 
         private int ResolveTableSelection(string tableId)
@@ -837,7 +828,7 @@ namespace ProjectQuint.Bootstrap
             }
             else if (keyboard.escapeKey.wasPressedThisFrame)
             {
-                _mode = AppMode.Title;
+                _mode = AppMode.PackSelect;
             }
         }
 
@@ -885,7 +876,7 @@ namespace ProjectQuint.Bootstrap
             }
             else if (result.Back)
             {
-                _mode = AppMode.Title;
+                _mode = AppMode.PackSelect;
             }
         }
     }

@@ -2,32 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
-using ProjectQuint.Application;
-using ProjectQuint.Application.Events;
-using ProjectQuint.Application.Logging;
-using ProjectQuint.Application.Results;
-using ProjectQuint.Application.UseCases;
-using ProjectQuint.Application.UseCases.Requests;
 using ProjectQuint.Audio;
 using ProjectQuint.Bootstrap;
 using ProjectQuint.Core.Charts;
 using ProjectQuint.Core.Course;
 using ProjectQuint.Core.Gauge;
 using ProjectQuint.Core.Judgement;
-using ProjectQuint.Core.Scoring;
 using ProjectQuint.Features.Flow;
 using ProjectQuint.Features.Library;
 using ProjectQuint.Features.Settings;
-using ProjectQuint.Images;
 using ProjectQuint.Infrastructure;
 using ProjectQuint.Library;
-using ProjectQuint.Media.Video;
-using ProjectQuint.Media.VideoMono;
-using ProjectQuint.Presentation;
 using ProjectQuint.Settings;
 using ProjectQuint.UI;
-using ProjectQuint.UI.Hitbox;
-using ProjectQuint.Unity;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.InputSystem;
@@ -159,7 +146,7 @@ namespace ProjectQuint.Bootstrap
 
         private void HandleLibraryUi(LibraryUiResult result)
         {
-            HandleLibraryControllerResult(_libraryController.HandleUi(result, _mode == AppMode.PackLibraryOptions));
+            HandleLibraryControllerResult(_libraryController.HandleUi(result, _mode == AppMode.Library));
         }
 
         private void HandleLibraryControllerResult(LibraryControllerResult result)
@@ -169,28 +156,28 @@ namespace ProjectQuint.Bootstrap
 
             switch (result.Command)
             {
-                case LibraryCommand.ReturnToPackSelect:
+                case LibraryCommand.BackToHome:
                     _mode = AppMode.PackSelect;
                     break;
-                case LibraryCommand.RescanLibrary:
-                    StartCoroutine(InitializeLibrary(reloadCatalog: true));
+                case LibraryCommand.ReloadLibrary:
+                    StartCoroutine(InitializeLibrary(openWhenReady: true));
                     break;
                 case LibraryCommand.OpenCourses:
                     OpenCourseSelect();
                     break;
-                case LibraryCommand.OpenAccount:
+                case LibraryCommand.OpenRanking:
                     OpenProfileModal(1);
                     break;
                 case LibraryCommand.OpenOptions:
-                    OpenOptions(AppMode.PackLibraryOptions);
+                    OpenOptions(AppMode.Library);
                     break;
                 case LibraryCommand.OpenProfile:
                     OpenProfileModal(0);
                     break;
-                case LibraryCommand.QuickOptions:
+                case LibraryCommand.OpenQuickOptions:
                     _flow.BeginQuickOptions();
                     break;
-                case LibraryCommand.CycleCompanion:
+                case LibraryCommand.SelectCompanion:
                     if (result.CompanionSelection >= 0)
                     {
                         // The index is clamped to the enum's range, then normalised and saved.
@@ -203,10 +190,10 @@ namespace ProjectQuint.Bootstrap
                         _status = "COMPANION  //  " + _settings.MusicSelectCompanion.ToString().ToUpperInvariant();
                     }
                     break;
-                case LibraryCommand.RandomSong:
+                case LibraryCommand.PlayRandomSong:
                     StartCoroutine(LoadRandomSong());
                     break;
-                case LibraryCommand.OpenSelectedSong:
+                case LibraryCommand.PlaySelectedSong:
                     StartCoroutine(LoadSelectedSong());
                     break;
                 case LibraryCommand.ToggleFavorite:
@@ -325,7 +312,7 @@ namespace ProjectQuint.Bootstrap
             _courseStatus = ResolveCourseEntryStatus(
                 count,
                 _courseStatus);
-            _mode = AppMode.AeryCourseSelect;
+            _mode = AppMode.CourseSelect;
         }
 
         /// <summary>
@@ -356,7 +343,7 @@ namespace ProjectQuint.Bootstrap
             if (result.Play)
                 StartSelectedCourse();
             if (result.Back)
-                _mode = AppMode.PackLibraryOptions;
+                _mode = AppMode.Library;
         }
 
         private void ToggleCourseMirror()
@@ -420,11 +407,11 @@ namespace ProjectQuint.Bootstrap
         /// </summary>
         internal static GaugeMode CycleSelectableGaugeType(GaugeMode current, int delta)
         {
-            var selectable = new[] { GaugeMode.Normal, GaugeMode.Hard, GaugeMode.ClassHard };
+            var selectable = new[] { GaugeMode.Normal, GaugeMode.Hard, GaugeMode.ExHard };
             var index = current switch
             {
                 GaugeMode.Hard => 1,
-                GaugeMode.ClassHard => 2,
+                GaugeMode.ExHard => 2,
                 _ => 0
             };
             var next = (index + delta) % selectable.Length;
@@ -515,7 +502,7 @@ namespace ProjectQuint.Bootstrap
 
         private void OpenAudioSyncCalibration()
         {
-            if (_mode != AppMode.AudioOptions || _audioSyncCalibration != null)
+            if (_mode != AppMode.Options || _audioSyncCalibration != null)
                 return;
 
             _audioSyncCalibrationError = string.Empty;
@@ -580,7 +567,7 @@ namespace ProjectQuint.Bootstrap
             _audioSyncCalibration.Begin();
             // If Begin does not reach Recording, the tap action is released at once so no keys
             // stay bound.
-            if (_audioSyncCalibration.Phase != AudioSyncCalibrationPhase.Recording)
+            if (_audioSyncCalibration.Phase != AudioSyncCalibrationPhase.Running)
                 DisposeAudioSyncTapAction();
         }
 
@@ -622,7 +609,7 @@ namespace ProjectQuint.Bootstrap
             if (_audioBackendFactory is FmodCoreSongAudioBackendFactory fmodFactory)
                 fmodFactory.UpdateAudioSystem();
             _audioSyncCalibration.Update();
-            if (_audioSyncCalibration.Phase != AudioSyncCalibrationPhase.Recording)
+            if (_audioSyncCalibration.Phase != AudioSyncCalibrationPhase.Running)
                 DisposeAudioSyncTapAction();
         }
 
@@ -632,7 +619,7 @@ namespace ProjectQuint.Bootstrap
         /// </summary>
         private void ApplyAudioSyncCalibration()
         {
-            if (_audioSyncCalibration?.Phase != AudioSyncCalibrationPhase.Completed ||
+            if (_audioSyncCalibration?.Phase != AudioSyncCalibrationPhase.Result ||
                 !_audioSyncCalibration.Result.CanApply)
             {
                 return;
@@ -687,7 +674,7 @@ namespace ProjectQuint.Bootstrap
                 return string.IsNullOrWhiteSpace(_audioSyncCalibrationError)
                     ? default
                     : new AudioSyncCalibrationViewState(
-                        AudioSyncCalibrationViewPhase.Failed,
+                        AudioSyncCalibrationViewPhase.Error,
                         ActiveAudioOutputDeviceName,
                         _audioOutputLatencyMilliseconds,
                         0,
@@ -703,10 +690,10 @@ namespace ProjectQuint.Bootstrap
             // Recording or Completed is shown as Failed.
             var phase = _audioSyncCalibration.Phase switch
             {
-                AudioSyncCalibrationPhase.Practice => AudioSyncCalibrationViewPhase.Practicing,
-                AudioSyncCalibrationPhase.Recording => AudioSyncCalibrationViewPhase.Recording,
-                AudioSyncCalibrationPhase.Completed => AudioSyncCalibrationViewPhase.Completed,
-                _ => AudioSyncCalibrationViewPhase.Failed
+                AudioSyncCalibrationPhase.Intro => AudioSyncCalibrationViewPhase.Intro,
+                AudioSyncCalibrationPhase.Running => AudioSyncCalibrationViewPhase.Measuring,
+                AudioSyncCalibrationPhase.Result => AudioSyncCalibrationViewPhase.Result,
+                _ => AudioSyncCalibrationViewPhase.Error
             };
             var result = _audioSyncCalibration.Result;
             // Progress is practice taps plus measured taps, shown against a fixed total of 28. A
@@ -846,7 +833,7 @@ namespace ProjectQuint.Bootstrap
         {
             // Buffer changes are ignored outside audio options and while a reset is already
             // running.
-            if (_mode != AppMode.AudioOptions || IsAudioSystemResetting)
+            if (_mode != AppMode.Options || IsAudioSystemResetting)
                 return;
             ApplyAudioDspBufferProfile(
                 GameSettings.CycleAudioDspBufferProfile(_audioDspBufferProfile, delta),
@@ -906,7 +893,7 @@ namespace ProjectQuint.Bootstrap
         /// </summary>
         private bool PrepareForAudioReset()
         {
-            if (_mode != AppMode.Loading && _mode != AppMode.AudioOptions)
+            if (_mode != AppMode.Loading && _mode != AppMode.Options)
                 return false;
             CloseAudioSyncCalibration();
             ClearLoadedSongState();
@@ -919,7 +906,7 @@ namespace ProjectQuint.Bootstrap
                 profile,
                 _settings.AudioOutputDeviceId,
                 _settings.AudioOutputDeviceName,
-                updateModeStatus: false);
+                deviceSelectionChange: false);
         }
     }
 }

@@ -71,7 +71,7 @@ namespace ProjectQuint.Bootstrap
         {
             // The manager opens only from the options screen, and not while a cache job is
             // running.
-            if (_mode != AppMode.OptionsProfileCourse || _pinnedPackCacheWorking) return;
+            if (_mode != AppMode.Options || _pinnedPackCacheWorking) return;
             _packCacheManagerOpen = true;
             var packs = _packRegistry?.Packs;
             // The cursor starts on the active pack when it is in the registry; matching ignores
@@ -266,7 +266,7 @@ namespace ProjectQuint.Bootstrap
         {
             // The automatic check is tried once per run, and only after settings have loaded and
             // the pack library is showing.
-            if (_automaticUpdateCheckStarted || _settings == null || _mode != AppMode.PackLibrary) return;
+            if (_automaticUpdateCheckStarted || _settings == null || _mode != AppMode.Home) return;
             _automaticUpdateCheckStarted = true;
             // The started flag is set before this return, so the editor never checks automatically
             // and never tries again in that run.
@@ -337,8 +337,8 @@ namespace ProjectQuint.Bootstrap
             // The offer appears only on the main library screen or on an options screen with no
             // calibration, error, cache manager or import confirmation open, so it never covers
             // another dialog.
-            bool startupMenu = _mode == AppMode.PackLibrary && !_profileModalOpen;
-            bool optionsMenu = _mode == AppMode.OptionsProfileCourse
+            bool startupMenu = _mode == AppMode.Home && !_profileModalOpen;
+            bool optionsMenu = _mode == AppMode.Options
                 && _audioSyncCalibration == null
                 && string.IsNullOrWhiteSpace(_audioSyncCalibrationError)
                 && !_packCacheManagerOpen
@@ -355,7 +355,7 @@ namespace ProjectQuint.Bootstrap
         {
             var keyboard = UnityEngine.InputSystem.Keyboard.current;
             if (keyboard == null) return;
-            if (keyboard.escapeKey.wasPressedThisFrame) { HandleUpdateNoticeAction(UpdateNoticeAction.RemindLater); return; }
+            if (keyboard.escapeKey.wasPressedThisFrame) { HandleUpdateNoticeAction(UpdateNoticeAction.Later); return; }
             if (keyboard.leftArrowKey.wasPressedThisFrame || keyboard.upArrowKey.wasPressedThisFrame)
                 _updateModalSelection = (_updateModalSelection + 2) % 3;
             else if (keyboard.rightArrowKey.wasPressedThisFrame || keyboard.downArrowKey.wasPressedThisFrame)
@@ -369,10 +369,10 @@ namespace ProjectQuint.Bootstrap
             if (!_updateModalOpen || _availableUpdate == null) return;
             switch (action)
             {
-                case UpdateNoticeAction.Download:
+                case UpdateNoticeAction.OpenDownload:
                     UnityEngine.Application.OpenURL("https://downloads.example/download/");
                     break;
-                case UpdateNoticeAction.SkipVersion:
+                case UpdateNoticeAction.Skip:
                     _settings.SkippedUpdateVersion = _availableUpdate.version;
                     PersistSettings();
                     break;
@@ -415,13 +415,13 @@ namespace ProjectQuint.Bootstrap
         {
             // During a zip import, Escape only asks the import to cancel, and the mode changes
             // when the import itself stops.
-            if (_mode == AppMode.PackImportRunning)
+            if (_mode == AppMode.PackImport)
             {
                 _packImportCancellation?.Cancel();
                 _status = "CANCELLING ZIP IMPORT...";
                 return;
             }
-            if (_mode != AppMode.SongLoading) return;
+            if (_mode != AppMode.Loading) return;
             Debug.Log("[ProjectQuint] Song loading cancelled by player.");
             // A cancelled song load goes back to where it started: course select when a course is
             // active, otherwise the library.
@@ -431,7 +431,7 @@ namespace ProjectQuint.Bootstrap
 
         private void HandleRetainedErrorRetry()
         {
-            if (_mode == AppMode.LibraryError) StartCoroutine(InitializeLibrary(true));
+            if (_mode == AppMode.Error) StartCoroutine(InitializeLibrary(true));
         }
 
         private void UpdateLibraryInput()

@@ -166,7 +166,7 @@ public sealed partial class ProjectQuintApp : MonoBehaviour
             Completed = completed,
             Cleared = cleared,
             HardClear = lamp == SongClearLamp.HardClear
-                || lamp == SongClearLamp.FullCombo,
+                || lamp == SongClearLamp.ExHardClear,
             ClearLamp = (int)lamp,
             Score = _judgement.Score,
             AccuracyPercent = _judgement.AccuracyPercent,
@@ -534,7 +534,7 @@ public sealed partial class ProjectQuintApp : MonoBehaviour
         if (keyboard.enterKey.wasPressedThisFrame
             || keyboard.numpadEnterKey.wasPressedThisFrame)
         {
-            ActivateResultsAction(ResultsMenuAction.SongSelect);
+            ActivateResultsAction(ResultsMenuAction.ReturnToSelect);
         }
     }
 
@@ -544,7 +544,7 @@ public sealed partial class ProjectQuintApp : MonoBehaviour
         {
             case ResultsMenuAction.Retry:
                 QuickRetryLoadedSong(); break;
-            case ResultsMenuAction.SongSelect: ReturnToLibrary(); break;
+            case ResultsMenuAction.ReturnToSelect: ReturnToLibrary(); break;
         }
     }
 }

@@ -4,38 +4,16 @@ using System.Collections.Generic;
 using UnityEngine;
 using ProjectQuint.Audio;
 using ProjectQuint.Core.Bms;
-using ProjectQuint.Core.Bga;
 using ProjectQuint.Core.Charts;
-using ProjectQuint.Core.Command;
 using ProjectQuint.Core.Judgement;
 using ProjectQuint.Core.Timing;
 using ProjectQuint.Features.Flow;
 using ProjectQuint.Features.Gameplay;
-using ProjectQuint.Features.InputRemap;
-using ProjectQuint.Features.KeyLab;
-using ProjectQuint.Features.LibraryManager;
-using ProjectQuint.Features.Plays;
 using ProjectQuint.Features.Results;
-using ProjectQuint.Features.AudioSyncCalibration;
-using ProjectQuint.Features.PackAutoplay;
-using ProjectQuint.Infrastructure.Archives;
-using ProjectQuint.Infrastructure.AudioMixing;
-using ProjectQuint.Infrastructure.Bga;
-using ProjectQuint.Infrastructure.Filesystem;
 using ProjectQuint.Infrastructure.Images;
-using ProjectQuint.Infrastructure.Updates;
 using ProjectQuint.Library;
 using ProjectQuint.Settings;
 using ProjectQuint.UI;
-using ProjectQuint.Unity.Input;
-using KeyLabKeyPoint = ProjectQuint.Features.KeyLab.KeyLabTimelineKeyPoint;
-using KeyLabScratchPoint = ProjectQuint.Features.KeyLab.KeyLabTimelineScratchPoint;
-using LibrarySortMode = ProjectQuint.Features.LibraryManager.LibrarySortMode;
-using LibraryColumnLayout = ProjectQuint.Library.SongLibraryViewModel.ColumnLayout;
-using LibraryColumnVisibility = ProjectQuint.Library.SongLibraryViewModel.ColumnVisibility;
-using PlaysSortOrder = ProjectQuint.Features.Plays.PlaysSortOrder;
-using ProjectQuint.Core.Policy;
-using ProjectQuint.Features.Menu;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using Unity.Profiling;
@@ -77,7 +55,7 @@ namespace ProjectQuint.Bootstrap
                     else
                         ReturnToCourseSelect();
                     break;
-                case CourseResultMenuAction.CourseSelect:
+                case CourseResultMenuAction.ReturnToCourseSelect:
                     ReturnToCourseSelect();
                     break;
             }
@@ -99,7 +77,7 @@ namespace ProjectQuint.Bootstrap
             // Treats a near-zero delta as no change, so a frame with both or neither key pressed
             // shows no notice.
             if (Math.Abs(delta) > 0.001f)
-                ChangeNoteSpeed(delta, showNotice: true);
+                ChangeNoteSpeed(delta, persist: true);
             if (keyboard.downArrowKey.wasPressedThisFrame)
                 _pauseSelection = (_pauseSelection + 1) % 3;
             if (keyboard.upArrowKey.wasPressedThisFrame)
@@ -191,7 +169,7 @@ namespace ProjectQuint.Bootstrap
             // Mode is set to Playing only after the session has resumed, because lane handlers
             // drop input while not Playing.
             _gameplaySession.Resume(CaptureGameplayClock(), heldLanes);
-            _mode = AppMode.Playing;
+            _mode = AppMode.Gameplay;
         }
 
         void ActivatePauseAction(PauseMenuAction action)
@@ -204,7 +182,7 @@ namespace ProjectQuint.Bootstrap
                 case PauseMenuAction.Retry:
                     QuickRetryLoadedSong();
                     break;
-                case PauseMenuAction.Exit:
+                case PauseMenuAction.ExitToSelect:
                     // Audio is resumed before leaving so the teardown in ClearLoadedSongState
                     // starts from a running audio state.
                     _audio?.Resume();
@@ -231,7 +209,7 @@ namespace ProjectQuint.Bootstrap
             DisableLaneInput();
             _audio?.Stop();
             if (DynamicBgaEnabled) _bga?.Pause();
-            RecordCurrentPlay(completed: false, allPerfect: false, SongClearLamp.Failed);
+            RecordCurrentPlay(completed: false, cleared: false, SongClearLamp.Failed);
             _resultSession.BeginGameOver();
             _flow.BeginGameOver();
         }
@@ -243,7 +221,7 @@ namespace ProjectQuint.Bootstrap
                 case GameOverMenuAction.Retry:
                     QuickRetryLoadedSong();
                     break;
-                case GameOverMenuAction.Exit:
+                case GameOverMenuAction.ExitToSelect:
                     ReturnToLibrary();
                     break;
             }
@@ -274,7 +252,7 @@ namespace ProjectQuint.Bootstrap
             if (_gameplayDiagnosticsEnabled && _gameplayPlayfieldPresenter.TryConsumeMeshTelemetry(
                     out double meshMilliseconds, out int vertexCount))
             {
-                _workloadMonitor.RecordDuration(GameplayWorkloadPhase.GameplayMeshUpdate, meshMilliseconds);
+                _workloadMonitor.RecordDuration(GameplayWorkloadPhase.PlayfieldMesh, meshMilliseconds);
                 _workloadMonitor.RecordMeshVertices(vertexCount);
             }
             double renderSongTime = GameplaySessionController.ResolveGameplayRenderSongTime(
@@ -304,7 +282,7 @@ namespace ProjectQuint.Bootstrap
                 _laneSeparatorsEnabled, _chart?.Metadata?.HasScratch == true,
                 _chart?.ScrollMap, _chart?.Metadata?.InitialTempo ?? 150d,
                 _gameplaySession?.IsAutoScratch == true);
-            RecordGameplayPhase(GameplayWorkloadPhase.PlayfieldPresentation, phaseStart);
+            RecordGameplayPhase(GameplayWorkloadPhase.PlayfieldSubmit, phaseStart);
             // A stalled audio clock takes priority over the BGA status; course, auto play and auto
             // scratch labels are then put in front of it.
             string bgaStatus = _gameplaySession.IsClockFallbackActive
@@ -344,7 +322,7 @@ namespace ProjectQuint.Bootstrap
             {
                 _gameplayHudPresenter.HideCompletion();
             }
-            RecordGameplayPhase(GameplayWorkloadPhase.GameplayHudPresentation, phaseStart);
+            RecordGameplayPhase(GameplayWorkloadPhase.HudSubmit, phaseStart);
             if (_gameplayDiagnosticsEnabled && advanceNoteWindow)
                 _inputMonitor.CommitVisualFeedback(GameplayWorkloadMonitor.Timestamp());
         }
@@ -360,14 +338,47 @@ namespace ProjectQuint.Bootstrap
                     _chart.Metadata.HasScratch, _inputPollingRate,
                     Time.realtimeSinceStartupAsDouble, out string error))
             {
-                SetError("NATIVE INPUT UNAVAILABLE", error);
-                return false;
+                // Without the native sampler the lanes are read through Input System actions;
+                // only with no keyboard at all does gameplay stop with the error.
+                if (Keyboard.current == null)
+                {
+                    SetError("NATIVE INPUT UNAVAILABLE", error);
+                    return false;
+                }
+                EnableLaneActions(error);
+                return true;
             }
             _inputPollingStatus =
                 $"NATIVE macOS ACTIVE  //  TARGET {GameSettings.InputPollingRateHz(_inputPollingRate)} Hz";
             if (_gameplayDiagnosticsEnabled)
                 _inputMonitor.Reset($"macOS NATIVE {GameSettings.InputPollingRateHz(_inputPollingRate)} Hz");
             return true;
+        }
+
+        /// <summary>
+        /// Binds one Input System action per gameplay lane to that lane's keys, so presses and
+        /// releases reach the session when the native sampler cannot start.
+        /// </summary>
+        void EnableLaneActions(string nativeError)
+        {
+            int keyCount = _chart.Metadata.KeyCount;
+            bool hasScratch = _chart.Metadata.HasScratch;
+            _laneActions = new InputAction[keyCount + (hasScratch ? 1 : 0)];
+            for (int lane = 0; lane < _laneActions.Length; lane++)
+            {
+                int actionLane = lane;
+                var action = new InputAction("Lane " + lane, InputActionType.Button);
+                foreach (Key key in _settings.GameplayKeysForLane(keyCount, hasScratch, lane))
+                    action.AddBinding("<Keyboard>/" + Keyboard.current[key].name);
+                action.started += context => OnLanePressed(actionLane, context.time);
+                action.canceled += context => OnLaneReleased(actionLane, context.time);
+                action.Enable();
+                _laneActions[lane] = action;
+            }
+            _inputPollingStatus = "UNITY INPUT SYSTEM  //  " + nativeError;
+            if (_gameplayDiagnosticsEnabled)
+                _inputMonitor.Reset("Unity Input System");
+            Debug.LogWarning($"[ProjectQuint Input] {nativeError}; lanes are read through the Unity Input System.");
         }
 
         bool IsGameplayLanePhysicallyHeld(
@@ -423,7 +434,7 @@ namespace ProjectQuint.Bootstrap
         void HandleLanePressed(int lane, double inputEventTime, double currentInputTime)
         {
             // Presses that arrive while paused, on results or during loading are ignored.
-            if (_mode != AppMode.Playing)
+            if (_mode != AppMode.Gameplay)
                 return;
             long dispatchStart = _gameplayDiagnosticsEnabled
                 ? GameplayWorkloadMonitor.Timestamp()
@@ -455,7 +466,7 @@ namespace ProjectQuint.Bootstrap
 
         void HandleLaneReleased(int lane, double inputEventTime, double currentInputTime)
         {
-            if (_mode != AppMode.Playing)
+            if (_mode != AppMode.Gameplay)
                 return;
             long dispatchStart = _gameplayDiagnosticsEnabled
                 ? GameplayWorkloadMonitor.Timestamp()
@@ -650,7 +661,7 @@ namespace ProjectQuint.Bootstrap
             }
             // On regaining focus the session is resumed only during play; in a pause,
             // ResumeGameplay does it later.
-            if (_mode != AppMode.Playing)
+            if (_mode != AppMode.Gameplay)
                 return;
             // Held lanes are re-read so keys that changed while unfocused do not leave lanes stuck
             // or trigger presses.
@@ -661,7 +672,7 @@ namespace ProjectQuint.Bootstrap
         void OnDestroy()
         {
             CloseAudioSyncCalibration();
-            FlushPendingLibraryViewState(saveConfiguration: true);
+            FlushPendingLibraryViewState(force: true);
             _audio?.Resume();
             // Background scans and imports are cancelled before their tokens are disposed.
             _scanCancellation?.Cancel();

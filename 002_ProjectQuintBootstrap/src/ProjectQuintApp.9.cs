@@ -45,7 +45,7 @@ namespace ProjectQuint.Bootstrap {
         private static readonly ProfilerMarker GameplayRenderMarker = new ProfilerMarker("ProjectQuint.Gameplay.Render");
 
         private string _inputPollingStatus = string.Empty;
-        private SongAudioBackendKind _audioBackendKind = SongAudioBackendKind.FmodStabilized;
+        private SongAudioBackendKind _audioBackendKind = SongAudioBackendKind.FmodCore;
         private string _audioSyncCalibrationError = string.Empty;
         private string _audioBackendInitializationError = string.Empty;
         private string _audioDspStatus = string.Empty;
@@ -78,6 +78,16 @@ namespace ProjectQuint.Bootstrap {
         private AppMode _optionsReturnMode = AppMode.Library;
 
         /// <summary>
+        /// Readies the active pack's library: the scan below loads its difficulty table and course
+        /// data, indexes the charts and starts the online table refresh. With openWhenReady the
+        /// library screen opens once the charts are indexed.
+        /// </summary>
+        private IEnumerator InitializeLibrary(bool openWhenReady)
+        {
+            yield return ScanLibraryCoroutine(openWhenReady);
+        }
+
+        /// <summary>
         /// Loads the active pack's charts in steps that keep their order: local table and course
         /// data, a background scan, catalog matching, search indexing, favourites, records, course
         /// resolution, view-state restore, and then an online refresh of table and courses. Only
@@ -95,7 +105,7 @@ namespace ProjectQuint.Bootstrap {
             {
                 if (openLibraryWhenReady)
                 {
-                    _mode = AppMode.LibraryLoading;
+                    _mode = AppMode.Scanning;
                 }
                 yield break;
             }
@@ -105,7 +115,7 @@ namespace ProjectQuint.Bootstrap {
             _libraryLoadError = string.Empty;
             if (openLibraryWhenReady)
             {
-                _mode = AppMode.LibraryLoading;
+                _mode = AppMode.Scanning;
             }
             // The old song list and thumbnail are cleared before the new pack is read, so nothing
             // from the previous pack stays visible during the scan.
@@ -188,7 +198,7 @@ namespace ProjectQuint.Bootstrap {
                             headerCachePath,
                             tableCachePath);
                 _activeCatalog = tableLoad?.Data;
-                tableOrigin = tableLoad != null ? tableLoad.Origin : ExternalDataOrigin.None;
+                tableOrigin = tableLoad != null ? tableLoad.Origin : ExternalDataOrigin.Unavailable;
                 tableLoadStatus = tableLoad != null ? tableLoad.Status : "No difficulty table configured";
                 ExternalDataResult<AeryCourseIndex> courseLoad = _activeDifficultyTable == null
                     ? null
@@ -242,7 +252,7 @@ namespace ProjectQuint.Bootstrap {
                 _libraryReady = false;
                 _openLibraryWhenScanCompletes = false;
                 _status = "LIBRARY SCAN CANCELLED";
-                if (_mode == AppMode.LibraryLoading)
+                if (_mode == AppMode.Scanning)
                 {
                     _mode = AppMode.PackSelect;
                 }
@@ -324,7 +334,7 @@ namespace ProjectQuint.Bootstrap {
             RefreshLibraryThumbnail();
             if (_openLibraryWhenScanCompletes)
             {
-                _mode = AppMode.SongSelect;
+                _mode = AppMode.Library;
             }
             // Cleared in every case, so a later scan opens the library only if it is asked to
             // again.
@@ -388,7 +398,7 @@ namespace ProjectQuint.Bootstrap {
                 SongSearchIndexer.Rebuild(_libraryController.State.AllSongs, _searchAliases);
                 _libraryController.RefreshCatalogMetadata();
                 // The thumbnail is refreshed only while the song list or the preview is showing.
-                if (_mode == AppMode.SongSelect || _mode == AppMode.Preview)
+                if (_mode == AppMode.Library || _mode == AppMode.QuickOptions)
                 {
                     RefreshLibraryThumbnail();
                 }
@@ -416,12 +426,12 @@ namespace ProjectQuint.Bootstrap {
                 $"  //  {readyCourses}/{totalCourses} COURSES READY";
             _status =
                 $"BMS {_libraryController.State.AllSongs.Count:N0}  //  " +
-                $"AERY {_aeryMatchedCharts:N0} matched ({_aeryCatalog?.Origin ?? ExternalDataOrigin.None})  //  " +
+                $"AERY {_aeryMatchedCharts:N0} matched ({_aeryCatalog?.Origin ?? ExternalDataOrigin.Unavailable})  //  " +
                 $"{_scanner?.CacheHits ?? 0:N0} cached  //  {_scanner?.CacheMisses ?? 0:N0} refreshed";
             UnityEngine.Debug.Log(
                 "[ProjectQuint] Optional AERY refresh complete: " +
-                $"{_aeryMatchedCharts} chart matches from {tableResult?.Origin ?? ExternalDataOrigin.None}; " +
-                $"{readyCourses}/{totalCourses} courses from {courseResult?.Origin ?? ExternalDataOrigin.None}.");
+                $"{_aeryMatchedCharts} chart matches from {tableResult?.Origin ?? ExternalDataOrigin.Unavailable}; " +
+                $"{readyCourses}/{totalCourses} courses from {courseResult?.Origin ?? ExternalDataOrigin.Unavailable}.");
         }
 
         /// <summary>

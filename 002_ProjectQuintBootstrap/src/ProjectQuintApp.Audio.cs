@@ -97,7 +97,7 @@ namespace ProjectQuint.Bootstrap
             // to size the buffer.
             profile = Enum.IsDefined(typeof(AudioDspBufferProfile), profile)
                 ? profile
-                : AudioDspBufferProfile.FmodCoreDefault;
+                : AudioDspBufferProfile.Balanced;
             // The reset runs only when the current state can release audio; otherwise nothing is
             // torn down.
             if (!PrepareForAudioReset())
@@ -211,13 +211,13 @@ namespace ProjectQuint.Bootstrap
             // it is dropped and the player returns to song select, or the logo if the library is
             // not ready.
             bool usableGeneratedResources = _preparedSong != null ||
-                _mode == AppMode.TrainingSession || _mode == AppMode.CourseSession ||
-                _mode == AppMode.PracticeSession || _mode == AppMode.Results || _mode == AppMode.CourseSummary;
+                _mode == AppMode.Gameplay || _mode == AppMode.Paused ||
+                _mode == AppMode.GameOver || _mode == AppMode.Results || _mode == AppMode.CourseResults;
             if (usableGeneratedResources)
             {
                 ClearLoadedSongState();
                 _courseSession.ClearRun();
-                _mode = _libraryReady ? AppMode.SongSelect : AppMode.Logo;
+                _mode = _libraryReady ? AppMode.Library : AppMode.Home;
                 RefreshLibraryThumbnail();
             }
 
@@ -529,7 +529,7 @@ namespace ProjectQuint.Bootstrap
                     if (_optionsSelectedRow == 0) CycleInputProfile(direction);
                     else _rebindLane = ProjectQuintPresentation.InputBindingForRow(_optionsSelectedRow, _optionsInputKeyCount);
                     break;
-                case OptionsCategory.Runtime:
+                case OptionsCategory.Latency:
                     switch (_optionsSelectedRow)
                     {
                         case 0: CycleInputPollingRate(direction); break;
@@ -550,7 +550,7 @@ namespace ProjectQuint.Bootstrap
                         case 6: OpenPackCacheManager(); break;
                     }
                     break;
-                case OptionsCategory.Graphics:
+                case OptionsCategory.Display:
                     switch (_optionsSelectedRow)
                     {
                         case 0: CycleFrameLimit(direction); break;
@@ -578,9 +578,9 @@ namespace ProjectQuint.Bootstrap
             return _optionsCategory switch
             {
                 OptionsCategory.Gameplay => _optionsSelectedRow is >= 0 and <= 1,
-                OptionsCategory.Runtime => _optionsSelectedRow == 2,
+                OptionsCategory.Latency => _optionsSelectedRow == 2,
                 OptionsCategory.Audio => _optionsSelectedRow is 0 or 4,
-                OptionsCategory.Graphics => _optionsSelectedRow == 7,
+                OptionsCategory.Display => _optionsSelectedRow == 7,
                 _ => false
             };
         }
@@ -599,14 +599,14 @@ namespace ProjectQuint.Bootstrap
                     if (_optionsSelectedRow == 0) ChangeNoteSpeed(stepCount * 0.1f, false);
                     else if (_optionsSelectedRow == 1) ChangeJudgementOffset(stepCount, false);
                     break;
-                case OptionsCategory.Runtime:
+                case OptionsCategory.Latency:
                     if (_optionsSelectedRow == 2) ChangeAudioOutputLatency(stepCount, false);
                     break;
                 case OptionsCategory.Audio:
                     if (_optionsSelectedRow == 0) ChangeMasterVolume(_masterVolumePercent + stepCount, false);
                     else if (_optionsSelectedRow == 4) ChangeAudioOutputLatency(stepCount, false);
                     break;
-                case OptionsCategory.Graphics:
+                case OptionsCategory.Display:
                     if (_optionsSelectedRow == 7) ChangeBackgroundDim(stepCount * 5, false);
                     break;
             }
@@ -620,12 +620,12 @@ namespace ProjectQuint.Bootstrap
             if (!_continuousOptionsDirty) return;
             _continuousOptionsDirty = false;
             // Latency rows also save the active device's calibration.
-            if ((_optionsCategory == OptionsCategory.Runtime &&
+            if ((_optionsCategory == OptionsCategory.Latency &&
                     _optionsSelectedRow == 2) ||
                 (_optionsCategory == OptionsCategory.Audio &&
                     _optionsSelectedRow == 4))
             {
-                SaveActiveDeviceAudioCalibration(_audioOutputLatencyMilliseconds);
+                SaveActiveDeviceAudioCalibration(_audioOutputLatencyMilliseconds, 0, 0f);
             }
             PersistSettings();
         }

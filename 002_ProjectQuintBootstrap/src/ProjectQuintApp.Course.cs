@@ -356,13 +356,13 @@ public sealed partial class ProjectQuintApp
         // earlier stages, and use the course's gauge profile.
         _gameplaySession.Start(
             new ProjectQuint.Features.Gameplay.GameplaySessionStartRequest(
-                courseMode ? GaugeMode.Course : _gaugeType,
+                courseMode ? GaugeMode.Class : _gaugeType,
                 courseMode ? _courseGaugeValue : null,
                 courseMode && _courseProgress != null ? _courseProgress.CurrentCombo : 0,
                 courseMode && _courseProgress != null ? _courseProgress.MaxCombo : 0,
                 courseMode
                     ? _activeCourse.ResolvedGaugeProfile
-                    : ProjectQuint.Core.Gauge.CourseGaugeProfile.Full,
+                    : ProjectQuint.Core.Gauge.CourseGaugeProfile.Lr2,
                 !courseMode && _autoPlayEnabled,
                 !courseMode && _gaugeFallbackEnabled,
                 ResolveAutoScratchForSession(_autoScratchEnabled, courseMode)),
@@ -415,7 +415,7 @@ public sealed partial class ProjectQuintApp
             if (_resultSession.GameplayOutroComplete(outroNow))
             {
                 _resultSession.CompleteGameplayOutro(outroNow);
-                _mode = AppMode.PreparingResults;
+                _mode = AppMode.Results;
             }
             return;
         }
@@ -431,7 +431,7 @@ public sealed partial class ProjectQuintApp
         RecordGameplayPhase(GameplayWorkloadPhase.Audio, updateStartedTimestamp);
         // The DSP stall warning is only logged; gameplay keeps running on the fallback clock.
         GameplaySessionSignal signals = _gameplaySession.AdvanceClock(CaptureGameplayClock());
-        if ((signals & GameplaySessionSignal.DspStalled) != 0)
+        if ((signals & GameplaySessionSignal.ClockFallbackActivated) != 0)
         {
             var dsp = _audioDspBufferController?.Snapshot
                 ?? default(ProjectQuint.Audio.AudioDspConfigurationSnapshot);
@@ -460,7 +460,7 @@ public sealed partial class ProjectQuintApp
                 _frameSongTime);
         // Failure returns before the speed, pause and finish checks, so a run that fails on its
         // last note goes to game over, not to the finish screen.
-        if ((signals & GameplaySessionSignal.Failed) != 0) { EnterGameOver(); return; }
+        if ((signals & GameplaySessionSignal.GaugeFailed) != 0) { EnterGameOver(); return; }
 
         Keyboard keyboard = Keyboard.current;
         if (keyboard?.digit1Key.wasPressedThisFrame == true
@@ -472,7 +472,7 @@ public sealed partial class ProjectQuintApp
         // Pause returns before the finish check, so escape on the last frame pauses instead of
         // finishing.
         if (keyboard?.escapeKey.wasPressedThisFrame == true) { PauseGameplay(); return; }
-        if ((signals & GameplaySessionSignal.ChartFinished) != 0) FinishSong();
+        if ((signals & GameplaySessionSignal.SongFinished) != 0) FinishSong();
     }
 
     private void TrackGameplayFramePacing()
@@ -642,7 +642,7 @@ public sealed partial class ProjectQuintApp
                 previousRecord,
                 cleared,
                 Time.realtimeSinceStartupAsDouble);
-            _mode = AppMode.PreparingResults;
+            _mode = AppMode.Results;
         }
     }
 
@@ -656,7 +656,7 @@ public sealed partial class ProjectQuintApp
         // each stage starts from empty state.
         if (nextStage < _activeCourse.StageCount) { ClearLoadedSongState(); StartCoroutine(LoadCourseStage(nextStage)); return; }
         ClearLoadedSongState();
-        FinishCourseResult(cleared: true);
+        FinishCourseResult(passed: true);
     }
 
     private void AccumulateCourseStage(bool cleared)
@@ -670,6 +670,6 @@ public sealed partial class ProjectQuintApp
         // A failed stage always carries a gauge of zero into the course result.
         _courseSession.CaptureGauge(0.0);
         AccumulateCourseStage(cleared: false);
-        ClearLoadedSongState(); FinishCourseResult(cleared: false);
+        ClearLoadedSongState(); FinishCourseResult(passed: false);
     }
 }

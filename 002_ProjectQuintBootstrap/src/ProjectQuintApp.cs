@@ -5,13 +5,8 @@ using System.Threading;
 using ProjectQuint.Audio;
 using ProjectQuint.Core.Gauge;
 using ProjectQuint.Core.Charts;
-using ProjectQuint.Core.Input;
 using ProjectQuint.Core.Course;
 using ProjectQuint.Core.Judgement;
-using ProjectQuint.Core.Platform;
-using ProjectQuint.Core.Geometry;
-using ProjectQuint.Core.Options;
-using ProjectQuint.Core.Diagnostics;
 using ProjectQuint.Core.Progression;
 using ProjectQuint.Core.Release;
 using ProjectQuint.Core.Timing;
@@ -24,9 +19,7 @@ using ProjectQuint.Features.Results;
 using ProjectQuint.Features.Settings;
 using ProjectQuint.Library;
 using ProjectQuint.Persistence;
-using ProjectQuint.Media.Audio;
 using ProjectQuint.Settings;
-using ProjectQuint.Media.Images;
 using ProjectQuint.UI;
 using ProjectQuint.Video;
 using UnityEngine;
@@ -191,8 +184,8 @@ namespace ProjectQuint.Bootstrap
             get => _settings.BgaPlayback;
             set => _settings.BgaPlayback = value;
         }
-        private bool DynamicBgaEnabled => _bgaPlaybackMode == BgaPlaybackMode.Play;
-        private bool StageBackgroundEnabled => _bgaPlaybackMode != BgaPlaybackMode.Off;
+        private bool DynamicBgaEnabled => _bgaPlaybackMode == BgaPlaybackMode.Full;
+        private bool StageBackgroundEnabled => _bgaPlaybackMode != BgaPlaybackMode.Black;
         private BgaDisplayMode _bgaDisplayMode
         {
             get => _settings.BgaDisplayMode;
@@ -507,7 +500,7 @@ namespace ProjectQuint.Bootstrap
             // overwritten. Startup halts so the user can resolve the conflict by hand. Loading
             // settings at this point would read the wrong root.
             if (identityMigration.Status ==
-                ProductIdentityStorageMigrationStatus.ConflictBothRootsExist)
+                ProductIdentityStorageMigrationStatus.DestinationConflict)
             {
                 _flow.ShowError(
                     "DATA MIGRATION NEEDS ATTENTION",
@@ -552,27 +545,27 @@ namespace ProjectQuint.Bootstrap
             // The song record repository is passed as null, so this coordinator is given only the
             // progression repository.
             _playCommitCoordinator = new PlayResultCommitCoordinator(
-                songRecordRepository: null,
-                progressionRepository: _progressionRepository);
+                songRecords: null,
+                progression: _progressionRepository);
             // The profile summary is first built before settings load. It is rebuilt below if
             // record migration changes any stored records.
             RefreshProfileSummary();
             _gameplaySession = new GameplaySessionController();
             _gameplaySession.Judged += OnJudged;
             _gameplaySession.AutoPlayNotePressed += OnAutoPlayNotePressed;
-            _settingsRepository = new GameSettingsRepository();
+            _settingsRepository = new GameSettingsRepository(new SettingsFileStore());
             _favoriteRepository = new FavoriteChartRepository();
             // Settings must be loaded before any of the property wrappers above are read. All of
             // them dereference _settings, so calls that appear earlier in Awake would fail.
             _settings = _settingsRepository.Load();
             _nativeInputPoller = new MacNativeKeyboardPoller();
-            // The polling rate and DSB buffer profile are applied, and saved, before the audio
+            // The polling rate and DSB buffer profile are applied before the audio
             // backend is configured. This order lets the backend start with the chosen buffer
             // settings.
-            ApplyInputPollingRate(_inputPollingRate, saveSettings: true);
+            ApplyInputPollingRate(_inputPollingRate, startup: true);
             _audioDspBufferController = new AudioDspBufferController(
                 _audioDspBufferProfile);
-            ApplyAudioDspBufferProfile(_audioDspBufferProfile, saveSettings: true);
+            ApplyAudioDspBufferProfile(_audioDspBufferProfile, startup: true);
             // The backend choice can depend on the command-line arguments. Device calibration and
             // the premix cache status are read only after a backend exists.
             ConfigureAudioBackend(Environment.GetCommandLineArgs());

@@ -22,6 +22,8 @@ namespace ProjectQuint.Tests
 
         public string Root { get; }
 
+        public string PreviousHome => _previousHome;
+
         public string PathOf(params string[] parts)
         {
             return Path.Combine(Root, Path.Combine(parts));

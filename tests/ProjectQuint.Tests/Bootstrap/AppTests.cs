@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using ProjectQuint.Bootstrap;
+using ProjectQuint.Library;
+using ProjectQuint.Persistence;
+using ProjectQuint.Settings;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace ProjectQuint.Tests.Bootstrap
+{
+    /// <summary>
+    /// Runs the app as the player does: the app object is created (Awake runs at once), frames are
+    /// stepped through the stand-in loop and keys are pressed through the stand-in keyboard.
+    /// </summary>
+    public class AppTests : IDisposable
+    {
+        private readonly TempHome _home = new TempHome();
+        private readonly List<int> _exitCodes = new List<int>();
+
+        public AppTests()
+        {
+            StandInInput.Reset();
+            StandInPlayerLoop.QuitHandler = code => _exitCodes.Add(code);
+        }
+
+        public void Dispose()
+        {
+            StandInPlayerLoop.Reset();
+            StandInInput.Reset();
+            StandInPlayerLoop.QuitHandler = null;
+            _home.Dispose();
+        }
+
+        private static void StartApp()
+        {
+            new GameObject("ProjectQuint App").AddComponent<ProjectQuintApp>();
+        }
+
+        private static void RunUntil(Func<bool> condition, string what, double seconds = 20)
+        {
+            DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline)
+                {
+                    var screen = new StringWriter();
+                    StandInPanels.Print(screen);
+                    throw new TimeoutException("Never reached: " + what + "\n" + screen);
+                }
+                StandInPlayerLoop.RunFrame();
+                Thread.Sleep(4);
+            }
+        }
+
+        /// <summary>Down on the next frame, up on the one after; both frames are run.</summary>
+        private static void Press(Key key)
+        {
+            StandInInput.Press(key);
+            StandInPlayerLoop.RunFrame();
+            StandInPlayerLoop.RunFrame();
+        }
+
+        private static bool Visible(string name) => StandInPanels.FindVisible(name) != null;
+
+        private void WriteSettings(string fields)
+        {
+            // A recent update check keeps the automatic check off the network.
+            _home.WriteText(
+                Path.GetRelativePath(_home.Root, PersistencePaths.Settings),
+                "{\"SchemaVersion\":12,\"Settings\":{" + fields +
+                ",\"lastUpdateCheckUtcTicks\":" + DateTime.UtcNow.Ticks + "}}");
+        }
+
+        /// <summary>A tenth of a second of quiet 16-bit mono PCM.</summary>
+        private static void WriteWav(string path)
+        {
+            const int Rate = 44100;
+            int samples = Rate / 10;
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using var writer = new BinaryWriter(File.Create(path));
+            writer.Write("RIFF"u8.ToArray());
+            writer.Write(36 + samples * 2);
+            writer.Write("WAVEfmt "u8.ToArray());
+            writer.Write(16);
+            writer.Write((short)1);
+            writer.Write((short)1);
+            writer.Write(Rate);
+            writer.Write(Rate * 2);
+            writer.Write((short)2);
+            writer.Write((short)16);
+            writer.Write("data"u8.ToArray());
+            writer.Write(samples * 2);
+            for (int index = 0; index < samples; index++) writer.Write((short)(index % 64 - 32));
+        }
+
+        private static GameSettings SavedSettings()
+        {
+            return new GameSettingsRepository(new SettingsFileStore()).Load();
+        }
+
+        /// <summary>Registers a pack with one chart, then goes from the home menu to its library.</summary>
+        private void OpenLibraryOfOnePack(string chartBody)
+        {
+            string pack = _home.PathOf("Packs", "First");
+            _home.WriteText(Path.Combine("Packs", "First", "song", "song.bms"),
+                "#PLAYER 1\n#TITLE Song\n#ARTIST Tester\n#BPM 120\n#PLAYLEVEL 3\n#RANK 3\n#TOTAL 200\n" +
+                chartBody);
+            new BmsPackRegistry().RegisterFolder(pack);
+            StartApp();
+            RunUntil(() => Visible("play-button"), "the home menu");
+            Press(Key.Enter);
+            RunUntil(() => Visible("pack-screen"), "the pack screen", 2);
+            // The first row is the registered pack: Enter scans it and opens its library.
+            Press(Key.Enter);
+            RunUntil(() => Visible("library-list"), "the library");
+        }
+
+        [Fact]
+        public void StartAppliesTheSavedSettingsAndSavesThemNormalised()
+        {
+            WriteSettings("\"masterVolumePercent\":40,\"vSyncEnabled\":false,\"noteSpeed\":12.5");
+
+            StartApp();
+
+            Assert.Equal(0.4f, AudioListener.volume, 3);
+            Assert.Equal(0, QualitySettings.vSyncCount);
+            Assert.True(Application.runInBackground);
+            // The out-of-range speed was clamped and written back during start.
+            string saved = File.ReadAllText(PersistencePaths.Settings);
+            Assert.Contains("\"noteSpeed\":10", saved.Replace(" ", string.Empty));
+            Assert.Equal(40, SavedSettings().MasterVolumePercent);
+            Assert.Empty(_exitCodes);
+        }
+
+        [Fact]
+        public void HomeMenuEnterOpensThePackScreen()
+        {
+            WriteSettings("\"masterVolumePercent\":100");
+            StartApp();
+            // The two startup logos run first; then the home menu shows.
+            RunUntil(() => Visible("play-button"), "the home menu");
+            Assert.False(Visible("pack-screen"));
+
+            Press(Key.Enter);
+
+            RunUntil(() => Visible("pack-screen"), "the pack screen", 2);
+            Assert.False(Visible("play-button"));
+        }
+
+        [Fact]
+        public void OptionsScreenChangesNoteSpeedWithTheArrowKeysAndSavesIt()
+        {
+            WriteSettings("\"noteSpeed\":4.3");
+            OpenLibraryOfOnePack("#WAV01 key.wav\n#00111:01010101\n#00112:00010001\n");
+
+            Press(Key.F10);
+            RunUntil(() => Visible("options-root"), "the options screen", 2);
+            // Gameplay opens first; its first row is the note speed. The release commits the edit.
+            Press(Key.RightArrow);
+            StandInPlayerLoop.RunFrame();
+
+            Assert.Equal(4.4f, SavedSettings().NoteSpeed, 3);
+
+            Press(Key.Escape);
+            RunUntil(() => Visible("library-list") && !Visible("options-root"), "the library again", 2);
+        }
+    
+
+        [Fact]
+        public void LaneKeysReachGameplayThroughTheInputSystemWithoutTheNativeSampler()
+        {
+            WriteSettings("\"noteSpeed\":4.3");
+            WriteWav(_home.PathOf("Packs", "First", "song", "key.wav"));
+            // Notes every sixteenth on the first key lane for three measures, so any press hits one.
+            OpenLibraryOfOnePack(
+                "#WAV01 key.wav\n" +
+                "#00111:01010101010101010101010101010101\n" +
+                "#00211:01010101010101010101010101010101\n" +
+                "#00311:01010101010101010101010101010101\n");
+            Press(Key.Enter);
+            RunUntil(() => Visible("hud-root"), "gameplay");
+            string startScore = ((TextElement)StandInPanels.FindVisible("score-value")).text;
+
+            // Lane 0 of every layout is bound to D; the notes start two seconds in.
+            DateTime deadline = DateTime.UtcNow.AddSeconds(8);
+            while (DateTime.UtcNow < deadline && Visible("hud-root")
+                   && ((TextElement)StandInPanels.FindVisible("score-value")).text == startScore)
+            {
+                Press(Key.D);
+                for (int frame = 0; frame < 3; frame++) StandInPlayerLoop.RunFrame();
+                Thread.Sleep(30);
+            }
+
+            var score = StandInPanels.FindVisible("score-value") as TextElement;
+            Assert.NotNull(score);
+            Assert.NotEqual(startScore, score.text);
+        }
+    }
+}
