@@ -43,4 +43,30 @@ namespace ProjectQuint.Tests
             try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
     }
+
+    /// <summary>Files in the formats the game reads, written by the tests themselves.</summary>
+    public static class TestFiles
+    {
+        /// <summary>A 16-bit mono PCM WAV holding a sine tone.</summary>
+        public static void WriteToneWav(string path, double seconds, int sampleRate = 44100, double frequency = 440.0)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            int frames = (int)(seconds * sampleRate);
+            using var writer = new BinaryWriter(File.Create(path));
+            writer.Write("RIFF"u8.ToArray());
+            writer.Write(36 + frames * 2);
+            writer.Write("WAVEfmt "u8.ToArray());
+            writer.Write(16);
+            writer.Write((short)1);
+            writer.Write((short)1);
+            writer.Write(sampleRate);
+            writer.Write(sampleRate * 2);
+            writer.Write((short)2);
+            writer.Write((short)16);
+            writer.Write("data"u8.ToArray());
+            writer.Write(frames * 2);
+            for (int frame = 0; frame < frames; frame++)
+                writer.Write((short)(Math.Sin(2.0 * Math.PI * frequency * frame / sampleRate) * 12000.0));
+        }
+    }
 }

@@ -19,25 +19,7 @@ namespace ProjectQuint.Tests.Audio
             int sampleRate = 44100, double frequency = 440.0)
         {
             string path = home.PathOf(relativePath);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            int frames = (int)(seconds * sampleRate);
-            using (var writer = new BinaryWriter(File.Create(path)))
-            {
-                writer.Write(new[] { (byte)'R', (byte)'I', (byte)'F', (byte)'F' });
-                writer.Write(36 + frames * 2);
-                writer.Write(new[] { (byte)'W', (byte)'A', (byte)'V', (byte)'E', (byte)'f', (byte)'m', (byte)'t', (byte)' ' });
-                writer.Write(16);
-                writer.Write((short)1);
-                writer.Write((short)1);
-                writer.Write(sampleRate);
-                writer.Write(sampleRate * 2);
-                writer.Write((short)2);
-                writer.Write((short)16);
-                writer.Write(new[] { (byte)'d', (byte)'a', (byte)'t', (byte)'a' });
-                writer.Write(frames * 2);
-                for (int frame = 0; frame < frames; frame++)
-                    writer.Write((short)(Math.Sin(2.0 * Math.PI * frequency * frame / sampleRate) * 12000.0));
-            }
+            TestFiles.WriteToneWav(path, seconds, sampleRate, frequency);
             return path;
         }
 

@@ -76,28 +76,6 @@ namespace ProjectQuint.Tests.Bootstrap
                 ",\"lastUpdateCheckUtcTicks\":" + DateTime.UtcNow.Ticks + "}}");
         }
 
-        /// <summary>A tenth of a second of quiet 16-bit mono PCM.</summary>
-        private static void WriteWav(string path)
-        {
-            const int Rate = 44100;
-            int samples = Rate / 10;
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            using var writer = new BinaryWriter(File.Create(path));
-            writer.Write("RIFF"u8.ToArray());
-            writer.Write(36 + samples * 2);
-            writer.Write("WAVEfmt "u8.ToArray());
-            writer.Write(16);
-            writer.Write((short)1);
-            writer.Write((short)1);
-            writer.Write(Rate);
-            writer.Write(Rate * 2);
-            writer.Write((short)2);
-            writer.Write((short)16);
-            writer.Write("data"u8.ToArray());
-            writer.Write(samples * 2);
-            for (int index = 0; index < samples; index++) writer.Write((short)(index % 64 - 32));
-        }
-
         private static GameSettings SavedSettings()
         {
             return new GameSettingsRepository(new SettingsFileStore()).Load();
@@ -175,7 +153,7 @@ namespace ProjectQuint.Tests.Bootstrap
         public void LaneKeysReachGameplayThroughTheInputSystemWithoutTheNativeSampler()
         {
             WriteSettings("\"noteSpeed\":4.3");
-            WriteWav(_home.PathOf("Packs", "First", "song", "key.wav"));
+            TestFiles.WriteToneWav(_home.PathOf("Packs", "First", "song", "key.wav"), 0.1);
             // Notes every sixteenth on the first key lane for three measures, so any press hits one.
             OpenLibraryOfOnePack(
                 "#WAV01 key.wav\n" +

@@ -63,7 +63,7 @@ namespace ProjectQuint.Tests.Features
         {
             string chartPath = home.WriteText(Path.Combine("songs", folder, "chart.bms"), chart);
             string directory = Path.GetDirectoryName(chartPath);
-            WriteWav(Path.Combine(directory, "hit.wav"), 0.08);
+            TestFiles.WriteToneWav(Path.Combine(directory, "hit.wav"), 0.08);
             File.WriteAllBytes(Path.Combine(directory, "stage.png"), Convert.FromBase64String(StagePng));
             WriteBmp(Path.Combine(directory, "back.bmp"), 4, 2);
             return chartPath;
@@ -74,28 +74,6 @@ namespace ProjectQuint.Tests.Features
         {
             var scanner = new SongLibraryScanner(home.PathOf("library-cache.json"));
             return scanner.Scan(home.PathOf("songs"), CancellationToken.None);
-        }
-
-        /// <summary>16-bit mono PCM at 44.1 kHz holding a 440 Hz tone.</summary>
-        public static void WriteWav(string path, double seconds)
-        {
-            const int rate = 44100;
-            int frames = (int)(rate * seconds);
-            using var writer = new BinaryWriter(File.Create(path));
-            writer.Write("RIFF".ToCharArray());
-            writer.Write(36 + frames * 2);
-            writer.Write("WAVEfmt ".ToCharArray());
-            writer.Write(16);
-            writer.Write((short)1);
-            writer.Write((short)1);
-            writer.Write(rate);
-            writer.Write(rate * 2);
-            writer.Write((short)2);
-            writer.Write((short)16);
-            writer.Write("data".ToCharArray());
-            writer.Write(frames * 2);
-            for (int frame = 0; frame < frames; frame++)
-                writer.Write((short)(Math.Sin(frame * 2 * Math.PI * 440 / rate) * 12000));
         }
 
         /// <summary>An uncompressed 24-bit bottom-up BMP filled with one colour.</summary>
