@@ -444,10 +444,11 @@ namespace ProjectQuint.Bootstrap {
             BmsPackDefinition sourcePack)
         {
             ExternalDataResult<BmsDifficultyTableIndex> result = null;
-            yield return BmsDifficultyTableCollection.LoadOnline(
-                table,
-                _difficultyTableRegistry.DataCachePathFor(table),
+            yield return BmsDifficultyTableIndex.LoadOnline(
+                table.Id,
+                table.HeaderUrl,
                 _difficultyTableRegistry.HeaderCachePathFor(table),
+                _difficultyTableRegistry.DataCachePathFor(table),
                 loaded => result = loaded);
             if (scanGeneration != _libraryScanGeneration || !_libraryReady ||
                 result?.Data == null)
