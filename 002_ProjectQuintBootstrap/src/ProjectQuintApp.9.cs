@@ -123,7 +123,7 @@ namespace ProjectQuint.Bootstrap {
             ClearLibraryThumbnail();
             _scanner = null;
             // Bumping the generation here makes any RefreshAeryIntegration or
-            // RefreshGenericDifficultyTable still in flight from an earlier scan drop its results
+            // RefreshDifficultyTable still in flight from an earlier scan drop its results
             // when it resumes.
             int generation = ++_libraryScanGeneration;
             _activePack = _packRegistry?.ActivePack;
@@ -352,8 +352,8 @@ namespace ProjectQuint.Bootstrap {
             }
             else if (_activeDifficultyTable != null)
             {
-                StartCoroutine(RefreshGenericDifficultyTable(
-                    generation, _activeDifficultyTable, _activePack));
+                StartCoroutine(RefreshDifficultyTable(
+                    _activePack, _activeDifficultyTable, generation));
             }
             UnityEngine.Debug.Log(
                 $"[ProjectQuint] Indexed {songs.Count} charts from {_libraryRoot}. " +

@@ -1,5 +1,6 @@
 // Stands in for part of the Unity engine: AudioSettings and AudioConfiguration. The DSP clock is a real clock;
-// the configuration is what the game last set (48000 Hz, 1024-sample buffers, 4 of them, at start).
+// the configuration is what the game last set (at start 48000 Hz and 4 buffers of 256 samples,
+// the size of the project's default Balanced profile).
 using System.Diagnostics;
 
 namespace UnityEngine
@@ -18,7 +19,7 @@ namespace UnityEngine
         private static AudioConfiguration _configuration = new AudioConfiguration
         {
             sampleRate = 48000,
-            dspBufferSize = 1024
+            dspBufferSize = 256
         };
 
         public delegate void AudioConfigurationChangeHandler(bool deviceWasChanged);

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using ProjectQuint.Bootstrap;
 using ProjectQuint.Library;
@@ -81,14 +84,22 @@ namespace ProjectQuint.Tests.Bootstrap
             return new GameSettingsRepository(new SettingsFileStore()).Load();
         }
 
-        /// <summary>Registers a pack with one chart, then goes from the home menu to its library.</summary>
-        private void OpenLibraryOfOnePack(string chartBody)
+        /// <summary>
+        /// Registers a pack with one chart (and, given a URL, a difficulty table for it), then goes
+        /// from the home menu to its library.
+        /// </summary>
+        private void OpenLibraryOfOnePack(string chartBody, string tableUrl = null)
         {
             string pack = _home.PathOf("Packs", "First");
             _home.WriteText(Path.Combine("Packs", "First", "song", "song.bms"),
                 "#PLAYER 1\n#TITLE Song\n#ARTIST Tester\n#BPM 120\n#PLAYLEVEL 3\n#RANK 3\n#TOTAL 200\n" +
                 chartBody);
-            new BmsPackRegistry().RegisterFolder(pack);
+            BmsPackDefinition registered = new BmsPackRegistry().RegisterFolder(pack);
+            if (tableUrl != null)
+            {
+                new BmsPackRegistry().AssignDifficultyTable(
+                    registered.Id, new BmsDifficultyTableRegistry().Register(tableUrl).Id);
+            }
             StartApp();
             RunUntil(() => Visible("play-button"), "the home menu");
             Press(Key.Enter);
@@ -102,8 +113,11 @@ namespace ProjectQuint.Tests.Bootstrap
         public void StartAppliesTheSavedSettingsAndSavesThemNormalised()
         {
             WriteSettings("\"masterVolumePercent\":40,\"vSyncEnabled\":false,\"noteSpeed\":12.5");
+            TextWriter errors = Console.Error;
+            var log = new StringWriter();
+            Console.SetError(log);
 
-            StartApp();
+            try { StartApp(); } finally { Console.SetError(errors); }
 
             Assert.Equal(0.4f, AudioListener.volume, 3);
             Assert.Equal(0, QualitySettings.vSyncCount);
@@ -113,6 +127,8 @@ namespace ProjectQuint.Tests.Bootstrap
             Assert.Contains("\"noteSpeed\":10", saved.Replace(" ", string.Empty));
             Assert.Equal(40, SavedSettings().MasterVolumePercent);
             Assert.Empty(_exitCodes);
+            // The saved DSP buffer profile matches the engine's starting buffer, so no reset is asked.
+            Assert.DoesNotContain("RESET FAILED", log.ToString());
         }
 
         [Fact]
@@ -148,6 +164,38 @@ namespace ProjectQuint.Tests.Bootstrap
             RunUntil(() => Visible("library-list") && !Visible("options-root"), "the library again", 2);
         }
     
+
+        [Fact]
+        public void ATableAddedByUrlTakesTheNameInItsHeaderWhenItsPackOpens()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var server = new HttpListener();
+            server.Prefixes.Add($"http://localhost:{port}/");
+            server.Start();
+            _ = System.Threading.Tasks.Task.Run(() =>
+            {
+                while (server.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = server.GetContext(); } catch (HttpListenerException) { return; }
+                    byte[] body = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath.EndsWith("header.json")
+                        ? "{\"name\":\"Try Table\",\"symbol\":\"*\",\"data_url\":\"data.json\"}"
+                        : "[{\"md5\":\"0123456789abcdef0123456789abcdef\",\"level\":\"1\",\"title\":\"Other\"}]");
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+            WriteSettings("\"masterVolumePercent\":100");
+            string url = $"http://localhost:{port}/table/header.json";
+
+            OpenLibraryOfOnePack("#WAV01 key.wav\n#00111:01010101\n", url);
+
+            RunUntil(() => new BmsDifficultyTableRegistry().FindByUrl(url).DisplayName == "Try Table",
+                "the header's name in the table registry");
+        }
 
         [Fact]
         public void LaneKeysReachGameplayThroughTheInputSystemWithoutTheNativeSampler()
