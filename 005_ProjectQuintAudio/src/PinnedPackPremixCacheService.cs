@@ -134,16 +134,12 @@ namespace ProjectQuint.Audio
 
     internal readonly struct PinnedPackCacheDeleteResult
     {
-        public PinnedPackCacheDeleteResult(bool removed, int deletedObjectCount, long freedBytes, string status)
+        public PinnedPackCacheDeleteResult(int deletedObjectCount, string status)
         {
-            Removed = removed;
             DeletedObjectCount = deletedObjectCount;
-            FreedBytes = freedBytes;
             Status = status ?? string.Empty;
         }
-        public bool Removed { get; }
         public int DeletedObjectCount { get; }
-        public long FreedBytes { get; }
         public string Status { get; }
     }
 
@@ -280,7 +276,7 @@ namespace ProjectQuint.Audio
                 if (string.IsNullOrWhiteSpace(packId) ||
                     !manifests.TryGetValue(ManifestFileFor(packId), out PinnedPackManifest manifest))
                 {
-                    return new PinnedPackCacheDeleteResult(false, 0, 0L, "SELECTED PACK HAS NO PINNED CACHE");
+                    return new PinnedPackCacheDeleteResult(0, "SELECTED PACK HAS NO PINNED CACHE");
                 }
                 File.Delete(ManifestFileFor(packId));
                 manifests.Remove(ManifestFileFor(packId));
@@ -297,7 +293,7 @@ namespace ProjectQuint.Audio
                         freed += bytes;
                     }
                 }
-                return new PinnedPackCacheDeleteResult(true, deleted, freed,
+                return new PinnedPackCacheDeleteResult(deleted,
                     $"PINNED CACHE REMOVED  //  {manifest.DisplayName}  //  {deleted:N0} OBJECTS  //  " +
                     $"{PremixedSongCacheSnapshot.FormatBytes(freed)} FREED");
             }

@@ -116,21 +116,6 @@ namespace ProjectQuint.UI
             _thumbnailCache = new LibraryRowThumbnailCache(_screenObject);
         }
 
-        public bool IsOptionsVisible
-        {
-            get { return _optionsVisible; }
-        }
-
-        public bool IsProfileVisible
-        {
-            get { return _profileVisible; }
-        }
-
-        public bool IsCourseVisible
-        {
-            get { return _courseVisible; }
-        }
-
         public void SetOptionsVisible(bool visible)
         {
             if (_optionsVisible == visible)

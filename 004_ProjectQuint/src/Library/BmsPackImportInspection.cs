@@ -10,14 +10,12 @@ namespace ProjectQuint.Library
         {
             SourcePath = sourcePath ?? string.Empty;
             DestinationPath = destinationPath ?? string.Empty;
-            FileCount = fileCount;
             ExtractedBytes = extractedBytes;
             AvailableBytes = availableBytes;
         }
 
         public string SourcePath { get; }
         public string DestinationPath { get; }
-        public int FileCount { get; }
         public long ExtractedBytes { get; }
         public long AvailableBytes { get; }
         public bool HasEnoughSpace => AvailableBytes >= ExtractedBytes;

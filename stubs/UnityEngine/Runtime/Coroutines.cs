@@ -12,27 +12,22 @@ namespace UnityEngine
     internal enum CoroutinePhase
     {
         Start,
-        Update,
-        EndOfFrame
+        Update
     }
 
     public sealed class Coroutine : YieldInstruction
     {
         private readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         private object _waitingOn;
-        private float _waitUntilScaled;
         private int _yieldFrame = -1;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             Owner = owner;
-            Root = routine;
             _stack.Push(routine);
         }
 
         internal MonoBehaviour Owner { get; }
-
-        internal IEnumerator Root { get; }
 
         internal bool IsDone { get; private set; }
 
@@ -50,7 +45,7 @@ namespace UnityEngine
             {
                 return;
             }
-            if (phase != CoroutinePhase.Start && !IsReady(phase))
+            if (phase != CoroutinePhase.Start && !IsReady())
             {
                 return;
             }
@@ -85,10 +80,6 @@ namespace UnityEngine
                     continue;
                 }
                 _waitingOn = current;
-                if (current is WaitForSeconds seconds)
-                {
-                    _waitUntilScaled = Time.time + seconds.Seconds;
-                }
                 if (current is Coroutine other && (other.IsDone || ReferenceEquals(other, this)))
                 {
                     _waitingOn = null;
@@ -105,14 +96,10 @@ namespace UnityEngine
             Finish();
         }
 
-        private bool IsReady(CoroutinePhase phase)
+        private bool IsReady()
         {
             object waiting = _waitingOn;
-            if (waiting is WaitForEndOfFrame)
-            {
-                return phase == CoroutinePhase.EndOfFrame;
-            }
-            if (phase == CoroutinePhase.EndOfFrame || _yieldFrame == Time.frameCount)
+            if (_yieldFrame == Time.frameCount)
             {
                 // What yielded during this frame resumes in the next one.
                 return false;
@@ -121,8 +108,6 @@ namespace UnityEngine
             {
                 case null:
                     return true;
-                case WaitForSeconds _:
-                    return Time.time >= _waitUntilScaled;
                 case Coroutine other:
                     return other.IsDone;
                 case AsyncOperation operation:
@@ -139,20 +124,6 @@ namespace UnityEngine
             _waitingOn = null;
             Owner?.coroutines.Remove(this);
         }
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        public WaitForSeconds(float seconds)
-        {
-            Seconds = seconds;
-        }
-
-        internal float Seconds { get; }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
     }
 
     // Waits while keepWaiting is true; a coroutine steps it like a nested routine, once a frame.
@@ -172,41 +143,6 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private double _waitUntil = -1d;
-
-        public WaitForSecondsRealtime(float time)
-        {
-            waitTime = time;
-        }
-
-        public float waitTime { get; set; }
-
-        public override bool keepWaiting
-        {
-            get
-            {
-                double now = Time.realtimeSinceStartupAsDouble;
-                if (_waitUntil < 0d)
-                {
-                    _waitUntil = now + waitTime;
-                }
-                if (now < _waitUntil)
-                {
-                    return true;
-                }
-                _waitUntil = -1d;
-                return false;
-            }
-        }
-
-        public override void Reset()
-        {
-            _waitUntil = -1d;
-        }
-    }
-
     public sealed class WaitUntil : CustomYieldInstruction
     {
         private readonly Func<bool> _predicate;
@@ -217,18 +153,6 @@ namespace UnityEngine
         }
 
         public override bool keepWaiting => !_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-
-        public WaitWhile(Func<bool> predicate)
-        {
-            _predicate = predicate;
-        }
-
-        public override bool keepWaiting => _predicate();
     }
 
     public class AsyncOperation : YieldInstruction

@@ -25,8 +25,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
 
-        public bool activeSelf => _activeSelf;
-
         public bool activeInHierarchy
         {
             get

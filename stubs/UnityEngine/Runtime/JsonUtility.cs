@@ -51,19 +51,6 @@ namespace UnityEngine
             return target;
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (objectToOverwrite == null)
-            {
-                throw new ArgumentNullException(nameof(objectToOverwrite));
-            }
-            if (string.IsNullOrEmpty(json))
-            {
-                return;
-            }
-            ReadInto(json, objectToOverwrite);
-        }
-
         private static void ReadInto(string json, object target)
         {
             JsonDocument document;

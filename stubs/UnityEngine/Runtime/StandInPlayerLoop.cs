@@ -51,7 +51,6 @@ namespace UnityEngine
                     behaviour.SendMessageByName("LateUpdate");
                 }
             }
-            StepCoroutines(CoroutinePhase.EndOfFrame);
             FlushDestroys();
             FrameTimingManager.RecordFrame(frameStart, System.Diagnostics.Stopwatch.GetTimestamp());
         }

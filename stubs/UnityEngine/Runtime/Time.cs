@@ -9,7 +9,6 @@ namespace UnityEngine
         private static double _frameRealtime;
         private static double _time;
         private static double _unscaledTime;
-        private static float _deltaTime;
         private static float _unscaledDeltaTime;
         private static int _frameCount;
 
@@ -19,17 +18,11 @@ namespace UnityEngine
 
         public static float time => (float)_time;
 
-        public static double timeAsDouble => _time;
-
         public static float unscaledTime => (float)_unscaledTime;
 
         public static double unscaledTimeAsDouble => _unscaledTime;
 
-        public static float deltaTime => _deltaTime;
-
         public static float unscaledDeltaTime => _unscaledDeltaTime;
-
-        public static float smoothDeltaTime => _deltaTime;
 
         public static float realtimeSinceStartup => (float)_clock.Elapsed.TotalSeconds;
 
@@ -49,7 +42,6 @@ namespace UnityEngine
             double clamped = unscaledDelta > maximumDeltaTime ? maximumDeltaTime : unscaledDelta;
             double scaled = clamped * timeScale;
             _unscaledDeltaTime = (float)unscaledDelta;
-            _deltaTime = (float)scaled;
             _unscaledTime += unscaledDelta;
             _time += scaled;
             _frameCount++;
@@ -61,7 +53,6 @@ namespace UnityEngine
             _frameRealtime = 0d;
             _time = 0d;
             _unscaledTime = 0d;
-            _deltaTime = 0f;
             _unscaledDeltaTime = 0f;
             _frameCount = 0;
             timeScale = 1f;

@@ -121,10 +121,6 @@ namespace UnityEngine.UIElements
             set => SetSelection(value);
         }
 
-        public IEnumerable<int> selectedIndices => _selection.ToArray();
-
-        public object selectedItem => selectedIndex >= 0 && _itemsSource != null && selectedIndex < _itemsSource.Count ? _itemsSource[selectedIndex] : null;
-
         public IEnumerable<object> selectedItems
         {
             get
@@ -142,8 +138,6 @@ namespace UnityEngine.UIElements
         }
 
         public event Action<IEnumerable<object>> selectionChanged;
-
-        public event Action<IEnumerable<int>> selectedIndicesChanged;
 
         public event Action<IEnumerable<object>> itemsChosen;
 
@@ -193,17 +187,6 @@ namespace UnityEngine.UIElements
                 return;
             }
             UpdateRows(true);
-        }
-
-        public void RefreshItem(int index)
-        {
-            foreach (Row row in _rows)
-            {
-                if (row.Index == index)
-                {
-                    Bind(row, index, true);
-                }
-            }
         }
 
         public void ScrollToItem(int index)
@@ -324,7 +307,6 @@ namespace UnityEngine.UIElements
 
         private void NotifySelectionChanged()
         {
-            selectedIndicesChanged?.Invoke(selectedIndices);
             selectionChanged?.Invoke(selectedItems);
         }
 

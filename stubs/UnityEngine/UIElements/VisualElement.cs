@@ -95,11 +95,6 @@ namespace UnityEngine.UIElements
 
         public VisualElement this[int index] => contentContainer._children[index];
 
-        public VisualElement ElementAt(int index)
-        {
-            return this[index];
-        }
-
         public IEnumerable<VisualElement> Children()
         {
             return contentContainer._children.ToArray();
