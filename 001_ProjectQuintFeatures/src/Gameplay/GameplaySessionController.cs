@@ -144,7 +144,7 @@ namespace ProjectQuint.Features.Gameplay
             Judgement.RestoreCourseCombo(request.RestoredCombo, request.RestoredMaxCombo);
             _gaugeChain = new GaugeFallbackChain(
                 request.GaugeType,
-                Chart.Metadata.GaugeTotal,
+                Chart.Metadata?.GaugeTotal ?? default,
                 Chart.Notes.Count,
                 request.GaugeFallbackEnabled,
                 request.RestoredGaugeValue,
