@@ -69,7 +69,7 @@ namespace ProjectQuint.Features.Gameplay
                 UnityEngine.InputSystem.Key.Space => 49,
                 UnityEngine.InputSystem.Key.Backquote => 50,
                 UnityEngine.InputSystem.Key.Backspace => 51,
-                UnityEngine.InputSystem.Key.NumpadEnter => 52,
+                UnityEngine.InputSystem.Key.NumpadEnter => 76,
                 UnityEngine.InputSystem.Key.Escape => 53,
                 UnityEngine.InputSystem.Key.RightMeta => 54,
                 UnityEngine.InputSystem.Key.LeftMeta => 55,
