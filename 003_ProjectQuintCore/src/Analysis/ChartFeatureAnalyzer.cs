@@ -40,7 +40,7 @@ namespace ProjectQuint.Core.Analysis
 
             double activeStart = groups[0].Time;
             double activeEnd = activeStart;
-            foreach (PlayableNote note in uniqueNotes) activeEnd = Math.Max(activeEnd, note.IsLong ? note.EndTime : note.StartTime);
+            foreach (PlayableNote note in uniqueNotes) activeEnd = Math.Max(activeEnd, note.IsLong && IsFinite(note.EndTime) ? note.EndTime : note.StartTime);
             // Active time is at least 15 s, so a short chart cannot inflate per-minute rates. The
             // end is then moved to match, and later sampling covers the whole padded span.
             double activeDuration = Math.Max(MinimumActiveDurationSeconds, activeEnd - activeStart);
