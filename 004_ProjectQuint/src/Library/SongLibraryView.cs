@@ -176,11 +176,12 @@ namespace ProjectQuint.Library
             }
 
             var songLevel = song.CompactDifficultyLabel ?? string.Empty;
-            // A labelled song can only match its own label. Only unlabelled songs can match
-            // UnrankedFilter.
+            // A labelled song matches its own label, or RecommendedFilter when its label is one of
+            // the recommended levels. Only unlabelled songs can match UnrankedFilter.
             if (!string.IsNullOrWhiteSpace(songLevel))
             {
-                return levelFilters.Contains(songLevel);
+                return levelFilters.Contains(songLevel)
+                    || (levelFilters.Contains(RecommendedFilter) && MatchesLevel(song, RecommendedFilter));
             }
 
             return levelFilters.Contains(UnrankedFilter);
