@@ -298,7 +298,8 @@ namespace ProjectQuint.Settings
 
         /// <summary>
         /// Assigning a key already used by another lane swaps the two lanes. Taking the auxiliary
-        /// key hands the lane's old key to the auxiliary binding. Returns false if nothing changed.
+        /// or scratch key hands the lane's old key to that binding; the scratch key is refused
+        /// while another lane still uses the old key. Returns false if nothing changed.
         /// </summary>
         public bool AssignLaneKey(int lane, Key key)
         {
@@ -314,6 +315,16 @@ namespace ProjectQuint.Settings
             }
 
             var previousKey = LaneKeys[lane];
+            if (key == ScratchKey)
+            {
+                if (IsKeyUsedByOtherLane(LaneKeys, lane))
+                {
+                    return false;
+                }
+
+                ScratchKey = previousKey;
+            }
+
             // The auxiliary key never appears in LaneKeys, so this branch and the swap branch
             // below cannot both apply.
             if (key == CenterAuxKey)
@@ -368,7 +379,8 @@ namespace ProjectQuint.Settings
 
         /// <summary>
         /// Swaps within one layout. It also hands the old key to scratch or, in five-key mode, to
-        /// the auxiliary key when the new key was theirs, so no binding ends up shared.
+        /// the auxiliary key when the new key was theirs, so no binding ends up shared. The scratch
+        /// key is refused while a lane of any layout still uses the old key.
         /// </summary>
         public bool AssignProfileKey(int keyCount, int keyIndex, Key key)
         {
@@ -377,6 +389,7 @@ namespace ProjectQuint.Settings
             var existing = Array.IndexOf(keys, key);
             if (existing == keyIndex) return false;
             var previous = keys[keyIndex];
+            if (key == ScratchKey && IsKeyUsedByOtherLane(keys, keyIndex)) return false;
             if (existing >= 0) keys[existing] = previous;
             keys[keyIndex] = key;
             if (key == ScratchKey) ScratchKey = previous;
@@ -741,6 +754,15 @@ namespace ProjectQuint.Settings
                 || Array.IndexOf(LaneKeys, key) >= 0
                 || Array.IndexOf(SixKeyLaneKeys, key) >= 0
                 || Array.IndexOf(SevenKeyLaneKeys, key) >= 0;
+
+        private bool IsKeyUsedByOtherLane(Key[] keys, int keyIndex)
+        {
+            var current = keys[keyIndex];
+            keys[keyIndex] = Key.None;
+            var used = ContainsProfileKey(current);
+            keys[keyIndex] = current;
+            return used;
+        }
 
         private static TEnum DefinedOrDefault<TEnum>(
             TEnum value, TEnum fallback) where TEnum : struct, Enum

@@ -2,6 +2,7 @@ using System.IO;
 using ProjectQuint.Core.Charts;
 using ProjectQuint.Settings;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 namespace ProjectQuint.Tests.Settings
@@ -59,6 +60,22 @@ namespace ProjectQuint.Tests.Settings
             Assert.Equal(30, loaded.MasterVolumePercent);
             Assert.Single(Directory.GetFiles(home.Root, "settings.json.corrupt-*"));
             Assert.Equal(30, new GameSettingsRepository(new SettingsFileStore(path)).Load().MasterVolumePercent);
+        }
+
+        [Fact]
+        public void ALaneTakesTheScratchKeyOnlyWhenScratchCanHaveTheLanesOldKeyAlone()
+        {
+            var settings = new GameSettings();
+
+            // D is a lane key of the four- and five-key layouts, so scratch cannot take it.
+            Assert.False(settings.AssignProfileKey(4, 0, Key.LeftShift));
+            Assert.Equal(Key.D, settings.FourKeyLaneKeys[0]);
+            Assert.Equal(Key.LeftShift, settings.ScratchKey);
+
+            // Space is used by no other lane, so it goes to scratch.
+            Assert.True(settings.AssignProfileKey(7, 3, Key.LeftShift));
+            Assert.Equal(Key.LeftShift, settings.SevenKeyLaneKeys[3]);
+            Assert.Equal(Key.Space, settings.ScratchKey);
         }
     }
 }
