@@ -253,9 +253,13 @@ namespace ProjectQuint.Audio
                 {
                     // The three reads must stay in this order: RIFF id, declared size, then WAVE
                     // id.
-                    if (reader.ReadUInt32() != RiffId ||
-                        reader.ReadUInt32() + 8u > stream.Length ||
-                        reader.ReadUInt32() != WaveId)
+                    if (reader.ReadUInt32() != RiffId)
+                    {
+                        return Fail("The file is not a valid RIFF/WAVE stream.", out error);
+                    }
+
+                    reader.ReadUInt32(); // Declared RIFF size; a truncated file may fall short of it.
+                    if (reader.ReadUInt32() != WaveId)
                     {
                         return Fail("The file is not a valid RIFF/WAVE stream.", out error);
                     }
