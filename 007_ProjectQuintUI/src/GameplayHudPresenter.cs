@@ -189,7 +189,7 @@ namespace ProjectQuint.UI
                 VisualElement source = new VisualElement { name = "gameplay-hud-surface-source", pickingMode = PickingMode.Ignore };
                 source.style.position = Position.Absolute;
                 source.style.left = -_surface.SourceCrop.x * _surface.Scale;
-                source.style.top = _surface.SourceCrop.y * _surface.Scale;
+                source.style.top = -_surface.SourceCrop.y * _surface.Scale;
                 source.style.width = _surface.SourceWidth;
                 source.style.height = _surface.SourceHeight;
                 // Scaling about the top-left corner keeps the left/top offsets in viewport pixels.
@@ -734,6 +734,7 @@ namespace ProjectQuint.UI
                     _judgementGroup.style.left = _layout.Judgement.x;
                     SetJudgementText("READY");
                     _judgementCore.style.color = WithAlpha(muted, 0.48f);
+                    _judgementCore.style.opacity = 1f;
                     _judgementCore.style.scale = new StyleScale(new Scale(Vector3.one));
                     foreach (var glow in _judgementGlows) glow.style.opacity = 0f;
                     _timingDirection.style.display = DisplayStyle.None;
