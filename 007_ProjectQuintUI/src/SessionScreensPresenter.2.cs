@@ -391,13 +391,13 @@ namespace ProjectQuint.UI
 
         /// <summary>
         /// Callback from the modal motion once its hide finishes. It does nothing if the presenter
-        /// was shown again or moved to another screen meanwhile, so a late completion cannot blank
-        /// a screen that is now in use.
+        /// was shown again meanwhile, so a late completion cannot blank a screen that is now in use.
         /// </summary>
         private void CompleteQuickOptionsHide()
         {
-            if (_visible || _activeScreen != SessionScreenKind.QuickOptions) return;
-            _screens[(int)SessionScreenKind.QuickOptions - 1].style.display = DisplayStyle.None;
+            if (_visible) return;
+            if (_activeScreen == SessionScreenKind.QuickOptions)
+                _screens[(int)SessionScreenKind.QuickOptions - 1].style.display = DisplayStyle.None;
             _root.style.display = DisplayStyle.None;
         }
 
