@@ -138,9 +138,9 @@ namespace ProjectQuint.Core.Analysis
         /// </summary>
         static double CalculatePeak(IReadOnlyList<OnsetGroup> groups, double activeStart, double activeEnd)
         {
-            double shortWindow = RollingNpsQuantile(groups, activeStart, activeEnd, 2d, 0.98);
-            double mediumWindow = RollingNpsQuantile(groups, activeStart, activeEnd, 0.5, 0.99);
-            return shortWindow * 0.6 + mediumWindow * 0.4;
+            double twoSecondPeak = RollingNpsQuantile(groups, activeStart, activeEnd, 2d, 0.98);
+            double halfSecondPeak = RollingNpsQuantile(groups, activeStart, activeEnd, 0.5, 0.99);
+            return twoSecondPeak * 0.6 + halfSecondPeak * 0.4;
         }
 
         /// <summary>
@@ -293,7 +293,7 @@ namespace ProjectQuint.Core.Analysis
             IReadOnlyList<TempoMapNode> tempoNodes = chart.TempoMap?.Nodes;
             if (tempoNodes == null || tempoNodes.Count == 0 || inputCount <= 0) return 0d;
             double meanNps = inputCount / activeDuration;
-            double weightedMilliseconds = 0d;
+            double weightedSpeedChange = 0d;
 
             // Each stop adds its length, capped at 2 s, weighted by how busy the 2 s after it are
             // compared with the chart mean.
@@ -301,14 +301,14 @@ namespace ProjectQuint.Core.Analysis
             {
                 if (node.StopDuration > 0d)
                 {
-                    double inputsInTwoSeconds = CountInputs(groups, node.StopEndTime, node.StopEndTime + 2d) / 2d;
-                    weightedMilliseconds += Math.Min(2d, node.StopDuration) * Exposure(inputsInTwoSeconds, meanNps);
+                    double postStopNps = CountInputs(groups, node.StopEndTime, node.StopEndTime + 2d) / 2d;
+                    weightedSpeedChange += Math.Min(2d, node.StopDuration) * Exposure(postStopNps, meanNps);
                 }
             }
 
             IReadOnlyList<ScrollMapNode> scrollNodes = chart.ScrollMap?.Nodes;
-            double previousBpm = tempoNodes[0].Bpm;
-            double previousScroll = scrollNodes != null && scrollNodes.Count > 0 ? scrollNodes[0].Multiplier : 1d;
+            double currentBpm = tempoNodes[0].Bpm;
+            double currentScroll = scrollNodes != null && scrollNodes.Count > 0 ? scrollNodes[0].Multiplier : 1d;
             int tempoIndex = 1;
             int scrollIndex = scrollNodes != null && scrollNodes.Count > 0 ? 1 : 0;
             // Walks tempo and scroll changes together in beat order. Changes within 1e-9 beats are
@@ -318,24 +318,24 @@ namespace ProjectQuint.Core.Analysis
                 double nextTempoBeat = tempoIndex < tempoNodes.Count ? tempoNodes[tempoIndex].Beat : double.PositiveInfinity;
                 double nextScrollBeat = scrollNodes != null && scrollIndex < scrollNodes.Count ? scrollNodes[scrollIndex].Beat : double.PositiveInfinity;
                 double beat = Math.Min(nextTempoBeat, nextScrollBeat);
-                double priorBpm = previousBpm;
-                double priorScroll = previousScroll;
+                double previousBpm = currentBpm;
+                double previousScroll = currentScroll;
                 while (tempoIndex < tempoNodes.Count && Math.Abs(tempoNodes[tempoIndex].Beat - beat) <= SofLanEventBeatEpsilon)
-                    previousBpm = tempoNodes[tempoIndex++].Bpm;
+                    currentBpm = tempoNodes[tempoIndex++].Bpm;
                 while (scrollNodes != null && scrollIndex < scrollNodes.Count && Math.Abs(scrollNodes[scrollIndex].Beat - beat) <= SofLanEventBeatEpsilon)
-                    previousScroll = scrollNodes[scrollIndex++].Multiplier;
+                    currentScroll = scrollNodes[scrollIndex++].Multiplier;
 
-                double change = EffectiveScrollSpeedChange(priorBpm, priorScroll, previousBpm, previousScroll);
+                double change = EffectiveScrollSpeedChange(previousBpm, previousScroll, currentBpm, currentScroll);
                 // Changes within the 1% tolerance, or between two stopped states, add nothing.
                 if (change <= 0d) continue;
 
                 double time = chart.TempoMap.BeatToTime(beat);
                 // Each speed change is weighted by the input rate from 1 s before to 2 s after,
                 // capped at 4 octaves of change.
-                double inputsInThreeSeconds = CountInputs(groups, time - 1d, time + 2d) / 3d;
-                weightedMilliseconds += Math.Min(4d, change) * Exposure(inputsInThreeSeconds, meanNps);
+                double localNps = CountInputs(groups, time - 1d, time + 2d) / 3d;
+                weightedSpeedChange += Math.Min(4d, change) * Exposure(localNps, meanNps);
             }
-            return weightedMilliseconds * 60d / activeDuration;
+            return weightedSpeedChange * 60d / activeDuration;
         }
 
         /// <summary>
@@ -441,12 +441,12 @@ namespace ProjectQuint.Core.Analysis
         /// </summary>
         static double KeyCenter(int laneMask, int keyCount, bool hasScratch)
         {
-            int scratchLane = hasScratch ? 1 : 0;
+            int firstKeyLane = hasScratch ? 1 : 0;
             double total = 0d;
             int count = 0;
             for (int key = 0; key < keyCount; key++)
             {
-                int bit = 1 << (key + scratchLane);
+                int bit = 1 << (key + firstKeyLane);
                 if ((laneMask & bit) != 0)
                 {
                     total += key / (double)Math.Max(1, keyCount - 1);

@@ -262,14 +262,14 @@ public sealed class RhythmJudgementEngine
         }
     }
 
-    private void ProcessLongNoteTail(int lane, double judgementTime)
+    private void ProcessLongNoteTail(int lane, double songTime)
     {
         RuntimeNote? active = _activeLongNotes[lane];
         if (active == null)
             return;
         if (active.State == RuntimeNoteState.Holding)
-            AwardHoldComboTicks(active, Math.Min(judgementTime, active.Source.EndTime));
-        if (judgementTime < active.Source.EndTime)
+            AwardHoldComboTicks(active, Math.Min(songTime, active.Source.EndTime));
+        if (songTime < active.Source.EndTime)
             return;
 
         // The tail completes the note only if it was still held. A broken hold finishes as Failed.

@@ -179,7 +179,7 @@ namespace ProjectQuint.Library
                 {
                     try
                     {
-                        var parsed = BmsParser.ParseFile(fullPath, maxNotes: 1, forcedKeyCount: _forcedKeyCount);
+                        var parsed = BmsParser.ParseFile(fullPath, minimumNotes: 1, forcedKeyCount: _forcedKeyCount);
                         var compiled = BmsTimelineCompiler.Compile(parsed);
                         thumbnailFile = SelectThumbnailFile(fullPath, metadata, compiled);
                     }
@@ -214,9 +214,9 @@ namespace ProjectQuint.Library
                     }
                     else
                     {
-                        // maxNotes: 1 keeps the parse cheap for header metadata; the full timeline
-                        // is compiled only in the try block below.
-                        var parsed = BmsParser.ParseFile(fullPath, maxNotes: 1, forcedKeyCount: _forcedKeyCount);
+                        // minimumNotes: 1 rejects a chart with no notes; the parse holds the whole
+                        // chart, and its timeline is compiled only in the try block below.
+                        var parsed = BmsParser.ParseFile(fullPath, minimumNotes: 1, forcedKeyCount: _forcedKeyCount);
                         metadata = parsed.Metadata;
                         var hashes = ComputeHashes(fullPath);
                         metadata.Md5 = hashes.Md5;
