@@ -24,7 +24,7 @@ namespace ProjectQuint.Core.Analysis
             vector.Tech = Normalize(ChartFeatureAxis.Tech, vector.KeyCount, vector.TechRaw);
             // Stamps the vector so consumers can tell which breakpoint set produced the scaled
             // values.
-            vector.CalibrationVersion = 4;
+            vector.CalibrationVersion = ChartFeatureVector.CurrentCalibrationVersion;
             return vector;
         }
 

@@ -49,7 +49,7 @@ namespace ProjectQuint.Library
         /// carries the current schema version.
         /// </summary>
         public const int CurrentSchemaVersion = 3;
-        public int SchemaVersion = 3;
+        public int SchemaVersion = CurrentSchemaVersion;
         public string ActivePackId = string.Empty;
         public List<BmsPackDefinition> Packs = new List<BmsPackDefinition>();
     }

@@ -167,7 +167,7 @@ namespace ProjectQuint.Library
                         && cached.LastWriteUtcTicks == file.LastWriteTimeUtc.Ticks
                         && !string.IsNullOrWhiteSpace(cached.Md5)
                         && !string.IsNullOrWhiteSpace(cached.Sha256)
-                        && cached.FeatureAnalyzerVersion == 3
+                        && cached.FeatureAnalyzerVersion == ChartFeatureVector.CurrentAnalyzerVersion
                         && _loadedCacheVersion == CacheVersion)
                     {
                 metadata = cached.ToMetadata(fullPath);
@@ -175,7 +175,7 @@ namespace ProjectQuint.Library
                 // Entries written by an older thumbnail resolver with no thumbnail get one retry
                 // that also looks at BGA events; a failure there only logs and keeps the empty
                 // thumbnail, so the cache hit still counts.
-                if (cached.ThumbnailResolverVersion < 2 && string.IsNullOrWhiteSpace(thumbnailFile))
+                if (cached.ThumbnailResolverVersion < ThumbnailResolverVersion && string.IsNullOrWhiteSpace(thumbnailFile))
                 {
                     try
                     {
@@ -206,7 +206,7 @@ namespace ProjectQuint.Library
                 }
                 // Features calibrated by a different version are recalibrated in place on load;
                 // the saved entry always records calibration version 4.
-                if (features != null && features.CalibrationVersion != 4)
+                if (features != null && features.CalibrationVersion != ChartFeatureVector.CurrentCalibrationVersion)
                 {
                     ChartFeatureCalibration.Apply(features);
                 }
@@ -700,8 +700,8 @@ namespace ProjectQuint.Library
                     HasScratch = metadata.HasScratch,
                     UsedKeyChannelMask = metadata.UsedKeyChannelMask,
                     DurationSeconds = Math.Max(0d, durationSeconds),
-                    FeatureAnalyzerVersion = 3,
-                    FeatureCalibrationVersion = 4,
+                    FeatureAnalyzerVersion = ChartFeatureVector.CurrentAnalyzerVersion,
+                    FeatureCalibrationVersion = ChartFeatureVector.CurrentCalibrationVersion,
                     Features = features,
                     FeatureAnalysisError = featureAnalysisError ?? string.Empty
                 };

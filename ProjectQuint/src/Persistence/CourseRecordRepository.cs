@@ -29,7 +29,7 @@ namespace ProjectQuint.Persistence
         public CourseRecordRepository(string path = null, Action<string> logWarning = null)
         {
             // A null logger falls back to the Unity console, so tests can pass their own sink.
-            _logWarning = logWarning ?? ((Action<string>)(message => Debug.LogWarning(message)));
+            _logWarning = logWarning ?? (message => Debug.LogWarning(message));
             _file = new AtomicJsonFile<CourseRecordsDocument>(
                 path ?? PersistencePaths.CourseRecords,
                 document => document != null

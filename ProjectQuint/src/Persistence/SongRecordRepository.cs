@@ -122,7 +122,7 @@ namespace ProjectQuint.Persistence
             // the same context can fill more than one slot.
             var entries = records
                 .OrderByDescending(item => item.Rating.PlayRating)
-                .Take(30)
+                .Take(RatingRules.BestCount)
                 .Select(item => new RatingChartEntry(
                     item.Record.ChartId,
                     item.Rating.Title,

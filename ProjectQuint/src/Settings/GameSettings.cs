@@ -352,10 +352,10 @@ namespace ProjectQuint.Settings
             }
 
             var previousAuxiliaryKey = CenterAuxKey;
-            var centerLaneIndex = Array.IndexOf(LaneKeys, key);
-            if (centerLaneIndex >= 0)
+            var existingLane = Array.IndexOf(LaneKeys, key);
+            if (existingLane >= 0)
             {
-                LaneKeys[centerLaneIndex] = previousAuxiliaryKey;
+                LaneKeys[existingLane] = previousAuxiliaryKey;
             }
 
             CenterAuxKey = key;
@@ -393,7 +393,7 @@ namespace ProjectQuint.Settings
             if (existing >= 0) keys[existing] = previous;
             keys[keyIndex] = key;
             if (key == ScratchKey) ScratchKey = previous;
-            if (keyCount == 5 && key == CenterAuxKey) CenterAuxKey = previous;
+            if (keyCount == LaneCount && key == CenterAuxKey) CenterAuxKey = previous;
             return true;
         }
 
