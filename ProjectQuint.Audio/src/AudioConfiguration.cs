@@ -109,7 +109,7 @@ namespace ProjectQuint.Audio
             AudioDspBufferProfile requestedProfile,
             IAudioConfigurationBackend backend = null)
         {
-            // An undefined profile value falls back to Compatible instead of throwing.
+            // An undefined profile value falls back to Safe instead of throwing.
             RequestedProfile = Enum.IsDefined(typeof(AudioDspBufferProfile), requestedProfile)
                 ? requestedProfile
                 : AudioDspBufferProfile.Safe;

@@ -38,7 +38,7 @@ namespace ProjectQuint.Audio
                 throw new ArgumentNullException(nameof(owner));
             Clock = clock ?? throw new ArgumentNullException(nameof(clock));
             // The asset store's memory budget for decoded PCM, in bytes.
-            _assets = new ProjectQuint.Audio.AudioAssetStore(1610612736L);
+            _assets = new ProjectQuint.Audio.AudioAssetStore(ProjectQuint.Audio.AudioAssetStore.DefaultDecodedPcmBudgetBytes);
             _premix = new ProjectQuint.Audio.PremixedSongRenderer(null);
             _playback = new ProjectQuint.Audio.SongAudioPlaybackEngine(owner, Clock);
         }

@@ -17,9 +17,9 @@ namespace ProjectQuint.Audio
         private readonly FmodReactiveSoundBank _reactiveBank;
         private readonly FmodReactivePlaybackEngine _reactivePlayback;
         /// <summary>
-        /// Budget for the sequential-mix asset store: 1536 MiB, which is 1,610,612,736 bytes.
+        /// Budget for the sequential-mix asset store: the default decoded PCM budget.
         /// </summary>
-        private readonly AudioAssetStore _assets = new AudioAssetStore(1536L * 1024L * 1024L);
+        private readonly AudioAssetStore _assets = new AudioAssetStore(AudioAssetStore.DefaultDecodedPcmBudgetBytes);
         private PlayableChart _chart;
         private Sound _sound;
         private Channel _channel;

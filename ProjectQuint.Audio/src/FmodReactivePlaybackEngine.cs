@@ -169,14 +169,14 @@ namespace ProjectQuint.Audio
         private void ScheduleBackgroundEvents()
         {
             double currentContextTime = _context.CurrentTime;
-            double songTime = currentContextTime
+            double horizonSongTime = currentContextTime
                 - StartDspTime
                 + SchedulingHorizonSeconds;
             while (_nextBackgroundEvent < _backgroundEvents.Count)
             {
                 int index = _nextBackgroundEvent;
                 ScheduledAudioEvent scheduledEvent = _backgroundEvents[index];
-                if (scheduledEvent.Time > songTime)
+                if (scheduledEvent.Time > horizonSongTime)
                 {
                     break;
                 }

@@ -90,9 +90,7 @@ namespace ProjectQuint.Audio
             CacheStatus = string.Empty;
             State = PremixedSongState.Preparing;
 
-            // Passing false is kept as is; the flag's meaning lives in
-            // AudioPlaybackTimeline.Build.
-            List<ScheduledAudioEvent> timeline = AudioPlaybackTimeline.Build(chart, false);
+            List<ScheduledAudioEvent> timeline = AudioPlaybackTimeline.Build(chart, reactiveKeySoundsEnabled: false);
             // Events are grouped per sound so each keysound is decoded once and then mixed at all
             // of its scheduled times in one pass.
             Dictionary<string, IReadOnlyList<ScheduledAudioEvent>> eventsBySound =
