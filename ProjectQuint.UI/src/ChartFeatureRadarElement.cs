@@ -397,11 +397,11 @@ namespace ProjectQuint.UI
             painter.LineTo(point + new Vector2(0f, radius));
             painter.LineTo(point + new Vector2(-radius, 0f));
             painter.ClosePath();
-            Color fill = FeatureColor(value);
+            Color strokeColor = FeatureColor(value);
             // Every node has the same light interior. The value colour appears only on its stroke.
             painter.fillColor = new Color(.94f, .95f, 1f, .96f);
             painter.Fill();
-            painter.strokeColor = fill;
+            painter.strokeColor = strokeColor;
             painter.lineWidth = 2f;
             painter.Stroke();
         }

@@ -28,7 +28,7 @@ namespace ProjectQuint.UI
             _targets = targets ?? throw new ArgumentNullException("targets");
             // The tick is created once and paused; Play resumes it and SnapVisible pauses it, so
             // no scheduled item is added per play.
-            _tick = schedulerHost.schedule.Execute(new Action(Update)).Every(TickMilliseconds);
+            _tick = schedulerHost.schedule.Execute(Update).Every(TickMilliseconds);
             _tick.Pause();
             // Targets start fully opaque until Play is called.
             SnapVisible();

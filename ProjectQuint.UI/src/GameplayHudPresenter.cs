@@ -148,8 +148,8 @@ namespace ProjectQuint.UI
             // For a 1280x720 source surface this gives a reference of 1280x720. Without a surface
             // it is 1920x1080.
             _panelSettings.referenceResolution = new Vector2Int(
-                _hasFixedSurface ? Mathf.RoundToInt(_surface.SourceWidth) : Mathf.RoundToInt(1920f),
-                _hasFixedSurface ? Mathf.RoundToInt(_surface.SourceHeight) : Mathf.RoundToInt(1080f));
+                _hasFixedSurface ? Mathf.RoundToInt(_surface.SourceWidth) : Mathf.RoundToInt(GameplayPresentationSurface.ReferenceWidth),
+                _hasFixedSurface ? Mathf.RoundToInt(_surface.SourceHeight) : Mathf.RoundToInt(GameplayPresentationSurface.ReferenceHeight));
             _panelSettings.screenMatchMode = PanelScreenMatchMode.MatchWidthOrHeight;
             // 0.5 weighs width and height equally when the screen aspect differs from the
             // reference.
@@ -526,16 +526,16 @@ namespace ProjectQuint.UI
                 bool center = i == 5;
                 // The centre tick is 22 px tall and 2 px wide. Ticks 0 and 10 are 14 px, and all
                 // others are 8 px.
-                float height2 = center ? 22f : (i % 5 == 0 ? 14f : 8f);
-                float width2 = center ? 2f : 1f;
+                float tickHeight = center ? 22f : (i % 5 == 0 ? 14f : 8f);
+                float tickWidth = center ? 2f : 1f;
                 // For a 400 px meter, tick 3 sits at x = 120 and is then shifted left by half its
                 // width so it is centred on that point.
                 float x = _layout.TimingMeter.width * i / 10f;
                 var tick = _ticks[i];
-                tick.style.left = x - width2 * 0.5f;
-                tick.style.top = 36f - height2 * 0.5f;
-                tick.style.width = width2;
-                tick.style.height = height2;
+                tick.style.left = x - tickWidth * 0.5f;
+                tick.style.top = 36f - tickHeight * 0.5f;
+                tick.style.width = tickWidth;
+                tick.style.height = tickHeight;
                 tick.style.backgroundColor = WithAlpha(tickColor, center ? 0.82f : 0.28f);
             }
 

@@ -320,7 +320,7 @@ namespace ProjectQuint.UI
                 float laneWidth = laneSurface.width;
                 float laneX = laneSurface.x + 3f;
                 bool autoScratch = _autoScratch && note.IsScratch;
-                Color noteColor = note.IsScratch == true
+                Color noteColor = note.IsScratch
                     ? ResolveScratchNoteColor(autoScratch)
                     : LaneColor(note.Lane, accent, _hasScratch);
                 // A broken long note turns to the broken colour unless auto scratch is handling

@@ -188,12 +188,12 @@ namespace ProjectQuint.UI
                             break;
                         }
 
-                        label = binding == 7 ? "SCRATCH" : binding == 8 ? "CENTER AUX" : "LANE " + (binding + 1);
+                        label = binding == GameSettings.ScratchBindingIndex ? "SCRATCH" : binding == GameSettings.CenterAuxBindingIndex ? "CENTER AUX" : "LANE " + (binding + 1);
                         value = rebindLane == binding
                             ? "PRESS A KEY"
-                            : binding == 7
+                            : binding == GameSettings.ScratchBindingIndex
                                 ? scratchKeyLabel
-                                : binding == 8
+                                : binding == GameSettings.CenterAuxBindingIndex
                                     ? centerAuxKeyLabel
                                     : laneKeyLabels != null && binding < laneKeyLabels.Count ? laneKeyLabels[binding] : string.Empty;
                         break;
@@ -339,7 +339,7 @@ namespace ProjectQuint.UI
             SetShown(_optionsRebind, rebinding);
             if (rebinding)
             {
-                string target = rebindLane == 7 ? "SCRATCH" : rebindLane == 8 ? "CENTER AUX" : "LANE " + (rebindLane + 1);
+                string target = rebindLane == GameSettings.ScratchBindingIndex ? "SCRATCH" : rebindLane == GameSettings.CenterAuxBindingIndex ? "CENTER AUX" : "LANE " + (rebindLane + 1);
                 SetText(_optionsRebindLabel, "PRESS A KEY FOR " + target + "  //  ESC CANCEL");
             }
 

@@ -480,7 +480,7 @@ namespace ProjectQuint.UI
             _packResultRequested = packResultRequested ?? throw new ArgumentNullException(nameof(packResultRequested));
             _tableResultRequested = tableResultRequested ?? throw new ArgumentNullException(nameof(tableResultRequested));
             _libraryResultRequested = libraryResultRequested ?? throw new ArgumentNullException(nameof(libraryResultRequested));
-            var document = Resources.Load<VisualTreeAsset>(ResourcePath);
+            var template = Resources.Load<VisualTreeAsset>(ResourcePath);
             var tokens = Resources.Load<StyleSheet>(TokenStyleResourcePath);
             var components = Resources.Load<StyleSheet>(ComponentStyleResourcePath);
             var styles = Resources.Load<StyleSheet>(ScreenStyleResourcePath);
@@ -491,7 +491,7 @@ namespace ProjectQuint.UI
             }
             _displayFont = Resources.Load<Font>("ProjectQuint/Fonts/Rajdhani-Bold");
             _multilingualFont = Resources.Load<Font>("ProjectQuint/Fonts/Pretendard-SemiBold");
-            if (document == null || tokens == null || components == null || styles == null || theme == null
+            if (template == null || tokens == null || components == null || styles == null || theme == null
                 || _displayFont == null || _multilingualFont == null || Array.Exists(_libraryCompanionTextures, texture => texture == null))
             {
                 throw new InvalidOperationException("The Daylight Prism Pack/Music UXML, USS, runtime theme, fonts, or one or more Music Select companion assets are missing.");
@@ -514,12 +514,12 @@ namespace ProjectQuint.UI
             _document.panelSettings = _panelSettings;
             _document.sortingOrder = 100f;
             _document.enabled = true;
-            var tree = _document.rootVisualElement;
-            tree.styleSheets.Add(tokens);
-            tree.styleSheets.Add(components);
-            tree.styleSheets.Add(styles);
-            document.CloneTree(tree);
-            _root = Require<VisualElement>(tree, "pack-music-root");
+            var rootVisualElement = _document.rootVisualElement;
+            rootVisualElement.styleSheets.Add(tokens);
+            rootVisualElement.styleSheets.Add(components);
+            rootVisualElement.styleSheets.Add(styles);
+            template.CloneTree(rootVisualElement);
+            _root = Require<VisualElement>(rootVisualElement, "pack-music-root");
             DaylightPrismFontPolicy.Apply(_root, _multilingualFont, _displayFont);
             _root.style.display = DisplayStyle.None;
             _packRoot = Require<VisualElement>(_root, "pack-screen");
@@ -1154,12 +1154,12 @@ namespace ProjectQuint.UI
         }
 
         /// <summary>
-        /// Visual index 0 is the random slot, so songs are 1-based here. 0, negative values, values
+        /// Logical index 0 is the random slot, so songs are 1-based here. 0, negative values, values
         /// past Count and a null list all yield null.
         /// </summary>
-        internal static SongLibraryEntry ResolveLibrarySong(IReadOnlyList<SongLibraryEntry> songs, int visualIndex)
+        internal static SongLibraryEntry ResolveLibrarySong(IReadOnlyList<SongLibraryEntry> songs, int logicalIndex)
         {
-            return songs == null || visualIndex <= 0 || visualIndex > songs.Count ? null : songs[visualIndex - 1];
+            return songs == null || logicalIndex <= 0 || logicalIndex > songs.Count ? null : songs[logicalIndex - 1];
         }
 
         private void ConfigurePackList()
@@ -1499,8 +1499,7 @@ namespace ProjectQuint.UI
             {
                 return pack.KeyModeLabel;
             }
-            string label = ChartKeyMode.FormatLabel(preset.Value.DefaultKeyCount, preset.Value.DefaultHasScratch);
-            return "AUTO → " + label;
+            return "AUTO → " + ChartKeyMode.FormatLabel(preset.Value.DefaultKeyCount, preset.Value.DefaultHasScratch);
         }
 
         internal static string PackAutoKeyModeDetail(IReadOnlyList<BmsDifficultyTableDefinition> tables, string tableId)

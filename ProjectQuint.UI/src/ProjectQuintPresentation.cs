@@ -639,11 +639,11 @@ namespace ProjectQuint.UI
 
             if (keyCount == 5 && row == keyCount + 1)
             {
-                return 8;
+                return GameSettings.CenterAuxBindingIndex;
             }
 
             return row == InputOptionsRowCount(keyCount) - 1
-                ? 7
+                ? GameSettings.ScratchBindingIndex
                 : -1;
         }
 
@@ -655,13 +655,13 @@ namespace ProjectQuint.UI
                 return binding + 1;
             }
 
-            if (binding == 8 && keyCount == 5)
+            if (binding == GameSettings.CenterAuxBindingIndex && keyCount == 5)
             {
                 return keyCount + 1;
             }
 
             // Unknown bindings map back to row 0; this is the reverse of InputBindingForRow.
-            return binding == 7 ? InputOptionsRowCount(keyCount) - 1 : 0;
+            return binding == GameSettings.ScratchBindingIndex ? InputOptionsRowCount(keyCount) - 1 : 0;
         }
 
         internal static Rect CalculateVerticalOptionRow(

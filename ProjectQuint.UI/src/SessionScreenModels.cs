@@ -156,7 +156,7 @@ namespace ProjectQuint.UI
                 bgaDisplayMode == BgaDisplayMode.Cinema ? "CINEMA" : "FULL",
                 laneSeparatorsEnabled ? "ON" : "OFF",
                 timingMeterEnabled ? "ON" : "OFF",
-                SessionScreensPresenter.NormalizeSelection(selectedRow, 13));
+                SessionScreensPresenter.NormalizeSelection(selectedRow, ProjectQuintPresentation.QuickOptionRowCount));
     }
 
     /// <summary>
@@ -510,7 +510,7 @@ namespace ProjectQuint.UI
                 metadata?.Title ?? "UNKNOWN CHART",
                 metadata?.Artist ?? string.Empty,
                 difficulty,
-                $"{BpmDisplayFormatter.Format((double)(metadata?.InitialTempo ?? 0), (double)(metadata?.MinimumTempo ?? 0), (double)(metadata?.MaximumTempo ?? 0))}  //  NOTES {(chart?.Notes.Count ?? 0):N0}",
+                $"{BpmDisplayFormatter.Format(metadata?.InitialTempo ?? 0, metadata?.MinimumTempo ?? 0, metadata?.MaximumTempo ?? 0)}  //  NOTES {(chart?.Notes.Count ?? 0):N0}",
                 Mathf.RoundToInt(score * reveal).ToString("N0"),
                 hasPrevious ? $"BEST {previousRecord.BestScore:N0}" : recordValidated ? "FIRST RECORD" : string.Empty,
                 $"{accuracy * reveal:0.00}%",

@@ -48,8 +48,8 @@ namespace ProjectQuint.UI
         private readonly Label _loadingSongMeta;
         private readonly DaylightModalMotion _quickModalMotion;
 
-        private readonly VisualElement[] _quickRows = new VisualElement[13];
-        private readonly Label[] _quickValues = new Label[13];
+        private readonly VisualElement[] _quickRows = new VisualElement[ProjectQuintPresentation.QuickOptionRowCount];
+        private readonly Label[] _quickValues = new Label[ProjectQuintPresentation.QuickOptionRowCount];
         private int _quickSelected = -1;
         private readonly VisualElement[] _pauseButtons = new VisualElement[3];
         private readonly Image _pauseThumbnail;
@@ -123,7 +123,7 @@ namespace ProjectQuint.UI
         private readonly Label _courseCertification;
         private readonly Label _courseJudgements;
         private readonly VisualElement[] _courseButtons = new VisualElement[2];
-        private AeryCourseDefinition _boundCourseResult;
+        private AeryCourseDefinition _boundCourse;
         private CourseProgress _boundCourseProgress;
         private int _courseSelected = -1;
         private readonly Label _errorTitle;
@@ -534,7 +534,7 @@ namespace ProjectQuint.UI
         }
 
         /// <summary>
-        /// Updates proportional v6 result visualizations only. Inputs and selection are owned by the presenter and
+        /// Updates proportional result visualizations only. Inputs and selection are owned by the presenter and
         /// controller; this method cannot execute navigation or persistence side effects.
         /// </summary>
         private void UpdateResultsAnalysis(ResultsSessionScreenModel model, RhythmJudgementEngine judgement)
@@ -580,8 +580,8 @@ namespace ProjectQuint.UI
                 // Bars span the window evenly from -window to +window. With 25 bars and a 100 ms
                 // window, bar 0 sits at -100 ms, bar 12 at 0 ms and bar 24 at +100 ms, and the bin
                 // width is 100 / 24, about 4.17 ms.
-                double time = _resultsTimingBars.Length <= 1 ? 0d : (double)i / (_resultsTimingBars.Length - 1);
-                double edge = -window + time * window * 2d;
+                double barFraction = _resultsTimingBars.Length <= 1 ? 0d : (double)i / (_resultsTimingBars.Length - 1);
+                double edge = -window + barFraction * window * 2d;
                 double binWidth = _resultsTimingBars.Length <= 1 ? window : window / (_resultsTimingBars.Length - 1);
                 // Only bars closer to zero than one bin width are neutral; with 25 bars that is
                 // just the centre bar, and the rest are fast when negative and late when positive.
@@ -640,9 +640,9 @@ namespace ProjectQuint.UI
         {
             // Rows are rebuilt only when a different course or progress object is bound. Changes
             // made inside the same progress object are not picked up here.
-            if (ReferenceEquals(_boundCourseResult, course) && ReferenceEquals(_boundCourseProgress, progress))
+            if (ReferenceEquals(_boundCourse, course) && ReferenceEquals(_boundCourseProgress, progress))
                 return;
-            _boundCourseResult = course;
+            _boundCourse = course;
             _boundCourseProgress = progress;
             int recordedResults = progress?.StageResults?.Count ?? 0;
             // The row count covers every recorded result even if the course lists fewer stages, so
@@ -703,7 +703,7 @@ namespace ProjectQuint.UI
             // Reset runs first so a recycled row drops the previous index's thumbnail and expected
             // path before any new request is made.
             binding.Reset(index);
-            AeryCourseDefinition course = _boundCourseResult;
+            AeryCourseDefinition course = _boundCourse;
             CourseProgress progress = _boundCourseProgress;
             SongLibraryEntry stage = course?.Stages != null && index < course.Stages.Length
                 ? course.Stages[index]
@@ -790,7 +790,7 @@ namespace ProjectQuint.UI
         {
             direction = direction < 0 ? -1 : 1;
             QuickOptionsUiResult result = new();
-            switch (NormalizeSelection(row, 13))
+            switch (NormalizeSelection(row, ProjectQuintPresentation.QuickOptionRowCount))
             {
                 case 0: result.ToggleAutoPlay = true; break;
                 case 12: result.ToggleAutoScratch = true; break;

@@ -43,12 +43,12 @@ namespace ProjectQuint.UI
             if (owner == null) throw new ArgumentNullException(nameof(owner));
 
             var theme = Resources.Load<ThemeStyleSheet>(ThemeResourcePath);
-            var logo = Resources.Load<Font>("ProjectQuint/Fonts/Rajdhani-Bold");
+            var displayFont = Resources.Load<Font>("ProjectQuint/Fonts/Rajdhani-Bold");
             var fmodLogo = Resources.Load<Texture2D>("ProjectQuint/Branding/FMODLogoWhite");
             var torraVanMark = Resources.Load<Texture2D>("ProjectQuint/Branding/TorraVanMark");
             // Fails fast when any resource is missing, rather than drawing a blank or partial
             // splash.
-            if (theme == null || logo == null || fmodLogo == null || torraVanMark == null) throw new InvalidOperationException("The startup runtime theme, font, FMOD logo, or Team Elvevex mark is missing.");
+            if (theme == null || displayFont == null || fmodLogo == null || torraVanMark == null) throw new InvalidOperationException("The startup runtime theme, font, FMOD logo, or Team Elvevex mark is missing.");
 
             _panelSettings = ScriptableObject.CreateInstance<PanelSettings>();
             _panelSettings.name = "ProjectQuint Retained Startup Branding Panel";
@@ -98,7 +98,7 @@ namespace ProjectQuint.UI
             logoImage.style.height = 310f;
             _attribution.Add(logoImage);
 
-            var credit = CreateLabel("Audio Engine: FMOD by Firelight Technologies Pty Ltd.", logo, 20);
+            var credit = CreateLabel("Audio Engine: FMOD by Firelight Technologies Pty Ltd.", displayFont, 20);
             credit.name = "fmod-credit";
             credit.style.marginTop = 30f;
             credit.style.color = new Color(1f, 1f, 1f, 0.72f);
@@ -116,7 +116,7 @@ namespace ProjectQuint.UI
             teamMark.style.height = 465f;
             _teamBranding.Add(teamMark);
 
-            var wordmark = CreateLabel("TEAM ELVEVEX", logo, 56);
+            var wordmark = CreateLabel("TEAM ELVEVEX", displayFont, 56);
             wordmark.name = "team-elvevex-wordmark";
             // A negative margin pulls the wordmark up into the mark's transparent padding.
             wordmark.style.marginTop = -12f;

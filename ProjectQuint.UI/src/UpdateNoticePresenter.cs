@@ -64,9 +64,9 @@ namespace ProjectQuint.UI
             var componentStyles = Resources.Load<StyleSheet>(ComponentStyleResourcePath);
             var styles = Resources.Load<StyleSheet>(StyleResourcePath);
             var theme = Resources.Load<ThemeStyleSheet>(ThemeResourcePath);
-            var logo = Resources.Load<Font>("ProjectQuint/Fonts/Rajdhani-Bold");
+            var displayFont = Resources.Load<Font>("ProjectQuint/Fonts/Rajdhani-Bold");
             var textFont = Resources.Load<Font>("ProjectQuint/Fonts/Pretendard-SemiBold");
-            if (tree == null || tokenStyles == null || componentStyles == null || styles == null || theme == null || logo == null || textFont == null) throw new InvalidOperationException("The ProjectQuint update notice UXML, USS, runtime theme, or fonts are missing.");
+            if (tree == null || tokenStyles == null || componentStyles == null || styles == null || theme == null || displayFont == null || textFont == null) throw new InvalidOperationException("The ProjectQuint update notice UXML, USS, runtime theme, or fonts are missing.");
 
             _panelSettings = ScriptableObject.CreateInstance<PanelSettings>();
             _panelSettings.name = "ProjectQuint Update Notice Panel";
@@ -100,7 +100,7 @@ namespace ProjectQuint.UI
             _version = Require<Label>(_root, "update-version");
             _detail = Require<Label>(_root, "update-detail");
             // Applied after the tree is cloned so the cloned labels receive the fonts.
-            DaylightPrismFontPolicy.Apply(_root, textFont, logo);
+            DaylightPrismFontPolicy.Apply(_root, textFont, displayFont);
             _root.style.display = DisplayStyle.None;
 
             // 查找各操作项并把点击路由为对应的操作。

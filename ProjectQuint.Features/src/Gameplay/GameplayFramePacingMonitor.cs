@@ -71,13 +71,13 @@ namespace ProjectQuint.Features.Gameplay
                 // ms) a 50 ms frame counts once as missed and adds round(3) - 1 = 2 estimated
                 // missed refreshes.
                 var safeTargetFramesPerSecond = targetFramesPerSecond > 0 ? targetFramesPerSecond : 240;
-                var targetHz = 1000d / safeTargetFramesPerSecond;
-                if (frameMilliseconds >= targetHz * 1.5d)
+                var targetFrameMilliseconds = 1000d / safeTargetFramesPerSecond;
+                if (frameMilliseconds >= targetFrameMilliseconds * 1.5d)
                 {
                     _missedRefreshFrameCount++;
                     _estimatedMissedRefreshCount += Math.Max(
                         1,
-                        (int)Math.Round((double)frameMilliseconds / targetHz) - 1);
+                        (int)Math.Round(frameMilliseconds / targetFrameMilliseconds) - 1);
                 }
             }
 

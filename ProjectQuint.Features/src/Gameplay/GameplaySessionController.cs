@@ -455,13 +455,13 @@ namespace ProjectQuint.Features.Gameplay
 
             public static int Compare(AutoPlayEvent left, AutoPlayEvent right)
             {
-                int time = left.Time.CompareTo(right.Time);
-                if (time != 0) return time;
+                int byTime = left.Time.CompareTo(right.Time);
+                if (byTime != 0) return byTime;
                 // At equal times releases come first, so a long note ending where the next note
                 // starts frees the lane before the new press.
                 if (left.Release != right.Release) return left.Release ? -1 : 1;
-                int lane = left.Lane.CompareTo(right.Lane);
-                return lane != 0 ? lane : left.NoteId.CompareTo(right.NoteId);
+                int byLane = left.Lane.CompareTo(right.Lane);
+                return byLane != 0 ? byLane : left.NoteId.CompareTo(right.NoteId);
             }
         }
     }

@@ -49,13 +49,13 @@ namespace ProjectQuint.Features.Gameplay
                     true));
             }
 
-            foreach (var lane in chart.LaneSoundEvents)
+            foreach (var soundEvent in chart.LaneSoundEvents)
             {
-                if (lane.Lane < 0 || lane.Lane >= laneCount || string.IsNullOrWhiteSpace(lane.SoundId))
+                if (soundEvent.Lane < 0 || soundEvent.Lane >= laneCount || string.IsNullOrWhiteSpace(soundEvent.SoundId))
                     continue;
-                lanes[lane.Lane].Add(new LaneKeySoundCandidate(
-                    lane.Time,
-                    lane.SoundId,
+                lanes[soundEvent.Lane].Add(new LaneKeySoundCandidate(
+                    soundEvent.Time,
+                    soundEvent.SoundId,
                     false));
             }
 

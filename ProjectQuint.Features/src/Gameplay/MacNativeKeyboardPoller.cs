@@ -107,8 +107,8 @@ namespace ProjectQuint.Features.Gameplay
                 return false;
             }
 
-            var bindings = new List<Binding>(9);
-            var nativeKeyCodes = new List<int>(9);
+            var bindings = new List<Binding>(GameSettings.BindingCount);
+            var nativeKeyCodes = new List<int>(GameSettings.BindingCount);
             int laneCount = keyCount + (hasScratch ? 1 : 0);
             for (int lane = 0; lane < laneCount; lane++)
             {

@@ -214,8 +214,7 @@ namespace ProjectQuint.Features.Loading
                     yield break;
                 }
 
-                SongLoadResult success = SongLoadResult.Success(candidate);
-                completed?.Invoke(success);
+                completed?.Invoke(SongLoadResult.Success(candidate));
                 // Only a real receiver takes ownership. With no callback, candidate stays set and
                 // the finally block disposes the prepared song instead of leaking it.
                 if (completed != null) candidate = null;
