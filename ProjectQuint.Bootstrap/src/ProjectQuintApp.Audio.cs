@@ -210,10 +210,10 @@ namespace ProjectQuint.Bootstrap
             // Any prepared song or active session holds resources generated for the old output, so
             // it is dropped and the player returns to song select, or the logo if the library is
             // not ready.
-            bool usableGeneratedResources = _preparedSong != null ||
+            bool discardGeneratedResources = _preparedSong != null ||
                 _mode == AppMode.Gameplay || _mode == AppMode.Paused ||
                 _mode == AppMode.GameOver || _mode == AppMode.Results || _mode == AppMode.CourseResults;
-            if (usableGeneratedResources)
+            if (discardGeneratedResources)
             {
                 ClearLoadedSongState();
                 _courseSession.ClearRun();
@@ -228,7 +228,7 @@ namespace ProjectQuint.Bootstrap
             RestoreActiveDeviceAudioCalibration();
             Debug.LogWarning("[ProjectQuint Audio] Output device configuration changed; " +
                 output.AppliedLabel + ". " +
-                $"Active generated song resources discarded: {usableGeneratedResources}.");
+                $"Active generated song resources discarded: {discardGeneratedResources}.");
         }
 
         /// <summary>
@@ -237,7 +237,7 @@ namespace ProjectQuint.Bootstrap
         /// </summary>
         private void ChangeMasterVolume(int volumePercent, bool persist = true)
         {
-            int clamped = Mathf.Clamp(volumePercent, 0, 100);
+            int clamped = Mathf.Clamp(volumePercent, GameSettings.MinimumMasterVolumePercent, GameSettings.MaximumMasterVolumePercent);
             if (_masterVolumePercent == clamped) return;
             _masterVolumePercent = clamped;
             ApplyMasterVolume();
@@ -445,7 +445,10 @@ namespace ProjectQuint.Bootstrap
         private void ChangeBackgroundDim(int deltaPercent, bool persist = true)
         {
             // Dim is held between 0 and 90 percent, so the background never goes fully black.
-            _backgroundDimPercent = Mathf.Clamp(_backgroundDimPercent + deltaPercent, 0, 90);
+            _backgroundDimPercent = Mathf.Clamp(
+                _backgroundDimPercent + deltaPercent,
+                GameSettings.MinimumBackgroundDimPercent,
+                GameSettings.MaximumBackgroundDimPercent);
             if (persist) PersistSettings();
         }
 
@@ -475,8 +478,8 @@ namespace ProjectQuint.Bootstrap
             // profile; every other binding goes to the profile lane keys.
             bool assigned = binding switch
             {
-                7 => _settings.AssignScratchKey(key),
-                8 when _optionsInputKeyCount == 5 => _settings.AssignCenterAuxKey(key),
+                GameSettings.ScratchBindingIndex => _settings.AssignScratchKey(key),
+                GameSettings.CenterAuxBindingIndex when _optionsInputKeyCount == 5 => _settings.AssignCenterAuxKey(key),
                 _ => _settings.AssignProfileKey(_optionsInputKeyCount, binding, key)
             };
             // A rejected assignment leaves settings and labels as they were.

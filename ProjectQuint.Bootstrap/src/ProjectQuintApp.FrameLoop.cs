@@ -148,7 +148,7 @@ namespace ProjectQuint.Bootstrap
                 $"' for {options.DurationSeconds:0.###} seconds with Normal gauge, " +
                 $"VSync {(_vSyncEnabled ? "ON" : "OFF")}, BGA {_bgaPlaybackMode}, " +
                 $"window {_windowMode} from {chartPath}");
-            // LoadSong is expected to leave the mode at Play. Any other mode means loading failed
+            // LoadSong is expected to leave the mode at Gameplay. Any other mode means loading failed
             // or was cancelled.
             yield return LoadSong(entry);
 
@@ -468,7 +468,7 @@ namespace ProjectQuint.Bootstrap
             if (_packMusicScreenPresenter == null)
                 return;
 
-            // QuickOptions keeps the library screen underneath it. LibraryScan shows the import
+            // QuickOptions keeps the library screen underneath it. Scanning shows the import
             // view.
             PackMusicScreen screen = _mode switch
             {

@@ -166,8 +166,8 @@ namespace ProjectQuint.Bootstrap
                         Keyboard.current, _chart.Metadata.KeyCount, _chart.Metadata.HasScratch, i);
                 }
             }
-            // Mode is set to Playing only after the session has resumed, because lane handlers
-            // drop input while not Playing.
+            // Mode is set to Gameplay only after the session has resumed, because lane handlers
+            // drop input while the mode is not Gameplay.
             _gameplaySession.Resume(CaptureGameplayClock(), heldLanes);
             _mode = AppMode.Gameplay;
         }

@@ -16,7 +16,7 @@ using ProjectQuint.UI;
 
 namespace ProjectQuint.Bootstrap {
     public sealed partial class ProjectQuintApp : MonoBehaviour {
-        private readonly string[] _laneKeyLabels = new string[7];
+        private readonly string[] _laneKeyLabels = new string[GameSettings.MaximumKeyCount];
         private readonly GameplayNoteWindow _gameplayNoteWindow = new GameplayNoteWindow();
         private readonly GameplayFramePacingMonitor _framePacingMonitor = new GameplayFramePacingMonitor();
         private readonly UnityFrameTimingMonitor _unityFrameTimingMonitor = new UnityFrameTimingMonitor();

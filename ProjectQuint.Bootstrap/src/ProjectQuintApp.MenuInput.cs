@@ -31,7 +31,7 @@ namespace ProjectQuint.Bootstrap
 
                 if (keyboard.enterKey.wasPressedThisFrame || keyboard.numpadEnterKey.wasPressedThisFrame)
                 {
-                    // Enter has no idle state here. Prepare starts a run, Complete with an
+                    // Enter has no idle state here. Intro starts a run, Result with an
                     // applicable result applies it, and every other case (running, error, or a
                     // result that cannot be applied) restarts the calibration as a retry.
                     if (_audioSyncCalibration?.Phase == AudioSyncCalibrationPhase.Intro)

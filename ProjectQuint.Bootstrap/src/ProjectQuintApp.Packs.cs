@@ -671,10 +671,9 @@ namespace ProjectQuint.Bootstrap
 
         private BmsPackDefinition ResolveDifficultyTableSetupPack()
         {
-            BmsPackDefinition pack = _packRegistry?.Find(_tableSetupPackId)
+            return _packRegistry?.Find(_tableSetupPackId)
                 ?? _activePack
                 ?? _packRegistry?.ActivePack;
-            return pack;
         }
 
         private BmsDifficultyTableDefinition ResolvePackDifficultyTable(BmsPackDefinition pack)

@@ -368,19 +368,22 @@ namespace ProjectQuint.Bootstrap
         {
             // Note speed is clamped to 0.5..10 and rounded to one decimal place, e.g. 2.34 becomes
             // 2.3.
-            _noteSpeed = Mathf.Round(Mathf.Clamp(_noteSpeed + delta, 0.5f, 10.0f) * 10f) / 10f;
+            _noteSpeed = Mathf.Round(Mathf.Clamp(
+                _noteSpeed + delta,
+                GameSettings.MinimumNoteSpeed,
+                GameSettings.MaximumNoteSpeed) * 10f) / 10f;
             if (persist)
                 PersistSettings();
         }
 
         private void CycleGearPosition(int delta)
         {
-            var values = 3;
+            var count = 3;
             // A negative delta wraps backwards: 0 - 1 gives -1, which becomes 2. The cycle assumes
             // the first 3 enum values.
-            var next = ((int)_gearPosition + delta) % values;
+            var next = ((int)_gearPosition + delta) % count;
             if (next < 0)
-                next += values;
+                next += count;
             _gearPosition = (GameplayGearPosition)next;
             PersistSettings();
         }
@@ -402,7 +405,7 @@ namespace ProjectQuint.Bootstrap
         }
 
         /// <summary>
-        /// Only Normal, Hard and ClassHard can be selected. Any other current mode counts as Normal
+        /// Only Normal, Hard and ExHard can be selected. Any other current mode counts as Normal
         /// when cycling.
         /// </summary>
         internal static GaugeMode CycleSelectableGaugeType(GaugeMode current, int delta)
@@ -477,8 +480,8 @@ namespace ProjectQuint.Bootstrap
         {
             _judgementOffsetMilliseconds = Mathf.Clamp(
                 _judgementOffsetMilliseconds + deltaMilliseconds,
-                -200,
-                200);
+                GameSettings.MinimumJudgementOffsetMilliseconds,
+                GameSettings.MaximumJudgementOffsetMilliseconds);
             if (persist)
                 PersistSettings();
         }
@@ -491,8 +494,8 @@ namespace ProjectQuint.Bootstrap
         {
             _audioOutputLatencyMilliseconds = Mathf.Clamp(
                 _audioOutputLatencyMilliseconds + deltaMilliseconds,
-                0,
-                500);
+                GameSettings.MinimumAudioOutputLatencyMilliseconds,
+                GameSettings.MaximumAudioOutputLatencyMilliseconds);
             if (persist)
             {
                 SaveActiveDeviceAudioCalibration(_audioOutputLatencyMilliseconds, 0, 0f, 0f);
@@ -565,7 +568,7 @@ namespace ProjectQuint.Bootstrap
             _audioSyncTapAction.performed += OnAudioSyncTap;
             _audioSyncTapAction.Enable();
             _audioSyncCalibration.Begin();
-            // If Begin does not reach Recording, the tap action is released at once so no keys
+            // If Begin does not reach Running, the tap action is released at once so no keys
             // stay bound.
             if (_audioSyncCalibration.Phase != AudioSyncCalibrationPhase.Running)
                 DisposeAudioSyncTapAction();
@@ -628,8 +631,8 @@ namespace ProjectQuint.Bootstrap
             var result = _audioSyncCalibration.Result;
             _audioOutputLatencyMilliseconds = Mathf.Clamp(
                 result.RecommendedLatencyMilliseconds,
-                0,
-                500);
+                GameSettings.MinimumAudioOutputLatencyMilliseconds,
+                GameSettings.MaximumAudioOutputLatencyMilliseconds);
             SaveActiveDeviceAudioCalibration(
                 _audioOutputLatencyMilliseconds,
                 result.AcceptedSampleCount,
@@ -667,7 +670,7 @@ namespace ProjectQuint.Bootstrap
 
         private AudioSyncCalibrationViewState BuildAudioSyncCalibrationView()
         {
-            // With no session open, a stored error still produces a Failed view so the message
+            // With no session open, a stored error still produces an Error view so the message
             // stays visible. Without an error the default view state is returned.
             if (_audioSyncCalibration == null)
             {
@@ -686,8 +689,8 @@ namespace ProjectQuint.Bootstrap
                         _audioSyncCalibrationError);
             }
 
-            // Calibration phases map one-to-one onto view phases; any phase outside Practice,
-            // Recording or Completed is shown as Failed.
+            // Calibration phases map one-to-one onto view phases; any phase outside Intro,
+            // Running or Result is shown as Error.
             var phase = _audioSyncCalibration.Phase switch
             {
                 AudioSyncCalibrationPhase.Intro => AudioSyncCalibrationViewPhase.Intro,
@@ -752,7 +755,7 @@ namespace ProjectQuint.Bootstrap
                 // A profile saved by any algorithm version other than 2 is not trusted. Latency
                 // resets to 0 rather than reusing the old value, and the pending migration is
                 // dropped.
-                if (profile.AlgorithmVersion != 2)
+                if (profile.AlgorithmVersion != AudioOutputCalibrationProfile.CurrentAlgorithmVersion)
                 {
                     _audioOutputLatencyMilliseconds = 0;
                     _settings.AudioOutputCalibrationMigrationPending = false;
@@ -812,7 +815,7 @@ namespace ProjectQuint.Bootstrap
             profile.BackendId = backendId;
             // Saving always marks the profile as version 2, which is the version the restore step
             // accepts.
-            profile.AlgorithmVersion = 2;
+            profile.AlgorithmVersion = AudioOutputCalibrationProfile.CurrentAlgorithmVersion;
             profile.DevicePersistentId = deviceId;
             profile.DeviceName = ActiveAudioOutputDeviceName;
             profile.OutputLatencyMilliseconds = latencyMilliseconds;

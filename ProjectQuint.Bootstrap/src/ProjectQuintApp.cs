@@ -457,7 +457,7 @@ namespace ProjectQuint.Bootstrap
                     HandleRetainedLoadingCancel,
                     selection => _quickOptionsSelectedRow = SessionScreensPresenter.NormalizeSelection(
                         selection,
-                        13),
+                        ProjectQuintPresentation.QuickOptionRowCount),
                     HandleQuickOptionsUi,
                     selection => _pauseSelection = SessionScreensPresenter.NormalizeSelection(
                         selection,
@@ -559,7 +559,7 @@ namespace ProjectQuint.Bootstrap
             // them dereference _settings, so calls that appear earlier in Awake would fail.
             _settings = _settingsRepository.Load();
             _nativeInputPoller = new MacNativeKeyboardPoller();
-            // The polling rate and DSB buffer profile are applied before the audio
+            // The polling rate and DSP buffer profile are applied before the audio
             // backend is configured. This order lets the backend start with the chosen buffer
             // settings.
             ApplyInputPollingRate(_inputPollingRate, startup: true);
