@@ -223,14 +223,6 @@ namespace ProjectQuint.Persistence
                 return;
             }
 
-            // Any document below the current schema is overwritten by an empty set, and its
-            // records are not read.
-            if (document.SchemaVersion < CurrentSchemaVersion)
-            {
-                Save();
-                return;
-            }
-
             bool upgradedSchema = document.SchemaVersion < CurrentSchemaVersion;
             bool normalizedRecords = false;
             foreach (CourseRecordData record in document.Records)

@@ -441,16 +441,8 @@ namespace ProjectQuint.Persistence
                 return;
             }
 
-            // Any readable document older than schema 9 is not merged: the map stays empty and the
-            // save rewrites the file as an empty version 9 document, so older records are dropped.
-            if (document.SchemaVersion < 9)
-            {
-                Save();
-                return;
-            }
-
-            // Always false here, because documents below version 9 have already returned above;
-            // only the repairs in the loop can set it.
+            // A document older than schema 9 is read like the current one and saved again as
+            // version 9.
             var changed = document.SchemaVersion < 9;
             foreach (var stored in document.Records)
             {

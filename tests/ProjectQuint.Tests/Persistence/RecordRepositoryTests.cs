@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using ProjectQuint.Core.Course;
 using ProjectQuint.Library;
 using ProjectQuint.Persistence;
@@ -82,6 +83,23 @@ namespace ProjectQuint.Tests.Persistence
             Assert.Equal(2, record.BestStageReached);
             Assert.Equal("MIRROR", record.LastModifier);
             Assert.Equal("Dan 1", new CourseRecordRepository(path).CalculateCollection().Entries[0].CourseName);
+        }
+
+        [Fact]
+        public void RecordsWrittenUnderAnOlderSchemaAreKept()
+        {
+            using var home = new TempHome();
+            string songPath = home.PathOf("records.json");
+            string coursePath = home.PathOf("courses.json");
+            var course = new AeryCourseDefinition { name = "Dan 1", md5 = new[] { Md5 } };
+            new SongRecordRepository(songPath).RecordPlay(LibraryTestData.Entry(Md5), Run(900, "run-1"));
+            new CourseRecordRepository(coursePath).Record(course, new AeryCourseResult(true, 1, new CourseProgress(), null, "OFF"));
+            File.WriteAllText(songPath, Regex.Replace(File.ReadAllText(songPath), "\"SchemaVersion\":\\s*9", "\"SchemaVersion\":8"));
+            File.WriteAllText(coursePath, Regex.Replace(File.ReadAllText(coursePath), "\"SchemaVersion\":\\s*6", "\"SchemaVersion\":5"));
+
+            Assert.Equal(900, new SongRecordRepository(songPath).LoadPlayRecord(LibraryTestData.Entry(Md5)).BestScore);
+            Assert.True(new CourseRecordRepository(coursePath).Load(course).Cleared);
+            Assert.Contains("\"SchemaVersion\":9", Regex.Replace(File.ReadAllText(songPath), "\\s", ""));
         }
 
         [Fact]
