@@ -60,9 +60,9 @@ namespace ProjectQuint.UI
                 screenWidth, screenHeight, gear, gaugeOnRight);
             return new GameplayHudLayout(
                 gear,
-                new Rect(gear.x + 8f, 62f, gear.width - 16f, 160f),
                 new Rect(gear.x + 20f, comboY - 31f, gear.width - 40f, 75f),
                 new Rect(gear.x + 34f, comboY - 105f, gear.width - 68f, 52f),
+                new Rect(gear.x + 8f, 62f, gear.width - 16f, 160f),
                 new Rect(gear.x + 8f, judgementLineY - 174f, gear.width - 16f, 132f),
                 new Rect(gear.x + 20f, screenHeight - 42f, gear.width - 40f, 28f),
                 judgementCounts,

@@ -165,6 +165,11 @@ namespace ProjectQuint.Tests.UI
 
             hud.SetVisible(false);
             Assert.False(UiScreens.Visible("combo-value"));
+
+            // The combo box sits at 43% of the gear height and the rate box 74 pixels above it.
+            var layout = GameplayHudLayout.Calculate(1920f, 1080f, GameplayGearPosition.Center);
+            Assert.Equal(1080f * 0.43f - 31f, layout.Combo.y, 3);
+            Assert.Equal(layout.Combo.y - 74f, layout.Rate.y, 3);
         }
 
         private static List<PlayableNote> Notes(int count)
