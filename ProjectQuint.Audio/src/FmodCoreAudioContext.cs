@@ -564,18 +564,18 @@ namespace ProjectQuint.Audio
             ActiveOutputDeviceName = string.IsNullOrWhiteSpace(driverName)
                                          ? "UNKNOWN DEVICE"
                                          : driverName.Trim();
-            // Selected stays empty when the default is in use, so saving it does not pin the
-            // current device.
-            SelectedOutputDeviceId = DeviceSelectionFallback
-                                         || string.IsNullOrWhiteSpace(RequestedOutputDeviceId)
-                                         ? string.Empty
-                                         : ActiveOutputDeviceId;
             // Recomputed against the active device, so a later reinitialize onto another device
             // also reads as a fallback.
             DeviceSelectionFallback = !string.Equals(
                 ActiveOutputDeviceId, RequestedOutputDeviceId,
                 StringComparison.OrdinalIgnoreCase)
                 && !string.IsNullOrWhiteSpace(RequestedOutputDeviceId);
+            // Selected stays empty when the default is in use, so saving it does not pin the
+            // current device.
+            SelectedOutputDeviceId = DeviceSelectionFallback
+                                         || string.IsNullOrWhiteSpace(RequestedOutputDeviceId)
+                                         ? string.Empty
+                                         : ActiveOutputDeviceId;
         }
 
         private string DescribeOutputDevice()
