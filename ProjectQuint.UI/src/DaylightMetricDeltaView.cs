@@ -78,7 +78,7 @@ namespace ProjectQuint.UI
                 delta ?? string.Empty,
                 _multilingualFont,
                 _displayFont);
-            // At most one tone class is on at a time. Unavailable sets none of them.
+            // At most one tone class is on at a time. The Hidden tone sets none of them.
             Delta.EnableInClassList(
                 ImprovementClass,
                 tone == DaylightMetricDeltaTone.Improvement);
@@ -100,7 +100,7 @@ namespace ProjectQuint.UI
             Delta.EnableInClassList(
                 NegativeClass,
                 trimmedDelta.StartsWith("-", StringComparison.Ordinal));
-            // The delta is hidden for Unavailable or blank text, but its classes are still
+            // The delta is hidden for the Hidden tone or blank text, but its classes are still
             // updated. The value label is always shown.
             Delta.style.display =
                 tone == DaylightMetricDeltaTone.Hidden ||
